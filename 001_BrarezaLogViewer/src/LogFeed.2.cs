@@ -1,0 +1,4 @@
+namespace Brareza.LogViewer
+{
+	public delegate void NewDataEventHandler(LogFeed sender, byte[] data, string remoteHost);
+}

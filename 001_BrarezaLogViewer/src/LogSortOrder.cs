@@ -1,0 +1,8 @@
+namespace Brareza.LogViewer
+{
+	public enum LogSortOrder
+	{
+		Ascending,
+		Descending,
+	}
+}

@@ -1,0 +1,11 @@
+namespace Brareza.LogViewer
+{
+	public enum LogSortType
+	{
+		Date,
+		Description,
+		Source,
+		Process,
+		Tid,
+	}
+}
