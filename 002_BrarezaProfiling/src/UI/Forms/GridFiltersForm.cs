@@ -258,21 +258,21 @@ namespace Brareza.Profiling.UI.Forms
 			{
 				// The delegates are kept in fields so that the same instances can be removed
 				// later.
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters.CollectionChanged += sqlCollectionChangedHandler;
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters.CollectionChanged += codeCollectionChangedHandler;
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters.CollectionChanged += gcCollectionChangedHandler;
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilterOverrideChanged += gridFilterOverrideChangedHandler;
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilterOverrideChanged += gridFilterOverrideChangedHandler;
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilterOverrideChanged += gridFilterOverrideChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters.CollectionChanged += sqlCollectionChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters.CollectionChanged += codeCollectionChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters.CollectionChanged += gcCollectionChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilterOverrideChanged += gridFilterOverrideChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilterOverrideChanged += gridFilterOverrideChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilterOverrideChanged += gridFilterOverrideChangedHandler;
 			}
 			else
 			{
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters.CollectionChanged -= sqlCollectionChangedHandler;
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters.CollectionChanged -= codeCollectionChangedHandler;
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters.CollectionChanged -= gcCollectionChangedHandler;
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilterOverrideChanged -= gridFilterOverrideChangedHandler;
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilterOverrideChanged -= gridFilterOverrideChangedHandler;
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilterOverrideChanged -= gridFilterOverrideChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters.CollectionChanged -= sqlCollectionChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters.CollectionChanged -= codeCollectionChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters.CollectionChanged -= gcCollectionChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilterOverrideChanged -= gridFilterOverrideChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilterOverrideChanged -= gridFilterOverrideChangedHandler;
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilterOverrideChanged -= gridFilterOverrideChangedHandler;
 			}
 		}
 
@@ -299,7 +299,7 @@ namespace Brareza.Profiling.UI.Forms
 				this.filters.Clear();
 				this.filterList.Items.Clear();			
 			
-				GridFilterCollection col = Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters;
+				GridFilterCollection col = Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters;
 				// Each collection is locked while it is enumerated, using the same object the
 				// delete and clear paths lock on.
 				lock (col)
@@ -311,7 +311,7 @@ namespace Brareza.Profiling.UI.Forms
 					}
 				}
 
-				col = Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters;
+				col = Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters;
 				lock (col)
 				{
 					foreach (GridFilter filter in col)
@@ -321,7 +321,7 @@ namespace Brareza.Profiling.UI.Forms
 					}
 				}
 
-				col = Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters;
+				col = Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters;
 				lock (col)
 				{
 					foreach (GridFilter filter in col)
@@ -481,19 +481,19 @@ namespace Brareza.Profiling.UI.Forms
 			GridFilter original = (GridFilter)filters[index];
 			
 			// Remove from actual filters.
-			lock (Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters)
+			lock (Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters)
 			{
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters.Remove(original);
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters.Remove(original);
 			}
 
-			lock (Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters)
+			lock (Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters)
 			{
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters.Remove(original);
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters.Remove(original);
 			}
 
-			lock (Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters)
+			lock (Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters)
 			{
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters.Remove(original);
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters.Remove(original);
 			}
 
 
@@ -675,19 +675,19 @@ namespace Brareza.Profiling.UI.Forms
 
 		private void clearBasicButton_Click(object sender, System.EventArgs e)
 		{
-			lock (Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters)
+			lock (Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters)
 			{
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters.Clear();
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilters.Clear();
 			}
 
-			lock (Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters)
+			lock (Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters)
 			{
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters.Clear();
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilters.Clear();
 			}
 
-			lock (Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters)
+			lock (Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters)
 			{
-				Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters.Clear();
+				Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilters.Clear();
 			}
 		}
 
@@ -703,9 +703,9 @@ namespace Brareza.Profiling.UI.Forms
 				// transforms.
 				suspendOverride = true;
 
-                bool overrideSql = Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilterOverride;
-                bool overrideCode = Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilterOverride;
-                bool overrideGC = Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilterOverride;
+                bool overrideSql = Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilterOverride;
+                bool overrideCode = Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilterOverride;
+                bool overrideGC = Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilterOverride;
                 // Tri-state: Checked only if all three transforms override, Unchecked only if none
                 // do, and Indeterminate for a mix.
                 if (overrideSql == true && overrideCode != false && overrideGC != false)
@@ -740,15 +740,15 @@ namespace Brareza.Profiling.UI.Forms
 				// RefreshOverrideCheck sees suspendOverride and returns.
 				if (overrideCheck.CheckState == CheckState.Checked)
 				{
-					Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilterOverride = true;
-					Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilterOverride = true;
-					Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilterOverride = true;
+					Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilterOverride = true;
+					Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilterOverride = true;
+					Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilterOverride = true;
 				}
 				else if (overrideCheck.CheckState == CheckState.Unchecked)
 				{
-					Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilterOverride = false;
-					Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilterOverride = false;
-					Profiling.UI.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilterOverride = false;
+					Profiling.ProfilerApplication.CurrentApplication.UIModule.SqlTransform.GridFilterOverride = false;
+					Profiling.ProfilerApplication.CurrentApplication.UIModule.CodeTransform.GridFilterOverride = false;
+					Profiling.ProfilerApplication.CurrentApplication.UIModule.GCTransform.GridFilterOverride = false;
 				}
 			}
 			finally
