@@ -239,6 +239,9 @@ namespace Brareza.Profiling.CodeProfiling
 				{
 					FbConnectionStringBuilder connectionBuilder = new FbConnectionStringBuilder();
 					connectionBuilder.ServerType = FbServerType.Embedded;
+					// The embedded engine here is Firebird 3's client library; without pooling the process can exit.
+					connectionBuilder.ClientLibrary = "libfbclient.so.2";
+					connectionBuilder.Pooling = false;
 					connectionBuilder.Database = "ProfilerCode.fdb";
                     connectionBuilder.UserID = "foo";
                     connectionBuilder.Password = "bar";
@@ -264,7 +267,7 @@ namespace Brareza.Profiling.CodeProfiling
                             needsInitialization = true;
 
                             // create the database
-                            FbConnection.CreateDatabase(connectionBuilder.ToString(), true);
+                            FbConnection.CreateDatabase(connectionBuilder.ToString(), overwrite: true);
 
                             // open the newly created database
                             connection = new FbConnection(connectionBuilder.ToString());
@@ -274,7 +277,7 @@ namespace Brareza.Profiling.CodeProfiling
                     else
                     {
                         // create the database
-                        FbConnection.CreateDatabase(connectionBuilder.ToString(), true);
+                        FbConnection.CreateDatabase(connectionBuilder.ToString(), overwrite: true);
 
                         // open the newly created database
                         connection = new FbConnection(connectionBuilder.ToString());

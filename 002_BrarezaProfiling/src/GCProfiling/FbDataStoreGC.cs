@@ -46,6 +46,9 @@ namespace Brareza.Profiling.GCProfiling
 				{
 					FbConnectionStringBuilder connectionStringBuilder = new FbConnectionStringBuilder();
 					connectionStringBuilder.ServerType = FbServerType.Embedded;
+					// The embedded engine here is Firebird 3's client library; without pooling the process can exit.
+					connectionStringBuilder.ClientLibrary = "libfbclient.so.2";
+					connectionStringBuilder.Pooling = false;
 					connectionStringBuilder.Database = "ProfilerGC.fdb";
 
 					FirebirdSql.Data.FirebirdClient.FbConnection con;
@@ -63,14 +66,14 @@ namespace Brareza.Profiling.GCProfiling
 						{
 							fi.Delete();
 							initialize = true;
-							FirebirdSql.Data.FirebirdClient.FbConnection.CreateDatabase(connectionStringBuilder.ToString(), true);
+							FirebirdSql.Data.FirebirdClient.FbConnection.CreateDatabase(connectionStringBuilder.ToString(), overwrite: true);
 							con = new FirebirdSql.Data.FirebirdClient.FbConnection(connectionStringBuilder.ToString());
 							con.Open();
 						}
 					}
 					else
 					{
-						FirebirdSql.Data.FirebirdClient.FbConnection.CreateDatabase(connectionStringBuilder.ToString(), true);
+						FirebirdSql.Data.FirebirdClient.FbConnection.CreateDatabase(connectionStringBuilder.ToString(), overwrite: true);
 						con = new FirebirdSql.Data.FirebirdClient.FbConnection(connectionStringBuilder.ToString());
 						con.Open();
 						initialize = true;

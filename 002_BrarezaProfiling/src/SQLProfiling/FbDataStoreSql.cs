@@ -233,6 +233,9 @@ namespace Brareza.Profiling.SQLProfiling
 				{
 					FbConnectionStringBuilder builder = new FbConnectionStringBuilder();
 					builder.ServerType = FbServerType.Embedded;
+					// The embedded engine here is Firebird 3's client library; without pooling the process can exit.
+					builder.ClientLibrary = "libfbclient.so.2";
+					builder.Pooling = false;
 					builder.Database = "ProfilerSql.fdb";
 					builder.UserID = "foo";
 					builder.Password = "bar";
@@ -252,14 +255,14 @@ namespace Brareza.Profiling.SQLProfiling
 						{
 							db.Delete();
 							initialize = true;
-							FbConnection.CreateDatabase(builder.ToString(), true);
+							FbConnection.CreateDatabase(builder.ToString(), overwrite: true);
 							result = new FbConnection(builder.ToString());
 							result.Open();
 						}
 					}
 					else
 					{
-						FbConnection.CreateDatabase(builder.ToString(), true);
+						FbConnection.CreateDatabase(builder.ToString(), overwrite: true);
 						result = new FbConnection(builder.ToString());
 						result.Open();
 						initialize = true;

@@ -6,6 +6,8 @@ namespace Brareza.Profiling.SQLProfiling.Filters
 	public enum FilterTokenType
 	{
 		None,
+		// The tokenizer reads None at the end of the input, which the parser calls End.
+		End = None,
 		GreaterThan,
 		LessThan,
 		GreaterThanEqual,
