@@ -71,17 +71,18 @@ namespace Brareza.Profiling.Framework
         #region Profiler Settings
 
         /// <summary>
-        /// The connection string of the SQL Server data stores; empty uses the installation's database.
+        /// The connection string of the SQL Server data stores, for the whole machine; empty uses
+        /// the installation's database.
         /// </summary>
         public static String ConnectionString
         {
             get
             {
-                return GetString ( "ConnectionString", null, false );
+                return GetString ( "ConnectionString", null, true );
             }
             set
             {
-                SetString ( "ConnectionString", value, false );
+                SetString ( "ConnectionString", value, true );
             }
         }
 
