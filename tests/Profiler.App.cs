@@ -9,6 +9,7 @@ using Xunit;
 using Brareza.Profiling;
 using Brareza.Profiling.CodeProfiling;
 using Brareza.Profiling.SQLProfiling;
+using Brareza.Profiling.GCProfiling;
 using Brareza.Profiling.Framework;
 using Brareza.Profiling.Framework.Modules;
 
@@ -56,6 +57,7 @@ namespace Brareza.Tests
 				Module.EndProfiling(false);
 				CodeProfilerService.PublishedService.Dispose();
 				SqlProfilerService.PublishedService.Dispose();
+				GCProfilerService.PublishedService.Dispose();
 			}
 			Environment.CurrentDirectory = previousFolder;
 			try { Directory.Delete(Folder, true); } catch {}
@@ -179,11 +181,11 @@ public class RemoteClient
 			Module.NotifySqlFiltersChanged();
 
 			// Profiling off: the process sends nothing.
-			Assert.Equal("code 0 sql 0", Profiled("code:3:Web:Page:Render", "sql:10::SELECT 1"));
+			Assert.Equal("code 0 sql 0 gc 0", Profiled("code:3:Web:Page:Render", "sql:10::SELECT 1"));
 
-			Module.BeginProfiling(true, true, false);
-			Assert.Equal("code 2 sql 3", Profiled("code:3:Web:Page:Render", "code:2:Noise:Timer:Tick",
-				"sql:10::SELECT 1", "sql:1::SELECT 2", "sql:20:Deadlock victim:UPDATE t SET a = 1"));
+			Module.BeginProfiling(true, true, true);
+			Assert.Equal("code 2 sql 3 gc 1", Profiled("code:3:Web:Page:Render", "code:2:Noise:Timer:Tick",
+				"sql:10::SELECT 1", "sql:1::SELECT 2", "sql:20:Deadlock victim:UPDATE t SET a = 1", "gc:Orders:Shop:Billing"));
 			Module.EndProfiling(true);
 
 			Assert.Equal(1, Module.CodeStore.Count);
@@ -194,7 +196,7 @@ public class RemoteClient
 			CodeProfilerService.PublishedService.DiscardData = true;
 			SqlProfilerService.PublishedService.DiscardData = true;
 			Module.BeginProfiling(true, true, false);
-			Assert.Equal("code 1 sql 1", Profiled("code:3:Web:Page:Render", "sql:10::SELECT 1"));
+			Assert.Equal("code 1 sql 1 gc 0", Profiled("code:3:Web:Page:Render", "sql:10::SELECT 1"));
 			Module.EndProfiling(true);
 			Assert.Equal(1, Module.CodeStore.Count);
 			Assert.Equal(2, Module.SqlStore.Count);
@@ -217,7 +219,7 @@ public class RemoteClient
 			Assert.Equal(ServiceBufferState.ZeroImpact, CodeProfilerService.PublishedService.BufferState);
 
 			Module.BeginProfiling(true, true, false);
-			Assert.Equal("code 2 sql 1", Profiled("code:3:Web:Page:Render", "code:4:Web:Page:Load", "sql:10::SELECT 1"));
+			Assert.Equal("code 2 sql 1 gc 0", Profiled("code:3:Web:Page:Render", "code:4:Web:Page:Load", "sql:10::SELECT 1"));
 			Module.EndProfiling(true);
 			CodeProfilerService.PublishedService.DisableZeroImpact();
 			SqlProfilerService.PublishedService.DisableZeroImpact();

@@ -7,6 +7,7 @@
 //     code:<ms>:<category>:<subcategory>:<method>   a method call, at top level
 //     sql:<ms>:<error>:<command text>               a statement, inside the last call given before
 //                                                   it; an empty error means it succeeded
+//     gc:<channel>:<sender>:<receiver>              a message sent and received
 //   -w waits up to that many seconds for profiling of some kind to be on.
 // It prints how many events of each kind it sent, and exits with 1 when a service can't be reached.
 using System;
@@ -17,6 +18,7 @@ using System.Threading;
 using Brareza.Profiling;
 using Brareza.Profiling.CodeProfiling;
 using Brareza.Profiling.SQLProfiling;
+using Brareza.Profiling.GCProfiling;
 
 namespace Brareza.Stubs
 {
@@ -33,19 +35,23 @@ namespace Brareza.Stubs
 			}
 
 			DateTime until = DateTime.Now.AddSeconds(waitSeconds);
-			while (!CodeProfilerService.ProfilerEnabledCode && !SqlProfilerService.ProfilerEnabledSql && DateTime.Now < until)
+			while (!CodeProfilerService.ProfilerEnabledCode && !SqlProfilerService.ProfilerEnabledSql && !GCProfilerService.ProfilerEnabledGC && DateTime.Now < until)
 			{
 				Thread.Sleep(100);
 			}
 			bool code = CodeProfilerService.ProfilerEnabledCode;
 			bool sql = SqlProfilerService.ProfilerEnabledSql;
+			bool gc = GCProfilerService.ProfilerEnabledGC;
 
 			MemoryStream codeData = new MemoryStream();
 			MemoryStream sqlData = new MemoryStream();
 			BinaryWriter codeWriter = new BinaryWriter(codeData);
 			BinaryWriter sqlWriter = new BinaryWriter(sqlData);
+			MemoryStream gcData = new MemoryStream();
+			BinaryWriter gcWriter = new BinaryWriter(gcData);
 			int codeCount = 0;
 			int sqlCount = 0;
+			int gcCount = 0;
 			Guid lastCall = Guid.Empty;
 
 			Process process = Process.GetCurrentProcess();
@@ -56,6 +62,29 @@ namespace Brareza.Stubs
 			for (int i = first; i < args.Length; i++)
 			{
 				string[] parts = args[i].Split(new char[] { ':' }, args[i].StartsWith("sql:") ? 4 : 5);
+				if (parts[0] == "gc")
+				{
+					if (!gc) continue;
+					SendEvent send = new SendEvent();
+					send.MessageID = Guid.NewGuid();
+					send.Channel = parts[1];
+					send.Sender = parts[2];
+					send.SenderProcessName = processName;
+					send.SendTime = DateTime.Now;
+					send.Destination = new string[] { parts[3] };
+					gcWriter.Write((int)SecurityProfilerDataType.Send);
+					SendEvent.Write(send, gcWriter);
+
+					ReceiveEvent receive = new ReceiveEvent();
+					receive.MessageID = send.MessageID;
+					receive.Receiver = parts[3];
+					receive.ReceiverProcessName = processName;
+					receive.ReceiveTime = DateTime.Now;
+					gcWriter.Write((int)SecurityProfilerDataType.Receive);
+					ReceiveEvent.Write(receive, gcWriter);
+					gcCount++;
+					continue;
+				}
 				double duration = double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
 				if (parts[0] == "code")
 				{
@@ -125,6 +154,10 @@ namespace Brareza.Stubs
 				{
 					((SqlProfilerService)Activator.GetObject(typeof(SqlProfilerService), SqlProfilerServiceControl.Default.RemoteUrl)).ReceiveEvents(sqlData.ToArray());
 				}
+				if (gcCount > 0)
+				{
+					((GCProfilerService)Activator.GetObject(typeof(GCProfilerService), GCProfilerServiceControl.Default.RemoteUrl)).ReceiveEvents(gcData.ToArray());
+				}
 			}
 			catch (Exception ex)
 			{
@@ -132,7 +165,7 @@ namespace Brareza.Stubs
 				return 1;
 			}
 
-			Console.WriteLine("code " + codeCount + " sql " + sqlCount);
+			Console.WriteLine("code " + codeCount + " sql " + sqlCount + " gc " + gcCount);
 			return 0;
 		}
 	}
