@@ -70,8 +70,8 @@ namespace Brareza.Diagnostics.UI.Forms
 		}
 
 		/// <summary>
-		/// Creates the console on a new UI thread and returns it, not yet shown. With trace true the
-		/// console shows the trace output until it closes.
+		/// Creates and shows the console on a new UI thread, whose loop ends when the console closes.
+		/// With trace true the console shows the trace output until then.
 		/// </summary>
 		public static DebugConsole CreateAsync( DebugConsoleCommandHandler handler, bool trace )
 		{
@@ -80,7 +80,6 @@ namespace Brareza.Diagnostics.UI.Forms
 			Thread thread = new Thread( delegate()
 			{
 				console = new DebugConsole( handler );
-				console.CreateControl();
 				IntPtr handle = console.Handle;
 				if( trace )
 				{
@@ -88,7 +87,7 @@ namespace Brareza.Diagnostics.UI.Forms
 					Trace.Listeners.Add( console.listener );
 				}
 				created.Set();
-				Application.Run();
+				Application.Run( console );
 			} );
 			thread.IsBackground = true;
 			thread.SetApartmentState( ApartmentState.STA );
@@ -154,7 +153,6 @@ namespace Brareza.Diagnostics.UI.Forms
 			if( listener != null )
 				Trace.Listeners.Remove( listener );
 			base.OnClosed( e );
-			Application.ExitThread();
 		}
 	}
 }
