@@ -27,10 +27,6 @@ namespace Brareza.Diagnostics.UI.Controls
 		/// </summary>
 		public event CreateContextMenuEventHandler CreateContextMenu;
 
-		public RichTextBoxEx()
-		{
-		}
-
 		/// <summary>
 		/// Replacing the whole text drops the links.
 		/// </summary>
