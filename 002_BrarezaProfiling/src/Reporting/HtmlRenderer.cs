@@ -407,7 +407,7 @@ function toggle(objName) {
 				DateTime dateTime = DateTime.Now;
 				string userName = Environment.UserName;
 				// When several tables carry ReportUser or ReportDate, the last table wins.
-				// ReportDate must hold a DateTime or the cast throws.
+				// ReportDate is a DateTime, or its text once a saved .prr is read back.
 				foreach(DataTable dataTable in dataSet.Tables)
 				{
 					if (dataTable.ExtendedProperties.Contains("ReportUser")==true)
@@ -416,7 +416,7 @@ function toggle(objName) {
 					}
 					if (dataTable.ExtendedProperties.Contains("ReportDate")==true)
 					{
-						dateTime = (DateTime)dataTable.ExtendedProperties["ReportDate"];
+						dateTime = Convert.ToDateTime(dataTable.ExtendedProperties["ReportDate"], System.Globalization.CultureInfo.InvariantCulture);
 					}
 				}
 
