@@ -248,17 +248,22 @@ namespace Brareza.Diagnostics.UI.Controls
 
 		protected override void OnRedim()
 		{
+			RemoveFrom( values, RowsCount );
+			RemoveFrom( highlights, RowsCount );
+			if( bookmarkManager != null )
+				bookmarkManager.RemoveFrom( RowsCount );
+		}
+
+		private static void RemoveFrom<T>( Dictionary<int, T> rows, int first )
+		{
 			List<int> gone = new List<int>();
-			foreach( int row in values.Keys )
+			foreach( int row in rows.Keys )
 			{
-				if( row >= RowsCount )
+				if( row >= first )
 					gone.Add( row );
 			}
 			foreach( int row in gone )
-				values.Remove( row );
-			highlights.Clear();
-			if( bookmarkManager != null )
-				bookmarkManager.RemoveFrom( RowsCount );
+				rows.Remove( row );
 		}
 
 		protected override void OnCellsChanged()
@@ -363,7 +368,10 @@ namespace Brareza.Diagnostics.UI.Controls
 					menu.MenuItems.Add( "&Clear Bookmarks", new EventHandler( ClearBookmarksClick ) );
 				}
 				OnCreateContextMenu( new CreateContextMenuEventArgs( menu ) );
+				ContextMenu old = ContextMenu;
 				ContextMenu = menu;
+				if( old != null )
+					old.Dispose();
 			}
 			base.WndProc( ref m );
 		}
