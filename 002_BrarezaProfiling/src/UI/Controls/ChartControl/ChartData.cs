@@ -26,11 +26,6 @@ namespace Brareza.Profiling.UI.Controls.ChartControl
 			this.List.Add( series );
 		}
 
-		public void Remove( ChartSeriesSettings series )
-		{
-			this.List.Remove( series );
-		}
-
 		protected override void OnInsertComplete( int index, object value )
 		{
 			( (ChartSeriesSettings)value ).SetOwner( owner );

@@ -24,12 +24,5 @@ namespace Brareza.Profiling.UI.Controls.ChartControl
 		{
 			get { return scale; }
 		}
-
-
-		internal override void SetOwner( Control owner )
-		{
-			base.SetOwner( owner );
-			scale.SetOwner( owner );
-		}
 	}
 }
