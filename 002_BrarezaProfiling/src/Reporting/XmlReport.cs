@@ -90,9 +90,10 @@ namespace Brareza.Profiling.Reporting
 			rels[ "System.Web.dll" ] = "System.Web.dll";
 			rels[ "System.Data.dll" ] = "System.Data.dll";
 			rels[ "System.Management.dll" ] = "System.Management.dll";
-			rels[ "System.XML.dll" ] = "System.XML.dll";
-			rels[ "Brareza.Profiling.dll" ] = "Brareza.Profiling.dll";
-			rels[ "Brareza.Diagnostics.dll" ] = "Brareza.Diagnostics.dll";
+			rels[ "System.Xml.dll" ] = "System.Xml.dll";
+			// The program's own assemblies are taken from the program's folder, not the current one.
+			rels[ System.IO.Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Brareza.Profiling.dll" ) ] = "Brareza.Profiling.dll";
+			rels[ System.IO.Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Brareza.Diagnostics.dll" ) ] = "Brareza.Diagnostics.dll";
 
 			foreach ( XmlReportDataResultSet resultSet in data.ResultSets )
 			{
@@ -247,7 +248,7 @@ using System.Text.RegularExpressions;" );
 			
 			// generate assembly
 
-			string assemblyName = "PostProcessorAssembly_" + Guid.NewGuid().ToString( "N" ) + ".dll";
+			string assemblyName = System.IO.Path.Combine( System.IO.Path.GetTempPath(), "PostProcessorAssembly_" + Guid.NewGuid().ToString( "N" ) + ".dll" );
 
 			CodeDomProvider compiler = new Microsoft.CSharp.CSharpCodeProvider();
 			// The referenced assemblies are the keys of rels, so each default or "// ref:" entry
