@@ -73,7 +73,7 @@ namespace Brareza.Profiling.Framework.Modules
 		{
 			get
 			{
-				return this.GetReport("$\\Standard\\Performance Report");
+				return this.GetReport("$\\Standard\\Code\\Performance Report");
 			}
 		}
 
