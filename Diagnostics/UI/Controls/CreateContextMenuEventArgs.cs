@@ -4,12 +4,22 @@ using System.Windows.Forms;
 namespace Brareza.Diagnostics.UI.Controls
 {
 	/// <summary>
-	/// Carries the context menu a control is building, so handlers can add their items to it.
+	/// Raised by a control right before it shows its context menu, so that handlers can add items.
 	/// </summary>
 	public class CreateContextMenuEventArgs : EventArgs
 	{
-		public ContextMenu ContextMenu { get; set; }
+		private ContextMenu contextMenu;
+
+		public CreateContextMenuEventArgs( ContextMenu contextMenu )
+		{
+			this.contextMenu = contextMenu;
+		}
+
+		public ContextMenu ContextMenu
+		{
+			get { return contextMenu; }
+		}
 	}
 
-	public delegate void CreateContextMenuEventHandler(object sender, CreateContextMenuEventArgs e);
+	public delegate void CreateContextMenuEventHandler( object sender, CreateContextMenuEventArgs e );
 }

@@ -136,8 +136,7 @@ namespace Brareza.Diagnostics.UI.Controls
 				ContextMenu menu = new ContextMenu();
 				menu.MenuItems.Add( "&Copy", new EventHandler( CopyClick ) );
 				menu.MenuItems.Add( "Select &All", new EventHandler( SelectAllClick ) );
-				CreateContextMenuEventArgs args = new CreateContextMenuEventArgs();
-				args.ContextMenu = menu;
+				CreateContextMenuEventArgs args = new CreateContextMenuEventArgs( menu );
 				if( CreateContextMenu != null )
 					CreateContextMenu( this, args );
 				ContextMenu = args.ContextMenu;
