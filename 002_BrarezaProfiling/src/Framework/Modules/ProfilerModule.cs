@@ -33,8 +33,8 @@ namespace Brareza.Profiling.Framework.Modules
 
 		/// <summary>
 		/// Opens the stores, on SQL Server when it is available and the command line does not ask
-		/// for the local database, else on embedded Firebird; then publishes the services and starts
-		/// a new project.
+		/// for the local database, else on embedded Firebird; then publishes the services and loads
+		/// the default project, or starts a new one.
 		/// </summary>
 		public virtual void Initialize()
 		{
@@ -67,7 +67,10 @@ namespace Brareza.Profiling.Framework.Modules
 			gcService.Publish();
 			this.services["GC"] = gcService;
 
-			NewProject();
+			if (!File.Exists(DefaultProjectPath) || !LoadProject(DefaultProjectPath))
+			{
+				NewProject();
+			}
 		}
 
 		#region Stores
@@ -113,12 +116,20 @@ namespace Brareza.Profiling.Framework.Modules
 		}
 
 		/// <summary>
+		/// The project a new project saves to; the next start loads it again.
+		/// </summary>
+		private static string DefaultProjectPath
+		{
+			get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Default.apr"); }
+		}
+
+		/// <summary>
 		/// Starts an empty project that saves to Default.apr in the application folder.
 		/// </summary>
 		public virtual void NewProject()
 		{
 			Project project = new Project();
-			project.Path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Default.apr");
+			project.Path = DefaultProjectPath;
 			Activate(project);
 		}
 
