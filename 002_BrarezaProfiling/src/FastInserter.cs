@@ -364,8 +364,9 @@ namespace Brareza.Profiling
 			{
 				itemsPulled = 0;
 
-				// Repeats until at least one item is pulled or the end is reached.
-				while(itemsPulled == 0)
+				// Repeats until at least one item is pulled or the end is reached. The end is
+				// checked again here, as another worker may have reached it while this one waited.
+				while(itemsPulled == 0 && !endOfFile)
 				{
 					// read the data
 					endOfFile |= PullDataInternal( buffer, BufferSizeHint, ref itemsPulled );

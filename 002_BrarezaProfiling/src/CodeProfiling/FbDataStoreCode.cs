@@ -62,6 +62,7 @@ namespace Brareza.Profiling.CodeProfiling
 			";
 
 		private const string SelectCodeTrace = @"SELECT a.EntryID, a.MethodName, a.StartTimeTicks, b.StackTrace, a.Category, a.SubCategory, a.AppDomainName, a.ThreadID, a.UserName, a.ProcessName, a.Parameters, a.CallDepth, a.ParentEntryID FROM Prf_CodeTrace a JOIN Prf_CodeStackTraces b ON a.StackTraceHash = b.Hash WHERE a.RowID IN ({0}) ORDER BY a.RowID";
+		private const string SelectCodeTraceByEntryID = @"SELECT a.EntryID, a.MethodName, a.StartTimeTicks, b.StackTrace, a.Category, a.SubCategory, a.AppDomainName, a.ThreadID, a.UserName, a.ProcessName, a.Parameters, a.CallDepth, a.ParentEntryID FROM Prf_CodeTrace a JOIN Prf_CodeStackTraces b ON a.StackTraceHash = b.Hash WHERE a.EntryID=@EntryID";
 		private const string SelectChildrenCodeTrace = @"SELECT a.EntryID, a.MethodName, a.StartTimeTicks, b.StackTrace, a.Category, a.SubCategory, a.AppDomainName, a.ThreadID, a.UserName, a.ProcessName, a.Parameters, a.CallDepth, a.ParentEntryID FROM Prf_CodeTrace a JOIN Prf_CodeStackTraces b ON a.StackTraceHash = b.Hash WHERE a.ParentEntryID=@EntryID ORDER BY a.RowID";
 		private const string SelectParentCodeTrace = @"SELECT a.EntryID, a.MethodName, a.StartTimeTicks, b.StackTrace, a.Category, a.SubCategory, a.AppDomainName, a.ThreadID, a.UserName, a.ProcessName, a.Parameters, a.CallDepth, a.ParentEntryID FROM Prf_CodeTrace a JOIN Prf_CodeStackTraces b ON a.StackTraceHash = b.Hash WHERE a.EntryID IN (SELECT ParentEntryID FROM Prf_CodeTrace c WHERE c.EntryID=@EntryID)";
 		private const string SelectDurationTrace = @"SELECT * FROM Prf_CodeDurationTrace WHERE EntryID IN ({0})";
@@ -328,7 +329,7 @@ namespace Brareza.Profiling.CodeProfiling
 					moreData = false;
 					// Rows are paged by RowID above the last one seen, so each pass continues
 					// after the previous batch. The loop stops when a pass returns no rows.
-					command.CommandText = String.Format("SELECT TOP 10000 RowID, StartTime FROM Prf_CodeTrace WHERE RowID > {0} ORDER BY RowID ASC", lastRowID);
+					command.CommandText = String.Format("SELECT FIRST 10000 RowID, StartTime FROM Prf_CodeTrace WHERE RowID > {0} ORDER BY RowID ASC", lastRowID);
 					List<int> rowIDs = new List<int>();
 					List<DateTime> startTimes = new List<DateTime>();
 					using (FbDataReader reader = command.ExecuteReader())
@@ -1100,7 +1101,8 @@ namespace Brareza.Profiling.CodeProfiling
 					transaction = this.readConnection.BeginTransaction( System.Data.IsolationLevel.ReadUncommitted );
 					using( FbCommand command = this.readConnection.CreateCommand() )
 					{
-						command.CommandText = string.Format( SelectCodeTrace, "'" + eventID.ToString( "B" ) + "'" );
+						command.CommandText = SelectCodeTraceByEntryID;
+						command.Parameters.AddWithValue( "@EntryID", eventID.ToString( "B" ) );
 						command.Transaction = transaction;
 						using( FbDataReader reader = command.ExecuteReader() )
 						{

@@ -267,8 +267,11 @@ namespace Brareza.Profiling.SQLProfiling
 					{
 						if(sb.Length > 0) sb.Append(" AND ");
 						// Error events are those with a non-empty ErrorCondition that is not a
-						// 'Return Value:' message.
-						sb.Append("(Trace.ErrorCondition IS NOT NULL AND Trace.ErrorCondition NOT LIKE 'Return Value:%' AND DATALENGTH(Trace.ErrorCondition) > 0)");
+						// 'Return Value:' message. Firebird has no DATALENGTH: there the test is <> ''.
+						if(fbDataStore != null)
+							sb.Append("(Trace.ErrorCondition IS NOT NULL AND Trace.ErrorCondition NOT LIKE 'Return Value:%' AND Trace.ErrorCondition <> '')");
+						else
+							sb.Append("(Trace.ErrorCondition IS NOT NULL AND Trace.ErrorCondition NOT LIKE 'Return Value:%' AND DATALENGTH(Trace.ErrorCondition) > 0)");
 					}
 					if(substringFilter != null && substringFilter.Length > 0)
 					{

@@ -362,7 +362,7 @@ namespace Brareza.Profiling.CodeProfiling.Filters
 			}
 			else
 			{
-				passesFilter = PassesFilter(data.Category, data.Subcategory, data.ParentProfilerId != Guid.Empty);
+				passesFilter = PassesFilter(data.Category, data.Subcategory, isTopLevel);
 			}
 
 			// Deny (block) the event

@@ -961,7 +961,7 @@ namespace Brareza.Profiling.UI.Forms
 				foreach (IFilter filter in filters)
 				{
 					FilterMatch result = filter.IsMatch(combinedSqlProfilingEvent);
-					if (result == FilterMatch.NoMatch)
+					if (result == FilterMatch.Allow)
 						break;
 
 					if (result == FilterMatch.Deny)
@@ -1068,7 +1068,7 @@ namespace Brareza.Profiling.UI.Forms
 				foreach (IFilter filter in filters)
 				{
 					FilterMatch result = filter.IsMatch(codeProfilerData);
-					if (result == FilterMatch.NoMatch)
+					if (result == FilterMatch.Allow)
 						break;
 
 					if (result == FilterMatch.Deny)

@@ -418,7 +418,7 @@ namespace Brareza.Profiling.UI.Forms
                 foreach (IFilter filter in filters)
                 {
                     FilterMatch match = filter.IsMatch(data);
-                    if (match == FilterMatch.Undefined)
+                    if (match == FilterMatch.Allow)
                     {
                         break;
                     }
