@@ -6,7 +6,6 @@ using Microsoft.Win32;
 using Brareza.Diagnostics;
 using Brareza.Diagnostics.Support;
 using Brareza.Profiling.Framework;
-using Brareza.Profiling.UI.Support;
 
 namespace Brareza.Profiling.Support
 {
