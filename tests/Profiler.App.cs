@@ -32,14 +32,23 @@ namespace Brareza.Tests
 	[Collection("Profiler application")]
 	public abstract class ProfilerAppTest : IDisposable
 	{
-		protected static readonly string RegistryFolder = Path.Combine(Path.GetTempPath(), "brareza-profiler-registry");
+		protected static readonly string RegistryFolder;
 		protected readonly string Folder = Path.Combine(Path.GetTempPath(), "brareza-profiler-" + Guid.NewGuid().ToString("N"));
 		private readonly string previousFolder = Environment.CurrentDirectory;
 		protected ProfilerModule Module;
 
+		/// <summary>
+		/// Mono fixes the machine registry's folder at its first use in the process: a folder that
+		/// other tests chose stays, and the other processes get the same.
+		/// </summary>
 		static ProfilerAppTest()
 		{
-			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryFolder);
+			RegistryFolder = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+			if (RegistryFolder == null)
+			{
+				RegistryFolder = Path.Combine(Path.GetTempPath(), "brareza-profiler-registry");
+				Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryFolder);
+			}
 		}
 
 		protected ProfilerAppTest()
