@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using Brareza.Profiling.CodeProfiling;
+using Brareza.Profiling.Framework.Modules;
 using Brareza.Profiling.Reporting;
 using Brareza.Profiling.SQLProfiling;
 using Xunit;
@@ -160,21 +161,24 @@ namespace Brareza.Tests
 			throw new Exception( "No row with " + column + " = " + value + " in " + table.TableName );
 		}
 
-		private static ReportRepository StandardRepository()
+		private static ReportsModule StandardReports()
 		{
-			ReportRepository repository = new ReportRepository();
-			repository.ImportAssembly( typeof( Report ).Assembly );
-			return repository;
+			ReportsModule reports = new ReportsModule();
+			reports.Initialize();
+			return reports;
 		}
 
 		[Fact]
 		public void StandardReportsRunOverTheStoresAndRenderToHtml()
 		{
-			ReportRepository repository = StandardRepository();
-			IReport performance = repository.GetReport( @"$\Standard\Code\Performance Report" );
-			IReport summary = repository.GetReport( @"$\Standard\Executive Summary Report" );
+			// The paths of the command line and the menu.
+			ReportsModule reports = StandardReports();
+			IReport performance = reports.GetReport( @"$\Standard\Code\Performance Report" );
+			IReport summary = reports.GetReport( @"$\Standard\Executive Summary Report" );
 			Assert.NotNull( performance );
 			Assert.NotNull( summary );
+			Assert.Same( performance, reports.PerformanceReport );
+			Assert.Same( summary, reports.ExecutiveSummaryReport );
 
 			Exception error;
 			DataSet result = Run( performance, stores.Connections(), new Hashtable(), out error );
@@ -222,7 +226,7 @@ namespace Brareza.Tests
 		[Fact]
 		public void BatchRunAppliesThePostProcessorAndRunsTheDrillDowns()
 		{
-			IReport performance = StandardRepository().GetReport( @"$\Standard\Code\Performance Report" );
+			IReport performance = StandardReports().PerformanceReport;
 			Hashtable properties = new Hashtable();
 			properties[ "BatchMode" ] = "BatchMode";
 			Exception error;
@@ -260,7 +264,7 @@ namespace Brareza.Tests
 
 			Hashtable sqlOnly = new Hashtable();
 			sqlOnly[ "SQL" ] = stores.SqlStore.ReadConnection;
-			Run( StandardRepository().GetReport( @"$\Standard\Code\Performance Report" ), sqlOnly, new Hashtable(), out error );
+			Run( StandardReports().PerformanceReport, sqlOnly, new Hashtable(), out error );
 			Assert.Equal( "Missing database connection (Code).", error.Message );
 
 			// The failed runs rolled back their transactions: the connection still runs reports.
