@@ -4,5 +4,6 @@ namespace Brareza.LogViewer
 	{
 		Include,
 		Exclude,
+		IncludeMatching = Include,
 	}
 }

@@ -272,7 +272,7 @@ namespace Brareza.LogViewer
 					matches = data.ContainsString(filterText);
 					if ( filter.Mode == FilterMode.Exclude && matches )
 						return true;
-					else if ( filter.Mode == FilterMode.Include && !matches )
+					else if ( filter.Mode == FilterMode.IncludeMatching && !matches )
 						return true;
 				}
 			}

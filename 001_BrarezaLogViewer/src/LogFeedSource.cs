@@ -652,7 +652,7 @@ namespace Brareza.LogViewer
 					outputStream.Write(this.transferBuffer, 0, bufferLength);
 				}
 
-				offset = fileStream.Position - 1;
+				offset = fileStream.Position;
 			}
 			finally
 			{
