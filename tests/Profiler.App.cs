@@ -12,6 +12,7 @@ using Brareza.Profiling.SQLProfiling;
 using Brareza.Profiling.GCProfiling;
 using Brareza.Profiling.Framework;
 using Brareza.Profiling.Framework.Modules;
+using Brareza.Diagnostics.AutoUpdate;
 
 namespace Brareza.Tests
 {
@@ -322,6 +323,54 @@ public class RemoteClient
 			// A project that fails to load leaves the active one.
 			Assert.False(Module.LoadProject(Path.Combine(Folder, "Missing.apr")));
 			Assert.Same(project, Module.ActiveProject);
+		}
+	}
+
+	public class ProfilerAppAutoUpdateTests : ProfilerAppTest
+	{
+		[Fact]
+		public void AnAutomatedCheckInstallsTheFirstUpdate()
+		{
+			// The installer the stand-in update service offers: it leaves a mark.
+			string mark = Path.Combine(Folder, "installed.txt");
+			string product = IntPtr.Size == 8 ? "Diagnostics64" : "Diagnostics";
+			string files = Path.Combine(Folder, "updates");
+			Directory.CreateDirectory(files);
+			CompilerParameters parameters = new CompilerParameters(new string[] { "System.dll" });
+			parameters.GenerateExecutable = true;
+			parameters.OutputAssembly = Path.Combine(files, product + "-99.0.exe");
+			Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
+				"public class Installer { public static void Main() { System.IO.File.WriteAllText(@\"" + mark + "\", \"ok\"); } }").Errors);
+
+			string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "update_server.py");
+			Process server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" \"" + files + "\" 7938") { UseShellExecute = false });
+			string installer = Path.Combine(Path.GetTempPath(), product + "-99.0.exe");
+			try
+			{
+				Environment.SetEnvironmentVariable(UpdateService.UrlVariable, "http://127.0.0.1:7938");
+				AutoUpdateModule module = new AutoUpdateModule();
+				DateTime until = DateTime.Now.AddSeconds(20);
+				bool restart = false;
+				while (!restart && DateTime.Now < until)
+				{
+					restart = module.CheckForUpdates(true, false);
+				}
+				Assert.True(restart);
+
+				until = DateTime.Now.AddSeconds(20);
+				while (!File.Exists(mark) && DateTime.Now < until)
+				{
+					Thread.Sleep(100);
+				}
+				Assert.True(File.Exists(mark));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable(UpdateService.UrlVariable, null);
+				server.Kill();
+				server.WaitForExit(5000);
+				File.Delete(installer);
+			}
 		}
 	}
 }

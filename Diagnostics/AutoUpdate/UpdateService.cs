@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Xml;
 
@@ -60,6 +61,36 @@ namespace Brareza.Diagnostics.AutoUpdate
 				Trace.WriteLine( "Update service not available: " + e.Message );
 				return new UpdateDescriptor[0];
 			}
+		}
+
+		/// <summary>
+		/// Downloads the update's installer into folder (the temporary folder when null) and returns
+		/// the path of the file.
+		/// </summary>
+		public string RetrieveUpdate( UpdateDescriptor update, string folder )
+		{
+			if( folder == null )
+			{
+				folder = Path.GetTempPath();
+			}
+
+			Uri uri = new Uri( update.Url );
+			string path = Path.Combine( folder, Path.GetFileName( Uri.UnescapeDataString( uri.AbsolutePath ) ) );
+			using( WebClient client = new WebClient() )
+			{
+				client.DownloadFile( uri, path );
+			}
+			return path;
+		}
+
+		/// <summary>
+		/// Starts the installer; it runs on after the program exits.
+		/// </summary>
+		public void InstallUpdate( string installerPath )
+		{
+			ProcessStartInfo info = new ProcessStartInfo( installerPath );
+			info.UseShellExecute = true;
+			Process.Start( info );
 		}
 	}
 }
