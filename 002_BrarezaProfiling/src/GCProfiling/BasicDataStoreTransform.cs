@@ -233,9 +233,14 @@ namespace Brareza.Profiling.GCProfiling
 										{
 											cmd.Transaction = trans;
 
-											// identify which rows are relevant given the filters...
-											cmd.CommandText = "SELECT RowID " +
+											// identify which rows are relevant given the filters, which name the
+											// send columns: the same joins as the SQL Server query.
+											cmd.CommandText = "SELECT Trace.RowID " +
 												"FROM Prf_GCTrace Trace " +
+												"JOIN Prf_GCTraceSend Send ON Trace.MessageID = Send.MessageID " +
+												"LEFT JOIN Prf_GCViews Views ON Send.DestinationViewHash = Views.Hash " +
+												"LEFT JOIN Prf_GCUserData UserData ON Send.UserDataHash = UserData.Hash " +
+												"LEFT JOIN Prf_GCHeaders Headers ON Send.HeadersHash = Headers.Hash " +
 												"WHERE Trace.RowID>" + offset + " " +
 												"AND Trace.RowID<=" + (offset + length) + " " +
 												"AND (" + filterWhereClause + ")";

@@ -528,7 +528,7 @@ namespace Brareza.Profiling.GCProfiling {
 		/// <summary>
 		/// Reads alternating key and value items. An odd last item is dropped.
 		/// </summary>
-		private IDictionary<string, string> SplitDictionary( string dictionary ) {
+		internal static IDictionary<string, string> SplitDictionary( string dictionary ) {
 			Dictionary<string, string> rs = new Dictionary<string, string>();
 
 			string[] split = SplitList( dictionary );
@@ -539,7 +539,7 @@ namespace Brareza.Profiling.GCProfiling {
 			return rs;
 		}
 
-		private string CombineDictionary( IDictionary<string, string> dictionary ) {
+		internal static string CombineDictionary( IDictionary<string, string> dictionary ) {
 			int count = 0;
 
 			string[] list = new string[dictionary.Count * 2];
@@ -555,7 +555,7 @@ namespace Brareza.Profiling.GCProfiling {
 		/// A backslash takes the next character literally, and an unescaped ';' ends an item. A
 		/// trailing empty item is dropped, so "a;" yields only "a".
 		/// </summary>
-		private string[] SplitList( string list ) {
+		internal static string[] SplitList( string list ) {
 			if( string.IsNullOrEmpty( list ) ) {
 				return new string[0];
 			}
@@ -589,7 +589,7 @@ namespace Brareza.Profiling.GCProfiling {
 		/// Null or empty items are written as empty text. A null list and an empty list both give
 		/// an empty string.
 		/// </summary>
-		private string CombineList( string[] list ) {
+		internal static string CombineList( string[] list ) {
 			if( list == null || list.Length == 0 ) {
 				return string.Empty;
 			}
