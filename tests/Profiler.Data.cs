@@ -15,8 +15,8 @@ namespace Brareza.Tests
 {
 	/// <summary>
 	/// The Firebird stores open ProfilerCode.fdb, ProfilerSql.fdb and ProfilerGC.fdb in the working
-	/// folder: tests that open a store join the "Firebird stores" collection, which runs them one at
-	/// a time in a temporary working folder.
+	/// folder: tests that open a store join the "Firebird stores" collection, which runs alone, in a
+	/// temporary working folder.
 	/// </summary>
 	public class FirebirdFolder : IDisposable
 	{
@@ -36,7 +36,7 @@ namespace Brareza.Tests
 		}
 	}
 
-	[CollectionDefinition("Firebird stores")]
+	[CollectionDefinition("Firebird stores", DisableParallelization = true)]
 	public class FirebirdStoresCollection : ICollectionFixture<FirebirdFolder>
 	{
 	}
