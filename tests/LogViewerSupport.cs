@@ -49,17 +49,39 @@ namespace Brareza.Tests
 			return true;
 		}
 
-		public static T Find<T>( Control parent ) where T : Control
+		public static T Find<T>( Control parent, string text = null ) where T : Control
 		{
 			foreach( Control child in parent.Controls )
 			{
-				T found = child as T ?? Find<T>( child );
+				T found = child as T;
+				if( found == null || ( text != null && found.Text != text ) )
+				{
+					found = Find<T>( child, text );
+				}
 				if( found != null )
 				{
 					return found;
 				}
 			}
 			return null;
+		}
+
+		/// <summary>
+		/// One column of the rows a list shows, top to bottom.
+		/// </summary>
+		public static string[] Rows( ListView list, int column )
+		{
+			string[] rows = new string[list.VirtualListSize];
+			for( int c = 0; c < rows.Length; c++ )
+			{
+				rows[c] = list.Items[c].SubItems[column].Text;
+			}
+			return rows;
+		}
+
+		public static bool WaitForRows( ListView list, int column, params string[] expected )
+		{
+			return WaitFor( () => string.Join( "|", Rows( list, column ) ) == string.Join( "|", expected ) );
 		}
 	}
 }

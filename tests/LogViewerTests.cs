@@ -18,6 +18,7 @@ namespace Brareza.Tests
 	/// The LogViewer's command-line jobs (help, feed source, viewer) and the rules they rest on.
 	/// Ports 7911-7919.
 	/// </summary>
+	[Collection( "LogViewer" )]
 	public class LogViewerTests
 	{
 		static readonly string ExePath = new Uri( typeof( EntryPoint ).Assembly.CodeBase ).LocalPath;
