@@ -46,6 +46,7 @@ namespace Brareza.Tests
 		{
 			ProcessStartInfo info = new ProcessStartInfo( "mono", "\"" + ExePath + "\" " + arguments );
 			info.UseShellExecute = false;
+			info.WorkingDirectory = LogViewerSupport.Root;
 			return Process.Start( info );
 		}
 
@@ -84,7 +85,8 @@ namespace Brareza.Tests
 			string log = Path.Combine( folder, "server.log" );
 			File.WriteAllText( log, LogViewerSupport.Event( "Dec 01 10:00:00", 1, "old", 1, "before connect" ) );
 
-			Process feedProcess = StartFeed( "-f -q -l 7911 -p secret -e \"" + folder + "\"" );
+			// The folder is given relative to the feed's working folder, as a user types it.
+			Process feedProcess = StartFeed( "-f -q -l 7911 -p secret -e " + Path.GetFileName( folder ) );
 			try
 			{
 				using( LogFeed feed = Connect( 7911, "secret" ) )

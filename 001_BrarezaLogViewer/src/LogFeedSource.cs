@@ -120,7 +120,7 @@ namespace Brareza.LogViewer
 				{
 					FileSystemWatcher watcher;
 
-					watcher = new FileSystemWatcher(watchPath, "*.log");
+					watcher = new FileSystemWatcher(Path.GetFullPath(watchPath), "*.log");
 					watcher.InternalBufferSize = 16384;
 					watcher.EnableRaisingEvents = true;
 					watcher.Changed += ceh;

@@ -127,10 +127,10 @@ namespace Brareza.LogViewer.UI.Forms
 			btnExclude.Text = "Exclude";
 			btnExclude.SetBounds( 316, 5, 64, 24 );
 			btnExclude.Click += new EventHandler( this.btnExclude_Click );
-			this.lstFilters.SetBounds( 500, 4, 220, 50 );
+			this.lstFilters.SetBounds( 570, 4, 220, 50 );
 			Button btnRemove = new Button();
 			btnRemove.Text = "Remove";
-			btnRemove.SetBounds( 726, 5, 64, 24 );
+			btnRemove.SetBounds( 796, 5, 64, 24 );
 			btnRemove.Click += new EventHandler( this.btnRemove_Click );
 			filterPanel.Controls.AddRange( new Control[] { lblFilter, this.txtFilter, btnInclude, btnExclude, this.lstFilters, btnRemove } );
 			this.chkPriorities = new CheckBox[Priorities.Length];
@@ -139,7 +139,7 @@ namespace Brareza.LogViewer.UI.Forms
 				CheckBox check = new CheckBox();
 				check.Text = Priorities[c].ToString();
 				check.Checked = true;
-				check.SetBounds( 6 + c * 95, 32, 95, 22 );
+				check.SetBounds( 6 + c * 110, 32, 110, 22 );
 				check.CheckedChanged += new EventHandler( this.chkPriority_CheckedChanged );
 				this.chkPriorities[c] = check;
 				filterPanel.Controls.Add( check );
