@@ -12,7 +12,7 @@ namespace Brareza.Tests
 {
 	/// <summary>
 	/// The viewer window's jobs: open, filter, sort, clear, feed, settings; and the transform's
-	/// rules under them. Ports 7921-7929.
+	/// rules under them.
 	/// </summary>
 	[Collection( "LogViewer" )]
 	public class LogViewerMainFormTests
@@ -126,8 +126,9 @@ namespace Brareza.Tests
 			string folder = LogViewerSupport.NewFolder();
 			string log = Path.Combine( folder, "feed.log" );
 			File.WriteAllText( log, string.Empty );
+			int port = LogViewerSupport.FreePort();
 			ProcessStartInfo info = new ProcessStartInfo( "mono", "\"" + new Uri( typeof( EntryPoint ).Assembly.CodeBase ).LocalPath +
-				"\" -f -q -l 7921 -p secret \"" + folder + "\"" );
+				"\" -f -q -l " + port + " -p secret \"" + folder + "\"" );
 			info.UseShellExecute = false;
 			Process feedProcess = Process.Start( info );
 			ListView list;
@@ -137,10 +138,10 @@ namespace Brareza.Tests
 				{
 					StatusBar status = LogViewerSupport.Find<StatusBar>( form );
 					string error = "not tried";
-					Assert.True( LogViewerSupport.WaitFor( () => ( error = form.ConnectFeed( "127.0.0.1", 7921, "wrong", PriorityFilter.All ) ) == "Invalid password.", 15000 ), error );
+					Assert.True( LogViewerSupport.WaitFor( () => ( error = form.ConnectFeed( "127.0.0.1", port, "wrong", PriorityFilter.All ) ) == "Invalid password.", 15000 ), error );
 					Assert.True( LogViewerSupport.WaitFor( () => status.Text.Contains( "Invalid password." ) ) );
 
-					Assert.Null( form.ConnectFeed( "127.0.0.1", 7921, "secret", PriorityFilter.Errors | PriorityFilter.Warnings ) );
+					Assert.Null( form.ConnectFeed( "127.0.0.1", port, "secret", PriorityFilter.Errors | PriorityFilter.Warnings ) );
 					File.AppendAllText( log, Line( 1, 4, "s", "p", 1, "info skipped" ) + Line( 2, 2, "s", "p", 2, "warning shown" ) );
 					Assert.True( LogViewerSupport.WaitForRows( list, 8, "warning shown" ) );
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -9,6 +11,14 @@ namespace Brareza.Tests
 	/// Shared by the LogViewer tests: temp folders (tests.runsettings gives the tests their own registry), event lines, and
 	/// bounded waits that keep windows responsive.
 	/// </summary>
+	/// <summary>
+	/// The LogViewer's window tests run alone, not beside other tests' windows.
+	/// </summary>
+	[Xunit.CollectionDefinition( "LogViewer", DisableParallelization = true )]
+	public class LogViewerCollection
+	{
+	}
+
 	internal static class LogViewerSupport
 	{
 		static LogViewerSupport()
@@ -20,6 +30,18 @@ namespace Brareza.Tests
 		}
 
 		public static readonly string Root;
+
+		/// <summary>
+		/// A port no one listens on now (so a process a crashed run left behind can't answer).
+		/// </summary>
+		public static int FreePort()
+		{
+			TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
+			listener.Start();
+			int port = ( (IPEndPoint)listener.LocalEndpoint ).Port;
+			listener.Stop();
+			return port;
+		}
 
 		public static string NewFolder()
 		{

@@ -16,7 +16,6 @@ namespace Brareza.Tests
 {
 	/// <summary>
 	/// The LogViewer's command-line jobs (help, feed source, viewer) and the rules they rest on.
-	/// Ports 7911-7919.
 	/// </summary>
 	[Collection( "LogViewer" )]
 	public class LogViewerTests
@@ -85,11 +84,12 @@ namespace Brareza.Tests
 			string log = Path.Combine( folder, "server.log" );
 			File.WriteAllText( log, LogViewerSupport.Event( "Dec 01 10:00:00", 1, "old", 1, "before connect" ) );
 
+			int port = LogViewerSupport.FreePort();
 			// The folder is given relative to the feed's working folder, as a user types it.
-			Process feedProcess = StartFeed( "-f -q -l 7911 -p secret -e " + Path.GetFileName( folder ) );
+			Process feedProcess = StartFeed( "-f -q -l " + port + " -p secret -e " + Path.GetFileName( folder ) );
 			try
 			{
-				using( LogFeed feed = Connect( 7911, "secret" ) )
+				using( LogFeed feed = Connect( port, "secret" ) )
 				{
 					Assert.True( feed.Encrypted );
 					Assert.True( feed.PasswordProtected );
@@ -117,8 +117,8 @@ namespace Brareza.Tests
 					}
 				}
 
-				Assert.Equal( "Invalid password.", Refusal( 7911, "wrong" ) );
-				Assert.Equal( "Feed is password protected.", Refusal( 7911, null ) );
+				Assert.Equal( "Invalid password.", Refusal( port, "wrong" ) );
+				Assert.Equal( "Feed is password protected.", Refusal( port, null ) );
 			}
 			finally
 			{
@@ -209,7 +209,7 @@ namespace Brareza.Tests
 			Assert.Empty( new UpdateService().GetUpdates( "Diagnostics", new Version( 1, 0 ) ) );
 			try
 			{
-				Environment.SetEnvironmentVariable( UpdateService.UrlVariable, "http://127.0.0.1:7919/" );
+				Environment.SetEnvironmentVariable( UpdateService.UrlVariable, "http://127.0.0.1:" + LogViewerSupport.FreePort() + "/" );
 				Assert.Empty( new UpdateService().GetUpdates( "Diagnostics", new Version( 1, 0 ) ) );
 			}
 			finally
@@ -229,18 +229,19 @@ namespace Brareza.Tests
 				File.WriteAllText( Path.Combine( folder, name ), name );
 			}
 			File.WriteAllText( Path.Combine( folder, "Diagnostics-1.2.0.0.txt" ), "Faster feed" );
+			int port = LogViewerSupport.FreePort();
 			string script = Path.Combine( Path.GetDirectoryName( ExePath ), "..", "..", "..", "stubs", "update_server.py" );
 
-			Process server = Process.Start( new ProcessStartInfo( "python3", "\"" + script + "\" \"" + folder + "\" 7918" ) { UseShellExecute = false } );
+			Process server = Process.Start( new ProcessStartInfo( "python3", "\"" + script + "\" \"" + folder + "\" " + port ) { UseShellExecute = false } );
 			try
 			{
-				Environment.SetEnvironmentVariable( UpdateService.UrlVariable, "http://127.0.0.1:7918" );
+				Environment.SetEnvironmentVariable( UpdateService.UrlVariable, "http://127.0.0.1:" + port );
 				UpdateDescriptor[] updates = null;
 				Assert.True( LogViewerSupport.WaitFor( () => ( updates = new UpdateService().GetUpdates( "Diagnostics", new Version( 1, 0, 0, 0 ) ) ).Length > 0 ) );
 				UpdateDescriptor update = Assert.Single( updates );
 				Assert.Equal( new Version( 1, 2, 0, 0 ), update.Version );
 				Assert.Equal( "Faster feed", update.Description );
-				Assert.Equal( "http://127.0.0.1:7918/files/Diagnostics-1.2.0.0.msi", update.Url );
+				Assert.Equal( "http://127.0.0.1:" + port + "/files/Diagnostics-1.2.0.0.msi", update.Url );
 			}
 			finally
 			{
