@@ -188,22 +188,24 @@ namespace Brareza.Tests
 		{
 			string file = Path.Combine( LogViewerSupport.NewFolder(), "many.log" );
 			File.WriteAllText( file, FourEvents );
+			ListView list;
+			MainForm form;
 			RegistrySettings.AutoClear = 3;
 			RegistrySettings.AutoClearSize = 2;
-			ListView list;
 			try
 			{
-				using( MainForm form = OpenForm( out list ) )
-				{
-					form.OpenFile( file );
-					Assert.True( LogViewerSupport.WaitForRows( list, 8, "alpha stop", "gamma start" ) );
-					form.Close();
-				}
+				form = OpenForm( out list );
 			}
 			finally
 			{
 				RegistrySettings.AutoClear = 200000;
 				RegistrySettings.AutoClearSize = 50000;
+			}
+			using( form )
+			{
+				form.OpenFile( file );
+				Assert.True( LogViewerSupport.WaitForRows( list, 8, "alpha stop", "gamma start" ) );
+				form.Close();
 			}
 		}
 
