@@ -317,12 +317,13 @@ namespace Brareza.Profiling.UI.Forms
                     {
                         while (!form.isVisible)
                             Monitor.Wait(form.lockObject);
-
-                        CloseDelegate closeDlg = new CloseDelegate(form.Close);
-                        // Invoke blocks until Close runs on the UI thread, which ends ShowDialog
-                        // in ImportBuffer.
-                        form.Invoke(closeDlg);
                     }
+
+                    // Outside the lock: Close hides the form, and SetVisibleCore takes the lock.
+                    CloseDelegate closeDlg = new CloseDelegate(form.Close);
+                    // Invoke blocks until Close runs on the UI thread, which ends ShowDialog
+                    // in ImportBuffer.
+                    form.Invoke(closeDlg);
                 }
             }
         }

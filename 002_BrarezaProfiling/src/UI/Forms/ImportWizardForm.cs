@@ -13,6 +13,7 @@ namespace Brareza.Profiling.UI.Forms
 	{
 		public ImportWizardForm(ProfilerService codeService, ProfilerService sqlService, ProfilerService gcService)
 		{
+			this.AutoScaleBaseSize = new Size(5, 14);
 			this.ClientSize = new Size(497, 360);
 			this.Name = "ImportWizardForm";
 			this.StartPosition = FormStartPosition.CenterScreen;
