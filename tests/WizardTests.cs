@@ -28,6 +28,7 @@ namespace Brareza.Tests
 		/// The texts of the message boxes the wizard showed; each is closed as it opens.
 		/// </summary>
 		protected readonly List<string> Messages = new List<string>();
+		protected int Progress;
 		protected const string Exported = "Your data has been exported successfully.";
 		protected const string Imported = "Your data has been imported successfully.";
 
@@ -107,7 +108,9 @@ namespace Brareza.Tests
 			Find<CheckBox>(wizard, "fastImportCheck").Checked = fastImport;
 			Next(wizard);
 			Assert.Equal("Importing: " + Path.GetFileName(fileName), Find<Label>(wizard, "importingLabel").Text);
+			ProgressBar progress = Find<ProgressBar>(wizard, "downloadProgress");
 			Pump(() => wizard.IsDisposed, 60000);
+			Progress = progress.Value;
 			return Messages[Messages.Count - 1];
 		}
 
@@ -186,6 +189,7 @@ namespace Brareza.Tests
 
 			// Single-kind buffers, one through the fast inserter.
 			Assert.Equal(Imported, Import(codeBuffer, true));
+			Assert.Equal(100, Progress);
 			Assert.Equal(Imported, Import(sqlBuffer, false));
 			string[] code = Rows(Module.CodeStore);
 			string[] sql = Rows(Module.SqlStore);
