@@ -583,7 +583,7 @@ namespace Brareza.Diagnostics.SourceGrid
 			string text = value == null ? null : value.ToString();
 			if( text == null || text.Length == 0 || textBounds.Width <= 0 )
 				return;
-			using( StringFormat format = new StringFormat( StringFormatFlags.NoWrap | StringFormatFlags.LineLimit ) )
+			using( StringFormat format = new StringFormat( StringFormatFlags.NoWrap ) )
 			using( Brush brush = new SolidBrush( foreColor ) )
 			{
 				format.Trimming = StringTrimming.EllipsisCharacter;
