@@ -62,6 +62,7 @@ namespace Brareza.Profiling.CodeProfiling
 			";
 
 		private const string SelectCodeTrace = @"SELECT a.EntryID, a.MethodName, a.StartTimeTicks, b.StackTrace, a.Category, a.SubCategory, a.AppDomainName, a.ThreadID, a.UserName, a.ProcessName, a.Parameters, a.CallDepth, a.ParentEntryID FROM Prf_CodeTrace a JOIN Prf_CodeStackTraces b ON a.StackTraceHash = b.Hash WHERE a.RowID IN ({0}) ORDER BY a.RowID";
+		private const string SelectCodeTraceByEntryID = @"SELECT a.EntryID, a.MethodName, a.StartTimeTicks, b.StackTrace, a.Category, a.SubCategory, a.AppDomainName, a.ThreadID, a.UserName, a.ProcessName, a.Parameters, a.CallDepth, a.ParentEntryID FROM Prf_CodeTrace a JOIN Prf_CodeStackTraces b ON a.StackTraceHash = b.Hash WHERE a.EntryID=@EntryID";
 		private const string SelectChildrenCodeTrace = @"SELECT a.EntryID, a.MethodName, a.StartTimeTicks, b.StackTrace, a.Category, a.SubCategory, a.AppDomainName, a.ThreadID, a.UserName, a.ProcessName, a.Parameters, a.CallDepth, a.ParentEntryID FROM Prf_CodeTrace a JOIN Prf_CodeStackTraces b ON a.StackTraceHash = b.Hash WHERE a.ParentEntryID=@EntryID ORDER BY a.RowID";
 		private const string SelectParentCodeTrace = @"SELECT a.EntryID, a.MethodName, a.StartTimeTicks, b.StackTrace, a.Category, a.SubCategory, a.AppDomainName, a.ThreadID, a.UserName, a.ProcessName, a.Parameters, a.CallDepth, a.ParentEntryID FROM Prf_CodeTrace a JOIN Prf_CodeStackTraces b ON a.StackTraceHash = b.Hash WHERE a.EntryID IN (SELECT ParentEntryID FROM Prf_CodeTrace c WHERE c.EntryID=@EntryID)";
 		private const string SelectDurationTrace = @"SELECT * FROM Prf_CodeDurationTrace WHERE EntryID IN ({0})";
@@ -239,6 +240,9 @@ namespace Brareza.Profiling.CodeProfiling
 				{
 					FbConnectionStringBuilder connectionBuilder = new FbConnectionStringBuilder();
 					connectionBuilder.ServerType = FbServerType.Embedded;
+					// The embedded engine here is Firebird 3's client library; without pooling the process can exit.
+					connectionBuilder.ClientLibrary = "libfbclient.so.2";
+					connectionBuilder.Pooling = false;
 					connectionBuilder.Database = "ProfilerCode.fdb";
                     connectionBuilder.UserID = "foo";
                     connectionBuilder.Password = "bar";
@@ -264,7 +268,7 @@ namespace Brareza.Profiling.CodeProfiling
                             needsInitialization = true;
 
                             // create the database
-                            FbConnection.CreateDatabase(connectionBuilder.ToString(), true);
+                            FbConnection.CreateDatabase(connectionBuilder.ToString(), overwrite: true);
 
                             // open the newly created database
                             connection = new FbConnection(connectionBuilder.ToString());
@@ -274,7 +278,7 @@ namespace Brareza.Profiling.CodeProfiling
                     else
                     {
                         // create the database
-                        FbConnection.CreateDatabase(connectionBuilder.ToString(), true);
+                        FbConnection.CreateDatabase(connectionBuilder.ToString(), overwrite: true);
 
                         // open the newly created database
                         connection = new FbConnection(connectionBuilder.ToString());
@@ -325,7 +329,7 @@ namespace Brareza.Profiling.CodeProfiling
 					moreData = false;
 					// Rows are paged by RowID above the last one seen, so each pass continues
 					// after the previous batch. The loop stops when a pass returns no rows.
-					command.CommandText = String.Format("SELECT TOP 10000 RowID, StartTime FROM Prf_CodeTrace WHERE RowID > {0} ORDER BY RowID ASC", lastRowID);
+					command.CommandText = String.Format("SELECT FIRST 10000 RowID, StartTime FROM Prf_CodeTrace WHERE RowID > {0} ORDER BY RowID ASC", lastRowID);
 					List<int> rowIDs = new List<int>();
 					List<DateTime> startTimes = new List<DateTime>();
 					using (FbDataReader reader = command.ExecuteReader())
@@ -1097,7 +1101,8 @@ namespace Brareza.Profiling.CodeProfiling
 					transaction = this.readConnection.BeginTransaction( System.Data.IsolationLevel.ReadUncommitted );
 					using( FbCommand command = this.readConnection.CreateCommand() )
 					{
-						command.CommandText = string.Format( SelectCodeTrace, "'" + eventID.ToString( "B" ) + "'" );
+						command.CommandText = SelectCodeTraceByEntryID;
+						command.Parameters.AddWithValue( "@EntryID", eventID.ToString( "B" ) );
 						command.Transaction = transaction;
 						using( FbDataReader reader = command.ExecuteReader() )
 						{
