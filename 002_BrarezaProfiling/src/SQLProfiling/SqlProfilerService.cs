@@ -83,6 +83,22 @@ namespace Brareza.Profiling.SQLProfiling
 			set { this.captureOnlyErrors = value; }
 		}
 
+		/// <summary>
+		/// The statements that have started and not yet ended, as ActiveQueriesForm lists them.
+		/// </summary>
+		public StartOperationEvent[] ActiveQueries
+		{
+			get
+			{
+				lock (this.pendingEvents)
+				{
+					StartOperationEvent[] active = new StartOperationEvent[this.pendingEvents.Count];
+					this.pendingEvents.Values.CopyTo(active, 0);
+					return active;
+				}
+			}
+		}
+
 		protected override string BufferHeader
 		{
 			get { return "SQL"; }
