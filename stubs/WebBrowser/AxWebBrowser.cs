@@ -42,7 +42,8 @@ namespace AxSHDocVw
 
 	public class AxWebBrowser : Panel, ISupportInitialize
 	{
-		private LinkLabel page = new LinkLabel();
+		// One LinkLabel per line: Mono's LinkLabel measures at most 32 links.
+		private string pageText = "";
 		private PageDocument document;
 		private string location = "about:blank";
 
@@ -54,10 +55,6 @@ namespace AxSHDocVw
 			document = new PageDocument( this );
 			AutoScroll = true;
 			BackColor = System.Drawing.SystemColors.Window;
-			page.AutoSize = true;
-			page.Location = new System.Drawing.Point( 4, 4 );
-			page.LinkClicked += new LinkLabelLinkClickedEventHandler( OnPageLinkClicked );
-			Controls.Add( page );
 		}
 
 		public ContainerControl ContainingControl { get; set; }
@@ -72,7 +69,7 @@ namespace AxSHDocVw
 		/// <summary>The page's text, as shown.</summary>
 		public string PageText
 		{
-			get { return page.Text; }
+			get { return pageText; }
 		}
 
 		public void BeginInit()
@@ -193,12 +190,41 @@ namespace AxSHDocVw
 				}
 			}
 
-			page.Links.Clear();
-			page.Text = text.ToString();
-			foreach( object[] link in links )
+			SuspendLayout();
+			while( Controls.Count > 0 )
 			{
-				page.Links.Add( (int)link[0], (int)link[1], link[2] );
+				Controls[0].Dispose();
 			}
+			pageText = text.ToString();
+			int start = 0;
+			int top = 4;
+			while( start <= pageText.Length )
+			{
+				int end = pageText.IndexOf( '\n', start );
+				if( end < 0 )
+				{
+					end = pageText.Length;
+				}
+				LinkLabel line = new LinkLabel();
+				line.AutoSize = true;
+				line.Location = new System.Drawing.Point( 4, top );
+				line.Text = pageText.Substring( start, end - start );
+				line.Links.Clear();
+				foreach( object[] link in links )
+				{
+					int from = Math.Max( (int)link[0], start );
+					int to = Math.Min( (int)link[0] + (int)link[1], end );
+					if( to > from )
+					{
+						line.Links.Add( from - start, to - from, link[2] );
+					}
+				}
+				line.LinkClicked += new LinkLabelLinkClickedEventHandler( OnPageLinkClicked );
+				Controls.Add( line );
+				top += line.PreferredHeight;
+				start = end + 1;
+			}
+			ResumeLayout();
 			AutoScrollPosition = new System.Drawing.Point( 0, 0 );
 		}
 
