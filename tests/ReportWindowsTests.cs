@@ -185,5 +185,60 @@ namespace Brareza.Tests
 			Assert.Equal( "Invalid column name 'x'.", shown.Rows[ 1 ][ "ErrorCondition" ] );
 			Assert.Equal( "Stock", shown.Rows[ 2 ][ "DatabaseName" ].ToString().Trim() );
 		}
+
+		[Fact]
+		public void FailedCustomQueryShowsTheErrorAndNoResults()
+		{
+			string message = null;
+			bool resultsShown = false;
+
+			ReportWindows.Drive(
+				delegate
+				{
+					CustomQueryForm.CustomQuery( null, stores.SqlStore.ReadConnection, stores.CodeStore.ReadConnection, null );
+				},
+				delegate
+				{
+					CustomQueryForm form = ReportWindows.Find<CustomQueryForm>();
+					if ( form == null )
+					{
+						return false;
+					}
+					( ( TextBox )ReportWindows.Field( form, "queryText" ) ).Text = "SELECT NoSuchColumn FROM Prf_SqlTrace";
+					form.BeginInvoke( ( MethodInvoker )( ( Button )ReportWindows.Field( form, "runButton" ) ).PerformClick );
+					return true;
+				},
+				delegate
+				{
+					resultsShown |= ReportWindows.Find<ResultsForm>() != null;
+					foreach ( Form form in Application.OpenForms )
+					{
+						if ( form.Text == "Custom Query" && !( form is CustomQueryForm ) )
+						{
+							// Mono's message box paints its text: it is a field of the window.
+							foreach ( FieldInfo field in form.GetType().GetFields( BindingFlags.NonPublic | BindingFlags.Instance ) )
+							{
+								if ( field.FieldType == typeof( string ) )
+								{
+									message += field.GetValue( form );
+								}
+							}
+							form.Close();
+							return true;
+						}
+					}
+					return false;
+				},
+				delegate
+				{
+					resultsShown |= ReportWindows.Find<ResultsForm>() != null;
+					ReportWindows.Find<CustomQueryForm>().Close();
+					return true;
+				} );
+
+			Assert.False( resultsShown );
+			Assert.Contains( "Query failed: ", message );
+			Assert.Contains( "NOSUCHCOLUMN", message.ToUpper() );
+		}
 	}
 }
