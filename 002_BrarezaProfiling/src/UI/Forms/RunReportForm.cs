@@ -381,6 +381,7 @@ namespace Brareza.Profiling.UI.Forms {
             // Set before Close so that RunReport, resuming after ShowDialog, skips rendering and
             // the browser.
             cancelled = true;
+            timer.Enabled = false;
             handle.Report.EndRun(handle);
             Close();
         }
