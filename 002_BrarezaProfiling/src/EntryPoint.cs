@@ -740,6 +740,7 @@ namespace Brareza.Profiling
 			{
 				Process current = Process.GetCurrentProcess();
 				string fileName = current.MainModule.FileName;
+				string programFileName = ProgramFileName(current);
 
 				foreach (Process process in Process.GetProcesses())
 				{
@@ -752,7 +753,8 @@ namespace Brareza.Profiling
 							&& process.ProcessName != "Idle"
 							&& !process.HasExited
 							&& process.Id != current.Id
-							&& process.MainModule.FileName == fileName)
+							&& process.MainModule.FileName == fileName
+							&& ProgramFileName(process) == programFileName)
 						{
 							return true;
 						}
@@ -763,6 +765,27 @@ namespace Brareza.Profiling
 			catch {}
 
 			return false;
+		}
+
+		//
+		// Under Mono every managed process runs the mono binary: the program is the file name of
+		// the first argument after it that is not a runtime option.
+		//
+		private static string ProgramFileName(Process process)
+		{
+			string cmdline = "/proc/" + process.Id + "/cmdline";
+			if (Type.GetType("Mono.Runtime") != null && File.Exists(cmdline))
+			{
+				string[] args = File.ReadAllText(cmdline).Split('\0');
+				for (int i = 1; i < args.Length; i++)
+				{
+					if (args[i].Length > 0 && args[i][0] != '-')
+					{
+						return Path.GetFileName(args[i]);
+					}
+				}
+			}
+			return process.MainModule.FileName;
 		}
 
 
