@@ -187,6 +187,14 @@ namespace Brareza.Tests
 			// A month after the current one can only be last year's.
 			int year = nextMonth == 1 ? DateTime.Now.Year : DateTime.Now.Year - 1;
 			Assert.Equal( new DateTime( year, nextMonth, 5, 8, 9, 10 ), data.Date );
+
+			// An apostrophe inside the source attribute breaks the XML: the batch is mended, and
+			// every event of it kept.
+			string batch = LogViewerSupport.Event( "Dec 01 10:00:00", 1, "O'Brien", 1, "one" ) +
+				LogViewerSupport.Event( "Dec 01 10:00:01", 1, "s", 2, "two" ) + LogViewerSupport.Event( "Dec 01 10:00:02", 1, "s", 3, "three" );
+			MemoryDataStoreLog store = Import( batch, PriorityFilter.All, 3 );
+			Assert.Equal( new[] { "one", "two", "three" }, store.RetrieveRange( 0, 10 ).Select( d => d.Description ).ToArray() );
+			Assert.Equal( "OBrien", store.Retrieve( 0 ).Source );
 		}
 
 		[Fact]

@@ -665,12 +665,15 @@ namespace Brareza.LogViewer {
 			int z = 0;
 
 			while ((x = s.IndexOf("<event ", i + 1)) > -1) {
-				// Splits the text into chunks each starting at "<event "; the trailing chunk after
-				// the last "<event " is never added, so the final event is dropped from the
-				// result.
+				// Splits the text into chunks each starting at "<event ".
 				arrSb.Add(new StringBuilder(s.Substring(i, x - i)));
 				i = x;
 				z += 1;
+			}
+
+			// The last chunk runs from the last "<event " to the end of the text.
+			if (i >= 0) {
+				arrSb.Add(new StringBuilder(s.Substring(i)));
 			}
 
 			StringBuilder sb2 = new StringBuilder();
