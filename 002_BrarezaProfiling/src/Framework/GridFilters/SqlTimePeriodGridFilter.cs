@@ -1,13 +1,13 @@
 using System;
 using System.Text;
 
-namespace Brareza.Profiling.Framework.GridFilters
+namespace Brareza.Profiling.Framework.GridFilters.GridFilters
 {
 	/// <summary>
 	/// Filter SQL events that take place within the given time period.
 	/// </summary>
-	[Brareza.Profiling.Framework.GridFilterDetailsAttribute("TimePeriod", "Show SQL events that overlap the time period between '?StartTime?' and '?EndTime?'.", Brareza.Profiling.Framework.GridFilterType.Sql)]
-	public class SqlTimePeriodGridFilter : Brareza.Profiling.Framework.GridFilter
+	[Brareza.Profiling.Framework.GridFilters.GridFilterDetailsAttribute("TimePeriod", "Show SQL events that overlap the time period between '?StartTime?' and '?EndTime?'.", Brareza.Profiling.Framework.GridFilters.GridFilterType.Sql)]
+	public class SqlTimePeriodGridFilter : Brareza.Profiling.Framework.GridFilters.GridFilter
 	{
 		/// <summary>
 		/// MinValue and MaxValue both mean "no bound": GetSqlWhereClause adds no condition for
@@ -89,7 +89,7 @@ namespace Brareza.Profiling.Framework.GridFilters
 		/// <summary>
 		/// Start date/time of the events to be filtered.
 		/// </summary>
-		[Brareza.Profiling.Framework.GridFilterOptionAttribute("StartTime")]
+		[Brareza.Profiling.Framework.GridFilters.GridFilterOptionAttribute("StartTime")]
 		public DateTime StartTime
 		{
 			get { return startTime; }
@@ -99,7 +99,7 @@ namespace Brareza.Profiling.Framework.GridFilters
 		/// <summary>
 		/// End date/time of the events to be filtered.
 		/// </summary>
-		[Brareza.Profiling.Framework.GridFilterOptionAttribute("EndTime")]
+		[Brareza.Profiling.Framework.GridFilters.GridFilterOptionAttribute("EndTime")]
 		public DateTime EndTime
 		{
 			get {return endTime;}
@@ -110,7 +110,7 @@ namespace Brareza.Profiling.Framework.GridFilters
 		/// Retrieve the value of a filter option for display to the user. The value returned should be in human-readable form.
 		/// </summary>
 		/// <param name="optionName">value returned as per GridFilterOptionAttribute and GridFilterDetailsAttribute.Description</param>
-		protected override string GetDescriptionOptionValue(Brareza.Profiling.Framework.GridFilterOption[] options, string optionName)
+		protected override string GetDescriptionOptionValue(Brareza.Profiling.Framework.GridFilters.GridFilterOption[] options, string optionName)
 		{
 			// For any other option name, or a set bound, the formatting falls through to the base
 			// class.

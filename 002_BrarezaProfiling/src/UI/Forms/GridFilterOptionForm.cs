@@ -38,7 +38,6 @@ namespace Brareza.Profiling.UI.Forms
 
 		private void InitializeComponent()
 		{
-			System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(GridFilterOptionForm));
 			this.divider = new Brareza.Diagnostics.UI.Controls.Divider();
 			this.closeButton = new System.Windows.Forms.Button();
 			this.optionText = new System.Windows.Forms.TextBox();
@@ -115,7 +114,7 @@ namespace Brareza.Profiling.UI.Forms
 			this.Controls.Add(this.divider);
 			this.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.Icon = PlaceholderArt.CreateIcon();
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
 			this.Name = "GridFilterOptionForm";

@@ -103,7 +103,6 @@ namespace Brareza.Profiling.UI.Forms
 		/// </summary>
 		private void InitializeComponent()
 		{
-			System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(GridFiltersForm));
 			this.basicPanel = new System.Windows.Forms.Panel();
 			this.overrideCheck = new System.Windows.Forms.CheckBox();
 			this.clearBasicButton = new System.Windows.Forms.Button();
@@ -200,7 +199,7 @@ namespace Brareza.Profiling.UI.Forms
 			this.Controls.Add(this.basicPanel);
 			this.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.SizableToolWindow;
-			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.Icon = PlaceholderArt.CreateIcon();
 			this.MinimumSize = new System.Drawing.Size(384, 248);
 			this.Name = "GridFiltersForm";
 			this.ShowInTaskbar = false;
