@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace Brareza.Profiling.Framework.GridFilters.GridFilters
+namespace Brareza.Profiling.Framework.GridFilters
 {
 	/// <summary>
 	/// Filter SQL events that take place within the given time period.
