@@ -1,9 +1,13 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
 using Brareza.Profiling.CodeProfiling;
 using Brareza.Profiling.Framework.GridFilters;
 using Brareza.Profiling.SQLProfiling;
+using Brareza.Profiling.UI.Forms;
 using FirebirdSql.Data.FirebirdClient;
 using Xunit;
 
@@ -19,6 +23,8 @@ namespace Brareza.Tests
 		public static readonly DateTime T0 = new DateTime(2024, 3, 1, 10, 0, 0);
 		public static readonly Guid CodeA = Guid.NewGuid();
 		public static readonly Guid CodeB = Guid.NewGuid();
+		public static readonly Guid CodeC = Guid.NewGuid();
+		public static readonly Guid[] SqlIds = { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
 
 		public readonly string Folder;
 		public readonly FbDataStoreSql Sql;
@@ -42,15 +48,15 @@ namespace Brareza.Tests
 
 			// RowIDs 1..4 in this order.
 			Sql.Insert(new object[] {
-				new CombinedSqlProfilingEvent(Guid.NewGuid(), "SELECT 1", "SELECT 1", 30, "at A", T0, "web", 1, new Guid[] { CodeA }, 10, "", null, "Main"),
-				new CombinedSqlProfilingEvent(Guid.NewGuid(), "UPDATE Orders", "UPDATE Orders", 30, "at B", T0.AddSeconds(1), "web", 2, null, 100, "Deadlock", "T1", "Main"),
-				new CombinedSqlProfilingEvent(Guid.NewGuid(), "EXEC spAudit", "EXEC spAudit", 30, "at C", T0.AddSeconds(10), "svc", 1, null, 5, "Return Value: 1", "T1", "Audit"),
-				new CombinedSqlProfilingEvent(Guid.NewGuid(), "SELECT O'Brien", "SELECT 2", 30, "at D", T0.AddSeconds(20), "svc", 3, new Guid[] { CodeB }, 200, "", null, "Main") });
+				new CombinedSqlProfilingEvent(SqlIds[0], "SELECT 1", "SELECT 1", 30, "at A", T0, "web", 1, new Guid[] { CodeA }, 10, "", null, "Main"),
+				new CombinedSqlProfilingEvent(SqlIds[1], "UPDATE Orders", "UPDATE Orders", 30, "at B", T0.AddSeconds(1), "web", 2, null, 100, "Deadlock", "T1", "Main"),
+				new CombinedSqlProfilingEvent(SqlIds[2], "EXEC spAudit", "EXEC spAudit", 30, "at C", T0.AddSeconds(10), "svc", 1, null, 5, "Return Value: 1", "T1", "Audit"),
+				new CombinedSqlProfilingEvent(SqlIds[3], "SELECT O'Brien", "SELECT 2", 30, "at D", T0.AddSeconds(20), "svc", 3, new Guid[] { CodeB }, 200, "", null, "Main") });
 
 			ArrayList code = new ArrayList();
 			AddCall(code, CodeA, Guid.Empty, "Web", "Page", "web", 1, T0, 50);
 			AddCall(code, CodeB, CodeA, "Data", "Query", "web", 1, T0.AddSeconds(1), 20);
-			AddCall(code, Guid.NewGuid(), Guid.Empty, "Data", "Batch", "svc", 7, T0.AddSeconds(30), 500);
+			AddCall(code, CodeC, Guid.Empty, "Data", "Batch", "svc", 7, T0.AddSeconds(30), 500);
 			Code.Insert(code);
 		}
 
@@ -206,6 +212,160 @@ namespace Brareza.Tests
 			CodeAdvancedGridFilter advanced = new CodeAdvancedGridFilter();
 			advanced.WhereClause = "Trace.ParentEntryID <> '" + Guid.Empty.ToString("B") + "'";
 			Assert.Equal("2", CodeRows(advanced));
+		}
+	}
+
+	/// <summary>
+	/// Drives the modal filter dialogs under Xvfb.
+	/// </summary>
+	internal static class FilterDialogs
+	{
+		public static T Find<T>(Form form, string name) where T : Control
+		{
+			return (T)form.Controls.Find(name, true)[0];
+		}
+
+		/// <summary>
+		/// Runs show, which opens a modal dialog of type T, and act on that dialog once it is
+		/// visible; act ends the dialog. A failing act cancels the dialog and fails the test.
+		/// </summary>
+		public static void Drive<T>(Action show, Action<T> act) where T : Form
+		{
+			Exception error = null;
+			bool found = false;
+			Stopwatch watch = Stopwatch.StartNew();
+			using (Timer timer = new Timer())
+			{
+				timer.Interval = 50;
+				timer.Tick += delegate
+				{
+					foreach (Form form in Application.OpenForms)
+					{
+						T dialog = form as T;
+						if (dialog == null || !dialog.Visible)
+							continue;
+						timer.Stop();
+						found = true;
+						try
+						{
+							act(dialog);
+						}
+						catch (Exception e)
+						{
+							error = e;
+							dialog.DialogResult = DialogResult.Cancel;
+						}
+						return;
+					}
+					if (watch.ElapsedMilliseconds > 10000)
+						timer.Stop();
+				};
+				timer.Start();
+				show();
+			}
+			if (error != null)
+				throw new Exception("The dialog step failed.", error);
+			Assert.True(found, typeof(T).Name + " did not show.");
+		}
+	}
+
+	/// <summary>
+	/// Job: a smart grid filter, edited through its option dialogs and enabled and disabled, makes
+	/// the transform over the Firebird store show only the matching rows.
+	/// </summary>
+	[Collection("Firebird stores")]
+	public class GridFilterTransformTests : IClassFixture<GridFilterStores>
+	{
+		private readonly GridFilterStores stores;
+
+		public GridFilterTransformTests(GridFilterStores stores)
+		{
+			this.stores = stores;
+		}
+
+		private static GridFilterCollection GridFiltersOf(object transform)
+		{
+			return (GridFilterCollection)transform.GetType().GetProperty("GridFilters", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(transform, null);
+		}
+
+		private static GridFilterOption Option(GridFilter filter, string name)
+		{
+			foreach (GridFilterOption option in filter.GetOptions())
+			{
+				if (option.Name == name)
+					return option;
+			}
+			throw new ArgumentException(name);
+		}
+
+		[Fact]
+		public void FiltersEditedInTheirDialogsChangeTheRowsShown()
+		{
+			Guid[] ids = GridFilterStores.SqlIds;
+			Func<Profiling.ProfilerData, Guid> sqlId = delegate(Profiling.ProfilerData d) { return ((CombinedSqlProfilingEvent)d).OperationID; };
+			using (Form owner = new Form())
+			using (BasicDataStoreTransform transform = new BasicDataStoreTransform(stores.Sql))
+			{
+				owner.Show();
+				GridFilterCollection filters = GridFiltersOf(transform);
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids));
+
+				SqlProcessGridFilter process = new SqlProcessGridFilter();
+				filters.Add(process);
+				FilterDialogs.Drive<GridFilterOptionForm>(() => GridFilterOptionForm.EditFilterOption(owner, process, Option(process, "Process")), delegate(GridFilterOptionForm dialog)
+				{
+					FilterDialogs.Find<TextBox>(dialog, "optionText").Text = "svc";
+					FilterDialogs.Find<Button>(dialog, "closeButton").PerformClick();
+				});
+				Assert.Equal("svc", process.Process);
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[2], ids[3]));
+
+				FilterDialogs.Drive<GridFilterOptionForm>(() => GridFilterOptionForm.EditFilterOption(owner, process, Option(process, "ThreadID")), delegate(GridFilterOptionForm dialog)
+				{
+					FilterDialogs.Find<NumericUpDown>(dialog, "optionNumeric").Value = 3;
+					FilterDialogs.Find<Button>(dialog, "closeButton").PerformClick();
+				});
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[3]));
+
+				process.Enabled = false;
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids));
+
+				SqlAdvancedGridFilter advanced = new SqlAdvancedGridFilter();
+				filters.Add(advanced);
+				FilterDialogs.Drive<GridFilterAdvancedForm>(() => GridFilterAdvancedForm.EditAdvancedFilter(owner, advanced), delegate(GridFilterAdvancedForm dialog)
+				{
+					FilterDialogs.Find<TextBox>(dialog, "clauseText").Text = " Trace.Duration >= 100 ";
+					FilterDialogs.Find<Button>(dialog, "okButton").PerformClick();
+				});
+				Assert.Equal("Trace.Duration >= 100", advanced.WhereClause);
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[1], ids[3]));
+
+				// Both enabled filters apply together; Cancel leaves the clause as it was.
+				process.Enabled = true;
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[3]));
+				FilterDialogs.Drive<GridFilterAdvancedForm>(() => GridFilterAdvancedForm.EditAdvancedFilter(owner, advanced), delegate(GridFilterAdvancedForm dialog)
+				{
+					FilterDialogs.Find<TextBox>(dialog, "clauseText").Text = "Trace.Duration < 0";
+					FilterDialogs.Find<Button>(dialog, "cancelButton").PerformClick();
+				});
+				Assert.Equal("Trace.Duration >= 100", advanced.WhereClause);
+
+				filters.Remove(process);
+				filters.Remove(advanced);
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids));
+			}
+
+			Func<Profiling.ProfilerData, Guid> codeId = delegate(Profiling.ProfilerData d) { return ((CombinedCodeProfilingEvent)d).EventID; };
+			using (TopLevelDataStoreTransform transform = new TopLevelDataStoreTransform(stores.Code))
+			{
+				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeA, GridFilterStores.CodeC));
+				CodeCategoryGridFilter category = new CodeCategoryGridFilter();
+				category.Category = "Data";
+				GridFiltersOf(transform).Add(category);
+				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeC));
+				category.Enabled = false;
+				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeA, GridFilterStores.CodeC));
+			}
 		}
 	}
 }
