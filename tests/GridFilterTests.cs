@@ -4,7 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using Brareza.Profiling;
 using Brareza.Profiling.CodeProfiling;
+using Brareza.Profiling.CodeProfiling.Filters;
+using Brareza.Profiling.Framework;
+using Brareza.Profiling.SQLProfiling.Filters;
 using Brareza.Profiling.Framework.GridFilters;
 using Brareza.Profiling.SQLProfiling;
 using Brareza.Profiling.UI.Forms;
@@ -365,6 +369,109 @@ namespace Brareza.Tests
 				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeC));
 				category.Enabled = false;
 				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeA, GridFilterStores.CodeC));
+			}
+		}
+	}
+
+	/// <summary>
+	/// Job: the SQL filter dialogs, the code category dialog and the counters dialog change the
+	/// service settings they edit, joined as the main window joins them (dialog, project, module).
+	/// </summary>
+	public class FilterDialogServiceTests : ProfilerAppTest
+	{
+		[Fact]
+		public void FilterDialogsChangeTheServiceFilters()
+		{
+			Module.Initialize();
+			Project project = Module.ActiveProject;
+			project.SqlTraceFilters = new string[] { "$Duration > 5", "#disabled $ThreadID == 3" };
+			Module.PassthroughFilter.AddCategory("Web", "Page");
+			Module.PassthroughFilter.AddCategory("Noise", null);
+
+			using (Form owner = new Form())
+			{
+				owner.Show();
+
+				// Cancel hands back nothing to store.
+				FilterDialogs.Drive<FiltersForm>(() => Assert.Null(FiltersForm.ViewFilters(owner, project.SqlTraceFilters)), delegate(FiltersForm dialog)
+				{
+					FilterDialogs.Find<Button>(dialog, "cancelButton").PerformClick();
+				});
+
+				string[] sqlFilters = null;
+				FilterDialogs.Drive<FiltersForm>(() => sqlFilters = FiltersForm.ViewFilters(owner, project.SqlTraceFilters), delegate(FiltersForm dialog)
+				{
+					CheckedListBox list = FilterDialogs.Find<CheckedListBox>(dialog, "filterList");
+					Assert.Equal(new bool[] { true, false }, new bool[] { list.GetItemChecked(0), list.GetItemChecked(1) });
+					list.SetItemChecked(0, false);
+					list.SelectedIndex = 1;
+					FilterDialogs.Find<Button>(dialog, "removeButton").PerformClick();
+					FilterDialogs.Find<TextBox>(dialog, "filterText").Text = "$Query >< 'Orders'";
+					FilterDialogs.Find<Button>(dialog, "addButton").PerformClick();
+					FilterDialogs.Find<Button>(dialog, "okButton").PerformClick();
+				});
+				project.SqlTraceFilters = sqlFilters;
+				Module.NotifySqlFiltersChanged();
+
+				IFilter[] serviceFilters = SqlProfilerService.PublishedService.Filters;
+				Assert.Equal(2, serviceFilters.Length);
+				Assert.False(((SqlFilter)serviceFilters[0]).Enabled);
+				SqlProfilerData orders = new CombinedSqlProfilingEvent(Guid.NewGuid(), "UPDATE Orders", "UPDATE Orders", 30, "at A", DateTime.Now, "web", 1, null, 1, "", null, "Main");
+				Assert.Equal(FilterMatch.Allow, serviceFilters[1].IsMatch(orders));
+
+				string substring = null;
+				double duration = -1;
+				bool apply = false, nested = false, errors = false;
+				FilterDialogs.Drive<BasicFiltersForm>(() => BasicFiltersForm.ViewFilters(owner, ref substring, ref duration, ref apply, ref nested, ref errors), delegate(BasicFiltersForm dialog)
+				{
+					FilterDialogs.Find<CheckBox>(dialog, "durationCheck").Checked = true;
+					FilterDialogs.Find<NumericUpDown>(dialog, "durationNumeric").Value = 2.5m;
+					FilterDialogs.Find<CheckBox>(dialog, "errorsCheck").Checked = true;
+					FilterDialogs.Find<Button>(dialog, "okButton").PerformClick();
+				});
+				Assert.Null(substring);
+				project.SqlTraceDurationFilter = duration;
+				project.SqlTraceCaptureOnlyErrors = errors;
+				Module.NotifySqlFiltersChanged();
+				Assert.Equal(2.5, SqlProfilerService.PublishedService.DurationFilter);
+				Assert.True(SqlProfilerService.PublishedService.CaptureOnlyErrors);
+
+				string[] allow = project.CodeTraceAllowFilters, deny = project.CodeTraceDisallowFilters;
+				bool applyTransform = true, filterImplicit = false, filterTopLevel = false, captureTopLevel = false;
+				double minimumDuration = -1;
+				bool accepted = false;
+				FilterDialogs.Drive<CategoryFiltersForm>(() => accepted = CategoryFiltersForm.ViewFilters(owner, ref allow, ref deny, ref applyTransform, ref filterImplicit, ref filterTopLevel, ref minimumDuration, ref captureTopLevel, Module.PassthroughFilter), delegate(CategoryFiltersForm dialog)
+				{
+					ListBox known = FilterDialogs.Find<ListBox>(dialog, "knownList");
+					known.SelectedItem = "Web\\Page";
+					FilterDialogs.Find<Button>(dialog, "allowButton").PerformClick();
+					known.SelectedItem = "Noise";
+					FilterDialogs.Find<Button>(dialog, "denyButton").PerformClick();
+					FilterDialogs.Find<CheckBox>(dialog, "implicitCheck").Checked = true;
+					FilterDialogs.Find<Button>(dialog, "okButton").PerformClick();
+				});
+				Assert.True(accepted);
+				project.CodeTraceAllowFilters = allow;
+				project.CodeTraceDisallowFilters = deny;
+				project.CodeTraceFilterImplicit = filterImplicit;
+				Module.NotifyCodeFiltersChanged();
+
+				CategoryCodeFilter categories = (CategoryCodeFilter)CodeProfilerService.PublishedService.Filters[1];
+				Assert.Equal(new string[] { "Web\\Page" }, categories.AllowFilters);
+				Assert.Equal(new string[] { "Noise" }, categories.DisallowFilters);
+				Assert.True(categories.FilterImplicit);
+
+				FilterDialogs.Drive<PerformanceCountersForm>(() => PerformanceCountersForm.EditPerformanceCounters(owner), delegate(PerformanceCountersForm dialog)
+				{
+					FilterDialogs.Find<TabControl>(dialog, "tabs").SelectedIndex = 1;
+					FilterDialogs.Find<TextBox>(dialog, "sql0").Text = "Slow";
+					FilterDialogs.Find<TextBox>(dialog, "sql1").Text = "$Duration > 100";
+					FilterDialogs.Find<Button>(dialog, "sqlAdd").PerformClick();
+					FilterDialogs.Find<Button>(dialog, "okButton").PerformClick();
+				});
+				Profiling.SQLProfiling.PerformanceCounterDefinition counter = SqlProfilerService.PublishedService.PerformanceCounters[0];
+				Assert.Equal("Slow", counter.Name);
+				Assert.Equal("$Duration > 100", counter.Filter);
 			}
 		}
 	}
