@@ -90,6 +90,9 @@ namespace Brareza.Diagnostics.UI.Controls
 			SelectionColor = Color.Blue;
 			SelectionFont = new Font( Font, Font.Style | FontStyle.Underline );
 			Select( position + text.Length, 0 );
+			// Text typed or appended after the link is plain again.
+			SelectionColor = ForeColor;
+			SelectionFont = Font;
 
 			Link link = new Link();
 			link.Start = position;
