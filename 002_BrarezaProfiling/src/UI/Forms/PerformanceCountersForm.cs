@@ -117,7 +117,7 @@ namespace Brareza.Profiling.UI.Forms
 			list.Location = new Point(8, 8);
 			list.MultiSelect = false;
 			list.Name = prefix + "List";
-			list.Size = new Size(400, 150);
+			list.Size = new Size(400, 130);
 			list.View = View.Details;
 			page.Controls.Add(list);
 
@@ -128,20 +128,20 @@ namespace Brareza.Profiling.UI.Forms
 				list.Columns.Add(columns[i], 400 / columns.Length - 2, HorizontalAlignment.Left);
 
 				Label label = new Label();
-				label.Location = new Point(8 + i * (width + 8), 164);
+				label.Location = new Point(8 + i * (width + 8), 144);
 				label.Size = new Size(width, 16);
 				label.Text = columns[i] + ":";
 				page.Controls.Add(label);
 
 				fields[i] = new TextBox();
-				fields[i].Location = new Point(8 + i * (width + 8), 180);
+				fields[i].Location = new Point(8 + i * (width + 8), 160);
 				fields[i].Name = prefix + i;
 				fields[i].Size = new Size(width, 21);
 				page.Controls.Add(fields[i]);
 			}
 
 			Button addButton = new Button();
-			addButton.Location = new Point(256, 206);
+			addButton.Location = new Point(256, 188);
 			addButton.Name = prefix + "Add";
 			addButton.Size = new Size(72, 24);
 			addButton.Text = "&Add";
@@ -149,7 +149,7 @@ namespace Brareza.Profiling.UI.Forms
 			page.Controls.Add(addButton);
 
 			Button removeButton = new Button();
-			removeButton.Location = new Point(336, 206);
+			removeButton.Location = new Point(336, 188);
 			removeButton.Name = prefix + "Remove";
 			removeButton.Size = new Size(72, 24);
 			removeButton.Text = "&Remove";
