@@ -10,6 +10,7 @@ using Brareza.Profiling.CodeProfiling.Filters;
 using Brareza.Profiling.Framework;
 using Brareza.Profiling.SQLProfiling.Filters;
 using Brareza.Profiling.Framework.GridFilters;
+using Brareza.Profiling.GCProfiling;
 using Brareza.Profiling.SQLProfiling;
 using Brareza.Profiling.UI.Forms;
 using FirebirdSql.Data.FirebirdClient;
@@ -33,6 +34,7 @@ namespace Brareza.Tests
 		public readonly string Folder;
 		public readonly FbDataStoreSql Sql;
 		public readonly FbDataStoreCode Code;
+		public readonly FbDataStoreGC GC;
 
 		public GridFilterStores()
 		{
@@ -44,6 +46,7 @@ namespace Brareza.Tests
 				Environment.CurrentDirectory = Folder;
 				Sql = new FbDataStoreSql();
 				Code = new FbDataStoreCode();
+				GC = new FbDataStoreGC();
 			}
 			finally
 			{
@@ -62,6 +65,21 @@ namespace Brareza.Tests
 			AddCall(code, CodeB, CodeA, "Data", "Query", "web", 1, T0.AddSeconds(1), 20);
 			AddCall(code, CodeC, Guid.Empty, "Data", "Batch", "svc", 7, T0.AddSeconds(30), 500);
 			Code.Insert(code);
+
+			GC.Insert(new object[] { Send("alice", "Order"), Send("bob", "Ping"), Send("O'Hara", "Order") });
+		}
+
+		private static SendEvent Send(string sender, string designation)
+		{
+			SendEvent send = new SendEvent();
+			send.MessageID = Guid.NewGuid();
+			send.Channel = "bus";
+			send.Sender = sender;
+			send.SenderProcessName = sender + ".exe";
+			send.SendTime = T0;
+			send.Designation = designation;
+			send.Headers = new System.Collections.Generic.Dictionary<string, string>();
+			return send;
 		}
 
 		private static void AddCall(ArrayList list, Guid id, Guid parent, string category, string subCategory, string process, int thread, DateTime start, double duration)
@@ -90,7 +108,8 @@ namespace Brareza.Tests
 		}
 
 		/// <summary>
-		/// The RowIDs a clause keeps, as the transforms query them (table alias Trace).
+		/// The RowIDs a clause keeps, as the transforms query them (table alias Trace, and Send for
+		/// the GC send table).
 		/// </summary>
 		public static string Rows(FbConnection connection, string table, string whereClause)
 		{
@@ -98,7 +117,7 @@ namespace Brareza.Tests
 			{
 				using (FbCommand command = connection.CreateCommand())
 				{
-					command.CommandText = "SELECT RowID FROM " + table + " Trace WHERE " + whereClause + " ORDER BY RowID";
+					command.CommandText = "SELECT Trace.RowID FROM " + table + " WHERE " + whereClause + " ORDER BY Trace.RowID";
 					using (FbDataReader reader = command.ExecuteReader())
 					{
 						string rows = string.Empty;
@@ -114,6 +133,7 @@ namespace Brareza.Tests
 		{
 			Sql.Dispose();
 			Code.Dispose();
+			GC.Dispose();
 			try { Directory.Delete(Folder, true); } catch (IOException) { }
 		}
 	}
@@ -133,12 +153,17 @@ namespace Brareza.Tests
 
 		private string SqlRows(GridFilter filter)
 		{
-			return GridFilterStores.Rows(stores.Sql.ReadConnection, "Prf_SqlTrace", filter.GetSqlWhereClause(typeof(FbDataStoreSql)));
+			return GridFilterStores.Rows(stores.Sql.ReadConnection, "Prf_SqlTrace Trace", filter.GetSqlWhereClause(typeof(FbDataStoreSql)));
 		}
 
 		private string CodeRows(GridFilter filter)
 		{
-			return GridFilterStores.Rows(stores.Code.ReadConnection, "Prf_CodeTrace", filter.GetSqlWhereClause(typeof(FbDataStoreCode)));
+			return GridFilterStores.Rows(stores.Code.ReadConnection, "Prf_CodeTrace Trace", filter.GetSqlWhereClause(typeof(FbDataStoreCode)));
+		}
+
+		private string GCRows(GridFilter filter)
+		{
+			return GridFilterStores.Rows(stores.GC.ReadConnection, "Prf_GCTrace Trace JOIN Prf_GCTraceSend Send ON Trace.MessageID = Send.MessageID", filter.GetSqlWhereClause(typeof(FbDataStoreGC)));
 		}
 
 		[Fact]
@@ -216,6 +241,22 @@ namespace Brareza.Tests
 			CodeAdvancedGridFilter advanced = new CodeAdvancedGridFilter();
 			advanced.WhereClause = "Trace.ParentEntryID <> '" + Guid.Empty.ToString("B") + "'";
 			Assert.Equal("2", CodeRows(advanced));
+		}
+
+		[Fact]
+		public void GCFiltersKeepTheMatchingRows()
+		{
+			GCSenderGridFilter sender = new GCSenderGridFilter();
+			sender.Sender = "O'Hara";
+			Assert.Equal("3", GCRows(sender));
+
+			GCMessageTypeGridFilter type = new GCMessageTypeGridFilter();
+			type.MessageType = "Order";
+			Assert.Equal("1,3", GCRows(type));
+
+			GCAdvancedGridFilter advanced = new GCAdvancedGridFilter();
+			advanced.WhereClause = "Send.Sender LIKE 'b%'";
+			Assert.Equal("2", GCRows(advanced));
 		}
 	}
 
@@ -308,7 +349,7 @@ namespace Brareza.Tests
 			Guid[] ids = GridFilterStores.SqlIds;
 			Func<Profiling.ProfilerData, Guid> sqlId = delegate(Profiling.ProfilerData d) { return ((CombinedSqlProfilingEvent)d).OperationID; };
 			using (Form owner = new Form())
-			using (BasicDataStoreTransform transform = new BasicDataStoreTransform(stores.Sql))
+			using (Profiling.SQLProfiling.BasicDataStoreTransform transform = new Profiling.SQLProfiling.BasicDataStoreTransform(stores.Sql))
 			{
 				owner.Show();
 				GridFilterCollection filters = GridFiltersOf(transform);
