@@ -13,7 +13,6 @@ namespace Brareza.Profiling.UI.Forms
 	using Brareza.Profiling.Framework.GridFilters;
 	using Brareza.Profiling.GCProfiling;
 	using Brareza.Profiling.SQLProfiling;
-	using Brareza.Profiling.UI.Modules;
 
 	public partial class MainForm: Form
 	{

@@ -14,11 +14,8 @@ using System.Runtime.InteropServices;
 using FirebirdSql.Data.FirebirdClient;
 
 using Brareza.Diagnostics.UI.Forms;
-using Brareza.Diagnostics.Collection;
 
 using Brareza.Profiling.Reporting;
-using Brareza.Profiling.Reporting.Data;
-using Brareza.Profiling.Reporting.Graphing;
 using Brareza.Profiling.Framework;
 using Brareza.Profiling.Framework.Modules;
 using Brareza.Profiling.Framework.GridFilters;

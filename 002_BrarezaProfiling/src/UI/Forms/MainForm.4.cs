@@ -19,22 +19,12 @@ using System.Runtime.Remoting.Channels.Tcp;
 using System.ServiceProcess;
 using Brareza.Profiling;
 using Brareza.Profiling.CodeProfiling;
-using Brareza.Profiling.ADOProfiling;
 using Brareza.Profiling.GCProfiling;
-using Brareza.Profiling.UI.Reporting;
 using Brareza.Profiling.Reporting;
-using Brareza.Profiling.RemotingMessageConstants;
 using Brareza.Diagnostics;
 using Brareza.Diagnostics.Support;
 using Brareza.Diagnostics.UI.Controls;
 using Brareza.Diagnostics.UI.Forms;
-using Brareza.Diagnostics.UI.Dialogs;
-using Brareza.Diagnostics.UI.Representations;
-using Brareza.Diagnostics.UI.Representations.Cells;
-using Brareza.Diagnostics.UI.Operations;
-using Brareza.Diagnostics.UI.Operations.Filters;
-using Brareza.Diagnostics.UI.Operations.Representations;
-using SourceGrid;
 
 namespace Brareza.Profiling.UI.Forms
 {

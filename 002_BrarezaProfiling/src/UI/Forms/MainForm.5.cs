@@ -12,9 +12,7 @@ using System.Text.RegularExpressions;
 using Brareza.Diagnostics.UI.Forms;
 using Brareza.Diagnostics.UI.Controls;
 using Brareza.Profiling.Framework;
-using Brareza.Profiling.Framework.UI;
 using Brareza.Profiling.Reporting;
-using Brareza.Profiling.Reporting.SQlReports;
 using Brareza.Profiling.SQLProfiling;
 using Brareza.Profiling.CodeProfiling;
 
@@ -249,7 +247,12 @@ namespace Brareza.Profiling.UI.Forms
                         return;
 
                     string url = data.Substring(index + 1).Trim();
-                    Process.Start("iexplore.exe", url);
+                    // Internet Explorer exists only on Windows; elsewhere Debian's
+                    // sensible-browser opens the user's browser.
+                    if (Environment.OSVersion.Platform == PlatformID.Unix)
+                        Process.Start("sensible-browser", url);
+                    else
+                        Process.Start("iexplore.exe", url);
                 }
                 catch {}
             }

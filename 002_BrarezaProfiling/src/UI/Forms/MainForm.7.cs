@@ -25,9 +25,6 @@ using System.Data.SqlClient;
 using Brareza.Diagnostics.SourceGrid;
 using Brareza.Diagnostics.SourceGrid.Cells;
 using Brareza.Diagnostics.SourceGrid.Cells.Virtual;
-using Brareza.Diagnostics.SourceGrid.Cells.Views;
-using Brareza.Diagnostics.SourceGrid.Cells.Editors;
-using Brareza.Diagnostics.SourceGrid.Cells.Models;
 using Brareza.Diagnostics.UI.Controls;
 
 using Brareza.Diagnostics.Support;
@@ -815,7 +812,6 @@ namespace Brareza.Profiling.UI.Forms
 
         #region Delegates
 
-        private delegate void SetDescriptionTextDelegate( string html );
 
         #endregion
 

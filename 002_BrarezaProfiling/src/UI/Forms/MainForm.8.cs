@@ -9,29 +9,14 @@ using System.Xml.XPath;
 using System.Web;
 using System.Data.SqlClient;
 
-using AxSHDocVw;
-using mshtml;
-using HTMLDocument = mshtml.HTMLDocument;
-using IHTMLElement = mshtml.IHTMLElement;
 
 using FirebirdSql.Data.FirebirdClient;
 
 using Brareza.Diagnostics;
 using Brareza.Diagnostics.UI.Controls;
 using Brareza.Diagnostics.Support;
-using Brareza.Profiling.UI.Support;
 using Brareza.Profiling.Support;
-using Brareza.Profiling.UI.Rendering;
-using Brareza.Profiling.UI.Rendering.Cells;
-using Brareza.Profiling.UI.Icons;
-using Brareza.Profiling.UI.Reporting.Projects;
-using Brareza.Profiling.UI.Reporting.Templates;
-using Brareza.Profiling.Framework.Handlers;
 using Brareza.Profiling.Framework;
-using Brareza.Profiling.Reporting.Projects;
-using Brareza.Profiling.Reporting.Templates;
-using Brareza.Profiling.Collector;
-using Brareza.Profiling.NDoc;
 using Brareza.Profiling.SQLProfiling;
 using Brareza.Profiling.CodeProfiling;
 using Brareza.Profiling.GCProfiling;

@@ -3,7 +3,6 @@ namespace Brareza.Profiling.UI.Forms {
 		private void InitializeComponent() {
 			this.components = new System.ComponentModel.Container();
 			Brareza.Diagnostics.UI.Controls.BookmarkManager bookmarkManager1 = new Brareza.Diagnostics.UI.Controls.BookmarkManager();
-			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MainForm));
 			Brareza.Diagnostics.UI.Controls.BookmarkManager bookmarkManager2 = new Brareza.Diagnostics.UI.Controls.BookmarkManager();
 			Brareza.Diagnostics.UI.Controls.BookmarkManager bookmarkManager3 = new Brareza.Diagnostics.UI.Controls.BookmarkManager();
 			this.gridSql = new Brareza.Diagnostics.UI.Controls.WindowGrid();
@@ -676,7 +675,7 @@ namespace Brareza.Profiling.UI.Forms {
 			// 
 			// imageList
 			// 
-			this.imageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageList.ImageStream")));
+			this.imageList.Images.AddRange(PlaceholderArt.CreateImages(42, this.imageList.ImageSize));
 			this.imageList.TransparentColor = System.Drawing.Color.Transparent;
 			this.imageList.Images.SetKeyName(0, "");
 			this.imageList.Images.SetKeyName(1, "");
@@ -1169,7 +1168,7 @@ namespace Brareza.Profiling.UI.Forms {
 			// 
 			// pictureBox1
 			// 
-			this.pictureBox1.Image = ((System.Drawing.Image)(resources.GetObject("pictureBox1.Image")));
+			this.pictureBox1.Image = PlaceholderArt.CreateImage(16, 16);
 			this.pictureBox1.Location = new System.Drawing.Point(8, 12);
 			this.pictureBox1.Name = "pictureBox1";
 			this.pictureBox1.Size = new System.Drawing.Size(16, 16);
@@ -1490,7 +1489,7 @@ namespace Brareza.Profiling.UI.Forms {
 			this.Controls.Add(this.statusBar);
 			this.Controls.Add(this.toolBar);
 			this.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.Icon = PlaceholderArt.CreateIcon();
 			this.Menu = this.mainMenu1;
 			this.Name = "MainForm";
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Diagnostics;
 
 using Brareza.Diagnostics;
-using Brareza.Diagnostics.Tracing;
 using Brareza.Diagnostics.UI;
 using Brareza.Diagnostics.UI.Controls;
 using Brareza.Diagnostics.UI.Forms;
