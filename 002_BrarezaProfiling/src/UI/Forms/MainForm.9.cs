@@ -50,25 +50,28 @@ namespace Brareza.Profiling.UI.Forms
 		/// </summary>
 		private void SubscribeFilterEvents(UIModule uiModule, bool subscribe)
 		{
-			SubscribeFilterEvents(uiModule.SqlTransform, new GridFilterCollectionChangedEventHandler(SqlFiltersChanged), subscribe);
-			SubscribeFilterEvents(uiModule.CodeTransform, new GridFilterCollectionChangedEventHandler(CodeFiltersChanged), subscribe);
-			SubscribeFilterEvents(uiModule.GCTransform, new GridFilterCollectionChangedEventHandler(GCFiltersChanged), subscribe);
-		}
-
-		private void SubscribeFilterEvents(ProfilerDataStoreTransform transform, GridFilterCollectionChangedEventHandler filtersChanged, bool subscribe)
-		{
-			if (transform == null)
-				return;
+			GridFilterCollectionChangedEventHandler sqlFiltersChanged = new GridFilterCollectionChangedEventHandler(SqlFiltersChanged);
+			GridFilterCollectionChangedEventHandler codeFiltersChanged = new GridFilterCollectionChangedEventHandler(CodeFiltersChanged);
+			GridFilterCollectionChangedEventHandler gcFiltersChanged = new GridFilterCollectionChangedEventHandler(GCFiltersChanged);
+			EventHandler overrideChanged = new EventHandler(GridFiltersOverrideChanged);
 
 			if (subscribe)
 			{
-				transform.GridFilters.CollectionChanged += filtersChanged;
-				transform.GridFilterOverrideChanged += new EventHandler(GridFiltersOverrideChanged);
+				uiModule.SqlTransform.GridFilters.CollectionChanged += sqlFiltersChanged;
+				uiModule.CodeTransform.GridFilters.CollectionChanged += codeFiltersChanged;
+				uiModule.GCTransform.GridFilters.CollectionChanged += gcFiltersChanged;
+				uiModule.SqlTransform.GridFilterOverrideChanged += overrideChanged;
+				uiModule.CodeTransform.GridFilterOverrideChanged += overrideChanged;
+				uiModule.GCTransform.GridFilterOverrideChanged += overrideChanged;
 			}
 			else
 			{
-				transform.GridFilters.CollectionChanged -= filtersChanged;
-				transform.GridFilterOverrideChanged -= new EventHandler(GridFiltersOverrideChanged);
+				uiModule.SqlTransform.GridFilters.CollectionChanged -= sqlFiltersChanged;
+				uiModule.CodeTransform.GridFilters.CollectionChanged -= codeFiltersChanged;
+				uiModule.GCTransform.GridFilters.CollectionChanged -= gcFiltersChanged;
+				uiModule.SqlTransform.GridFilterOverrideChanged -= overrideChanged;
+				uiModule.CodeTransform.GridFilterOverrideChanged -= overrideChanged;
+				uiModule.GCTransform.GridFilterOverrideChanged -= overrideChanged;
 			}
 		}
 
@@ -303,9 +306,6 @@ namespace Brareza.Profiling.UI.Forms
 		private System.Windows.Forms.Panel graphPanel;
 		private Brareza.Diagnostics.UI.Controls.PerformanceGraph performanceGraph;
 		private System.Windows.Forms.OpenFileDialog openReportResults;
-		private System.Drawing.Size AutoScaleBaseSize;
-		private System.Drawing.Size ClientSize;
-		private System.Drawing.Font Font;
 		#endregion
 	}
 }
