@@ -1,0 +1,301 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+using Brareza.Diagnostics.SourceGrid;
+using Brareza.Diagnostics.UI.Controls;
+using Brareza.Profiling;
+using Brareza.Profiling.CodeProfiling;
+using Brareza.Profiling.SQLProfiling;
+using Brareza.Profiling.Framework;
+using Brareza.Profiling.Framework.Modules;
+using Brareza.Profiling.UI.Forms;
+
+namespace Brareza.Tests
+{
+	/// <summary>
+	/// The main window's jobs, through its own handlers, over the embedded Firebird stores and the
+	/// stand-in profiled process.
+	/// </summary>
+	public class ProfilerMainFormTests : ProfilerAppTest
+	{
+		private readonly MainForm form;
+		private readonly System.Windows.Forms.Timer dialogAnswerer = new System.Windows.Forms.Timer();
+
+		public ProfilerMainFormTests()
+		{
+			ProfilerApplication application = ProfilerApplication.CurrentApplication;
+			application.CommandLine = new ProfilerCommandLineOptions(new string[0]);
+			application.RegisterRuntimeModule(UIModule.ModuleName, new UIModule());
+			application.RegisterRuntimeModule(ReportsModule.ModuleName, new ReportsModule());
+			application.RegisterRuntimeModule(ReflectorModule.ModuleName, new ReflectorModule());
+			Module.Initialize();
+			application.ReportsModule.Initialize();
+			// Drop flags a test before may have left.
+			bool ignored = application.StartFlag | application.StopFlag | application.ShutdownFlag;
+
+			form = new MainForm();
+			// The setup wizard is shown once per window; it is not what these tests are about.
+			Set("configurationWizardShown", true);
+			form.Show();
+
+			// Confirmations and the About box are answered as a user would: OK (or Yes).
+			dialogAnswerer.Interval = 200;
+			dialogAnswerer.Tick += delegate
+			{
+				foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+				{
+					if (open == form || !open.Modal)
+						continue;
+					foreach (Button button in open.Controls.OfType<Button>())
+					{
+						string text = button.Text.Replace("&", string.Empty);
+						if (text == "OK" || text == "Yes")
+						{
+							button.PerformClick();
+							return;
+						}
+					}
+				}
+			};
+			dialogAnswerer.Start();
+			Pump(() => form.IsHandleCreated, 5000);
+		}
+
+		public override void Dispose()
+		{
+			dialogAnswerer.Dispose();
+			if (!form.IsDisposed)
+				form.Dispose();
+			ProfilerApplication.CurrentApplication.RegisterRuntimeModule(UIModule.ModuleName, null);
+			Module.EndProfiling(false);
+			base.Dispose();
+		}
+
+		private T Get<T>(string name)
+		{
+			return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+		}
+
+		private void Set(string name, object value)
+		{
+			typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, value);
+		}
+
+		private object Call(string name, params object[] args)
+		{
+			MethodInfo method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+				.First(m => m.Name == name && m.GetParameters().Length == args.Length);
+			return method.Invoke(form, args);
+		}
+
+		/// <summary>
+		/// A click on a menu item, toolbar button or check box of the form: its handler by name.
+		/// </summary>
+		private void Click(string handler)
+		{
+			Call(handler, form, EventArgs.Empty);
+			Application.DoEvents();
+		}
+
+		private static bool Pump(Func<bool> done, int milliseconds)
+		{
+			DateTime until = DateTime.Now.AddMilliseconds(milliseconds);
+			while (!done() && DateTime.Now < until)
+			{
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+			return done();
+		}
+
+		/// <summary>
+		/// One tick of the 500 ms refresh timer, as the timer raises it.
+		/// </summary>
+		private void Tick()
+		{
+			Click("refreshTimer_Tick");
+		}
+
+		/// <summary>
+		/// The grid's data rows once the refresh timer shows the given count; filtering transforms
+		/// index the stores on a thread of their own, so the count may take a while.
+		/// </summary>
+		private void AssertRows(string grid, int expected)
+		{
+			WindowGrid target = Get<WindowGrid>(grid);
+			Pump(() => { Tick(); return target.RowsCount - 1 == expected; }, 10000);
+			Assert.Equal(expected, target.RowsCount - 1);
+		}
+
+		private void Select(string grid, int row)
+		{
+			Get<WindowGrid>(grid).Selection.Focus(new Position(row + 1, 0));
+			Application.DoEvents();
+		}
+
+		/// <summary>
+		/// Profiling through the menu while the stand-in process sends its events, then Stop.
+		/// </summary>
+		private void Profile(params string[] events)
+		{
+			Click("startBothItem_Click");
+			Assert.True(CodeProfilerService.ProfilerEnabledCode && SqlProfilerService.ProfilerEnabledSql);
+			Profiled(events);
+			Click("endItem_Click");
+			Assert.False(CodeProfilerService.ProfilerEnabledCode || SqlProfilerService.ProfilerEnabledSql);
+		}
+
+		/// <summary>
+		/// A find from the focused row, which must end on the given grid row.
+		/// </summary>
+		private void Find(string handler, int row)
+		{
+			Click(handler);
+			WindowGrid grid = Get<WindowGrid>("gridSql");
+			Assert.True(Pump(() => !Get<bool>("asyncFindActive"), 10000));
+			Application.DoEvents();
+			Assert.Equal(row, grid.Selection.FocusPosition.Row);
+		}
+
+		[Fact]
+		public void ImportedRowsFillTheGridsAndTheSelectionFillsThePanes()
+		{
+			// A zero-impact buffer, imported as File > Import does.
+			string codeBuffer = CodeProfilerService.PublishedService.EnableZeroImpact();
+			string sqlBuffer = SqlProfilerService.PublishedService.EnableZeroImpact();
+			Module.BeginProfiling(true, true, false);
+			Profiled("code:3:Web:Page:Render", "sql:10::SELECT name FROM items");
+			Module.EndProfiling(true);
+			CodeProfilerService.PublishedService.DisableZeroImpact();
+			SqlProfilerService.PublishedService.DisableZeroImpact();
+			AssertRows("gridSql", 0);
+			Module.ImportBuffer(codeBuffer, null, false);
+			Module.ImportBuffer(sqlBuffer, null, false);
+
+			AssertRows("gridSql", 1);
+			AssertRows("gridCode", 1);
+			Assert.Equal("1/1/0", Get<StatusBarPanel>("countPanel").Text);
+
+			Select("gridSql", 0);
+			Assert.Equal("SELECT name FROM items", Get<RichTextBoxEx>("sqlText").Text.Trim());
+			Assert.NotEqual("No stack trace available.", Get<RichTextBoxEx>("traceText").Text);
+
+			Get<TabControl>("gridTabs").SelectedTab = Get<TabPage>("tabCode");
+			Select("gridCode", 0);
+			TreeView tree = Get<TreeView>("codeBlockTree");
+			Assert.True(Pump(() => tree.Nodes.Count == 1, 10000));
+			Assert.StartsWith("Web\\Page : ", tree.Nodes[0].Text);
+		}
+
+		[Fact]
+		public void StartStopAndClearWorkFromTheMenus()
+		{
+			Profile("code:3:Web:Page:Render", "sql:10::SELECT 1", "sql:20:Deadlock victim:UPDATE t SET a = 1");
+			AssertRows("gridSql", 2);
+			AssertRows("gridCode", 1);
+			Assert.Equal("Ready.", Get<StatusBarPanel>("statusPanel").Text);
+
+			// Each clear asks first; the answer here is OK.
+			Click("clearSqlItem_Click");
+			AssertRows("gridSql", 0);
+			AssertRows("gridCode", 1);
+			Click("clearCodeItem_Click");
+			AssertRows("gridCode", 0);
+		}
+
+		[Fact]
+		public void FindMovesToMatchesAndSmartFiltersChangeTheRows()
+		{
+			Profile("code:3:Web:Page:Render", "sql:1::SELECT a", "sql:2::UPDATE b", "sql:3:Timeout:SELECT c", "sql:4::UPDATE d");
+			AssertRows("gridSql", 4);
+			WindowGrid grid = Get<WindowGrid>("gridSql");
+			TextBox findText = Get<TextBox>("findText");
+
+			Select("gridSql", 0);
+			findText.Text = "update";
+			Find("findNext_Click", 2);
+			Find("findNext_Click", 4);
+
+			// Inverted: the next row that does not match.
+			findText.Text = "-UPDATE";
+			Find("findPrevious_Click", 3);
+
+			// A regular expression; matching ignores case until Match case is ticked.
+			Get<CheckBox>("regexCheck").Checked = true;
+			findText.Text = "^select [ac]$";
+			Find("findPrevious_Click", 1);
+			Get<CheckBox>("caseCheck").Checked = true;
+			Assert.False(Get<Regex>("findRegexCompiled").IsMatch("SELECT a"));
+
+			// The smart filter "Show Errors" leaves the failed statement only, and the status bar
+			// counts follow.
+			Call("SqlSmartFilterClickHandler", new MenuItem("Show Errors"), EventArgs.Empty);
+			AssertRows("gridSql", 1);
+			AssertRows("gridCode", 1);
+			Assert.Equal("1/1/0", Get<StatusBarPanel>("countPanel").Text);
+			Call("SqlSmartFilterClickHandler", new MenuItem("Clear Smart SQL Filters"), EventArgs.Empty);
+			AssertRows("gridSql", 4);
+		}
+
+		[Fact]
+		public void ProjectsKeepTheirFiltersAndTheGraphAndConsoleToggle()
+		{
+			Project project = Module.ActiveProject;
+			string path = System.IO.Path.Combine(Folder, "filters.apr");
+			project.Path = path;
+			project.SqlTraceSubstringFilter = "items";
+			project.SqlTraceDurationFilter = 2.5;
+			Click("saveProjectItem_Click");
+
+			// New asks to save the changes first; the answer here is Yes.
+			Click("newProjectItem_Click");
+			Assert.NotSame(project, Module.ActiveProject);
+			Assert.True((bool)Call("OpenProject", path));
+			Assert.Equal("items", Module.ActiveProject.SqlTraceSubstringFilter);
+			Assert.Equal(2.5, Module.ActiveProject.SqlTraceDurationFilter);
+			Assert.Equal("Brareza Profiler - " + path, form.Text);
+
+			Panel graph = Get<Panel>("graphPanel");
+			Click("realTimeItem_Click");
+			Assert.False(graph.Visible);
+			Click("realTimeItem_Click");
+			Assert.True(graph.Visible);
+
+			MenuItem consoleItem = Get<MenuItem>("consoleItem");
+			Click("consoleItem_Click");
+			Assert.True(consoleItem.Checked);
+			Assert.True(ProfilerApplication.CurrentApplication.UIModule.DebugConsole.Visible);
+			Click("consoleItem_Click");
+			Assert.False(consoleItem.Checked);
+			ProfilerApplication.CurrentApplication.UIModule.DebugConsole.Close();
+
+			// Help > About is a modal box; the answerer closes it.
+			Click("aboutItem_Click");
+		}
+
+		[Fact]
+		public void RemoteStartStopAndShutdownAreActedOnByTheTimer()
+		{
+			ProfilerApplication application = ProfilerApplication.CurrentApplication;
+
+			application.RequestStart();
+			Tick();
+			Assert.True(CodeProfilerService.ProfilerEnabledCode && SqlProfilerService.ProfilerEnabledSql);
+			Assert.Equal("Profiling...", Get<StatusBarPanel>("statusPanel").Text);
+
+			application.RequestStop();
+			Tick();
+			Assert.False(CodeProfilerService.ProfilerEnabledCode || SqlProfilerService.ProfilerEnabledSql);
+			Assert.Equal("Ready.", Get<StatusBarPanel>("statusPanel").Text);
+
+			application.RequestShutdown();
+			Tick();
+			Assert.True(Pump(() => form.IsDisposed || !form.Visible, 5000));
+		}
+	}
+}
