@@ -38,6 +38,10 @@ namespace Brareza.Profiling.UI.Forms
 
 			SubscribeFilterEvents(uiModule, true);
 
+			// The detail panes of the selected tab; the message inspector's tree would otherwise
+			// cover the SQL text.
+			gridTabs_SelectedIndexChanged(gridTabs, EventArgs.Empty);
+
 			checkForUpdatesItem.Checked = RegistrySettings.CheckForUpdates;
 			UpdateDisplay();
 
