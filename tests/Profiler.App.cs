@@ -9,8 +9,10 @@ using Xunit;
 using Brareza.Profiling;
 using Brareza.Profiling.CodeProfiling;
 using Brareza.Profiling.SQLProfiling;
+using Brareza.Profiling.GCProfiling;
 using Brareza.Profiling.Framework;
 using Brareza.Profiling.Framework.Modules;
+using Brareza.Diagnostics.AutoUpdate;
 
 namespace Brareza.Tests
 {
@@ -31,14 +33,23 @@ namespace Brareza.Tests
 	[Collection("Profiler application")]
 	public abstract class ProfilerAppTest : IDisposable
 	{
-		protected static readonly string RegistryFolder = Path.Combine(Path.GetTempPath(), "brareza-profiler-registry");
+		protected static readonly string RegistryFolder;
 		protected readonly string Folder = Path.Combine(Path.GetTempPath(), "brareza-profiler-" + Guid.NewGuid().ToString("N"));
 		private readonly string previousFolder = Environment.CurrentDirectory;
 		protected ProfilerModule Module;
 
+		/// <summary>
+		/// Mono fixes the machine registry's folder at its first use in the process: a folder that
+		/// other tests chose stays, and the other processes get the same.
+		/// </summary>
 		static ProfilerAppTest()
 		{
-			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryFolder);
+			RegistryFolder = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+			if (RegistryFolder == null)
+			{
+				RegistryFolder = Path.Combine(Path.GetTempPath(), "brareza-profiler-registry");
+				Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryFolder);
+			}
 		}
 
 		protected ProfilerAppTest()
@@ -56,6 +67,7 @@ namespace Brareza.Tests
 				Module.EndProfiling(false);
 				CodeProfilerService.PublishedService.Dispose();
 				SqlProfilerService.PublishedService.Dispose();
+				GCProfilerService.PublishedService.Dispose();
 			}
 			Environment.CurrentDirectory = previousFolder;
 			try { Directory.Delete(Folder, true); } catch {}
@@ -179,11 +191,11 @@ public class RemoteClient
 			Module.NotifySqlFiltersChanged();
 
 			// Profiling off: the process sends nothing.
-			Assert.Equal("code 0 sql 0", Profiled("code:3:Web:Page:Render", "sql:10::SELECT 1"));
+			Assert.Equal("code 0 sql 0 gc 0", Profiled("code:3:Web:Page:Render", "sql:10::SELECT 1"));
 
-			Module.BeginProfiling(true, true, false);
-			Assert.Equal("code 2 sql 3", Profiled("code:3:Web:Page:Render", "code:2:Noise:Timer:Tick",
-				"sql:10::SELECT 1", "sql:1::SELECT 2", "sql:20:Deadlock victim:UPDATE t SET a = 1"));
+			Module.BeginProfiling(true, true, true);
+			Assert.Equal("code 2 sql 3 gc 1", Profiled("code:3:Web:Page:Render", "code:2:Noise:Timer:Tick",
+				"sql:10::SELECT 1", "sql:1::SELECT 2", "sql:20:Deadlock victim:UPDATE t SET a = 1", "gc:Orders:Shop:Billing"));
 			Module.EndProfiling(true);
 
 			Assert.Equal(1, Module.CodeStore.Count);
@@ -194,7 +206,7 @@ public class RemoteClient
 			CodeProfilerService.PublishedService.DiscardData = true;
 			SqlProfilerService.PublishedService.DiscardData = true;
 			Module.BeginProfiling(true, true, false);
-			Assert.Equal("code 1 sql 1", Profiled("code:3:Web:Page:Render", "sql:10::SELECT 1"));
+			Assert.Equal("code 1 sql 1 gc 0", Profiled("code:3:Web:Page:Render", "sql:10::SELECT 1"));
 			Module.EndProfiling(true);
 			Assert.Equal(1, Module.CodeStore.Count);
 			Assert.Equal(2, Module.SqlStore.Count);
@@ -217,7 +229,7 @@ public class RemoteClient
 			Assert.Equal(ServiceBufferState.ZeroImpact, CodeProfilerService.PublishedService.BufferState);
 
 			Module.BeginProfiling(true, true, false);
-			Assert.Equal("code 2 sql 1", Profiled("code:3:Web:Page:Render", "code:4:Web:Page:Load", "sql:10::SELECT 1"));
+			Assert.Equal("code 2 sql 1 gc 0", Profiled("code:3:Web:Page:Render", "code:4:Web:Page:Load", "sql:10::SELECT 1"));
 			Module.EndProfiling(true);
 			CodeProfilerService.PublishedService.DisableZeroImpact();
 			SqlProfilerService.PublishedService.DisableZeroImpact();
@@ -311,6 +323,54 @@ public class RemoteClient
 			// A project that fails to load leaves the active one.
 			Assert.False(Module.LoadProject(Path.Combine(Folder, "Missing.apr")));
 			Assert.Same(project, Module.ActiveProject);
+		}
+	}
+
+	public class ProfilerAppAutoUpdateTests : ProfilerAppTest
+	{
+		[Fact]
+		public void AnAutomatedCheckInstallsTheFirstUpdate()
+		{
+			// The installer the stand-in update service offers: it leaves a mark.
+			string mark = Path.Combine(Folder, "installed.txt");
+			string product = IntPtr.Size == 8 ? "Diagnostics64" : "Diagnostics";
+			string files = Path.Combine(Folder, "updates");
+			Directory.CreateDirectory(files);
+			CompilerParameters parameters = new CompilerParameters(new string[] { "System.dll" });
+			parameters.GenerateExecutable = true;
+			parameters.OutputAssembly = Path.Combine(files, product + "-99.0.exe");
+			Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
+				"public class Installer { public static void Main() { System.IO.File.WriteAllText(@\"" + mark + "\", \"ok\"); } }").Errors);
+
+			string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "update_server.py");
+			Process server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" \"" + files + "\" 7938") { UseShellExecute = false });
+			string installer = Path.Combine(Path.GetTempPath(), product + "-99.0.exe");
+			try
+			{
+				Environment.SetEnvironmentVariable(UpdateService.UrlVariable, "http://127.0.0.1:7938");
+				AutoUpdateModule module = new AutoUpdateModule();
+				DateTime until = DateTime.Now.AddSeconds(20);
+				bool restart = false;
+				while (!restart && DateTime.Now < until)
+				{
+					restart = module.CheckForUpdates(true, false);
+				}
+				Assert.True(restart);
+
+				until = DateTime.Now.AddSeconds(20);
+				while (!File.Exists(mark) && DateTime.Now < until)
+				{
+					Thread.Sleep(100);
+				}
+				Assert.True(File.Exists(mark));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable(UpdateService.UrlVariable, null);
+				server.Kill();
+				server.WaitForExit(5000);
+				File.Delete(installer);
+			}
 		}
 	}
 }
