@@ -230,7 +230,7 @@ namespace Brareza.Tests
 			findText.Text = "^select [ac]$";
 			Find("findPrevious_Click", 1);
 			Get<CheckBox>("caseCheck").Checked = true;
-			Assert.False(Get<Regex>("findRegexCompiled").IsMatch("SELECT a"));
+			Assert.DoesNotMatch(Get<Regex>("findRegexCompiled"), "SELECT a");
 
 			// The smart filter "Show Errors" leaves the failed statement only, and the status bar
 			// counts follow.
