@@ -186,10 +186,11 @@ namespace Brareza.Profiling.GCProfiling
 					throw new EndOfStreamException();
 			}
 
+			// The stores take a message's headers whole: none read is an empty set.
 			count = reader.ReadInt32();
+			data.headers = new Dictionary<string, string>();
 			if (count >= 0)
 			{
-				data.headers = new Dictionary<string, string>();
 				for (int i = 0; i < count; i++)
 				{
 					string key = reader.ReadString();
