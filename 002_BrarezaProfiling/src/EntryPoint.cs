@@ -748,7 +748,7 @@ namespace Brareza.Profiling
 					{
 						// Processes whose module cannot be read throw an exception. Each such
 						// process is skipped on its own, so one unreadable process does not end
-						// the scan. Matching is by executable path only.
+						// the scan. Matching is by executable path and program file name.
 						if (process.ProcessName != "System"
 							&& process.ProcessName != "Idle"
 							&& !process.HasExited
