@@ -2,6 +2,7 @@ using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Microsoft.CSharp;
 using Xunit;
@@ -65,6 +66,16 @@ namespace Brareza.Tests
 			return text;
 		}
 
+		private static int Finish(Process process)
+		{
+			if (!process.WaitForExit(60000))
+			{
+				process.Kill();
+				throw new TimeoutException("The process did not end.");
+			}
+			return process.ExitCode;
+		}
+
 		/// <summary>
 		/// Presses Enter on the window the process shows until it ends.
 		/// </summary>
@@ -86,6 +97,24 @@ namespace Brareza.Tests
 			Process profiled = Start(folder, "ProfiledProcess.exe", "-w 30 \"" + string.Join("\" \"", events) + "\"");
 			Finish(profiled, 0);
 			return Finish(profiler, 0);
+		}
+
+		/// <summary>
+		/// Starts a console trace with no end and waits until it profiles (past its single-instance
+		/// check: a remote command is a Profiler.exe process too); its output goes to the builder.
+		/// </summary>
+		private Process Instance(StringBuilder output)
+		{
+			Process instance = Profiler("-c -b -t Both");
+			instance.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+			instance.BeginOutputReadLine();
+			DateTime until = DateTime.Now.AddSeconds(30);
+			while (!output.ToString().Contains("Profiling enabled.") && DateTime.Now < until)
+			{
+				Thread.Sleep(100);
+			}
+			Assert.Contains("Profiling enabled.", output.ToString());
+			return instance;
 		}
 
 		private static long[] Stored(string folder)
@@ -174,10 +203,10 @@ namespace Brareza.Tests
 		[Fact]
 		public void RemoteCommandsReachTheRunningInstance()
 		{
-			Process instance = Profiler("-c -b -t Both");
+			StringBuilder output = new StringBuilder();
+			Process instance = Instance(output);
 			try
 			{
-				Thread.Sleep(4000);
 				Finish(Profiler("-c -b -i Stop"), 0);
 				Finish(Profiler("-c -b -i Start"), 0);
 				Process wait = Profiler("-c -b -i Wait");
@@ -185,10 +214,10 @@ namespace Brareza.Tests
 				Assert.False(wait.HasExited);
 				Finish(Profiler("-c -b -i Shutdown"), 0);
 				Assert.Contains("Last profiler exit code: 0", Finish(wait, 0));
-				string output = Finish(instance, 0);
-				Assert.Contains("Remote stop request.", output);
-				Assert.Contains("Remote start request.", output);
-				Assert.Contains("Remote shutdown request.", output);
+				Assert.Equal(0, Finish(instance));
+				Assert.Contains("Remote stop request.", output.ToString());
+				Assert.Contains("Remote start request.", output.ToString());
+				Assert.Contains("Remote shutdown request.", output.ToString());
 			}
 			finally
 			{
@@ -199,13 +228,13 @@ namespace Brareza.Tests
 		[Fact]
 		public void ASecondInstanceExitsUnlessAllowed()
 		{
-			Process instance = Profiler("-c -b -t Both");
+			Process instance = Instance(new StringBuilder());
 			try
 			{
-				Thread.Sleep(4000);
 				Assert.Contains("Brareza Profiler is already running on this machine.", Finish(Profiler("-c -b -t Both"), 1));
 				Finish(Profiler("-c -b -w -t None"), 0);
-				Finish(Profiler("-c -b -i ShutdownWait"), 0);
+				Finish(Profiler("-c -b -i Shutdown"), 0);
+				Assert.Equal(0, Finish(instance));
 			}
 			finally
 			{
