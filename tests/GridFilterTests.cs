@@ -303,7 +303,15 @@ namespace Brareza.Tests
 						return;
 					}
 					if (watch.ElapsedMilliseconds > 10000)
+					{
+						// Bounded: a dialog that never showed as expected is cancelled.
 						timer.Stop();
+						foreach (Form form in Application.OpenForms)
+						{
+							if (form is T)
+								form.DialogResult = DialogResult.Cancel;
+						}
+					}
 				};
 				timer.Start();
 				show();
