@@ -16,8 +16,8 @@ namespace Brareza.Tests
 {
 	/// <summary>
 	/// The LogViewer's command-line jobs (help, feed source, viewer) and the rules they rest on.
-	/// Ports 7911-7919.
 	/// </summary>
+	[Collection( "LogViewer" )]
 	public class LogViewerTests
 	{
 		static readonly string ExePath = new Uri( typeof( EntryPoint ).Assembly.CodeBase ).LocalPath;
@@ -45,6 +45,7 @@ namespace Brareza.Tests
 		{
 			ProcessStartInfo info = new ProcessStartInfo( "mono", "\"" + ExePath + "\" " + arguments );
 			info.UseShellExecute = false;
+			info.WorkingDirectory = LogViewerSupport.Root;
 			return Process.Start( info );
 		}
 
@@ -83,10 +84,12 @@ namespace Brareza.Tests
 			string log = Path.Combine( folder, "server.log" );
 			File.WriteAllText( log, LogViewerSupport.Event( "Dec 01 10:00:00", 1, "old", 1, "before connect" ) );
 
-			Process feedProcess = StartFeed( "-f -q -l 7911 -p secret -e \"" + folder + "\"" );
+			int port = LogViewerSupport.FreePort();
+			// The folder is given relative to the feed's working folder, as a user types it.
+			Process feedProcess = StartFeed( "-f -q -l " + port + " -p secret -e " + Path.GetFileName( folder ) );
 			try
 			{
-				using( LogFeed feed = Connect( 7911, "secret" ) )
+				using( LogFeed feed = Connect( port, "secret" ) )
 				{
 					Assert.True( feed.Encrypted );
 					Assert.True( feed.PasswordProtected );
@@ -114,8 +117,8 @@ namespace Brareza.Tests
 					}
 				}
 
-				Assert.Equal( "Invalid password.", Refusal( 7911, "wrong" ) );
-				Assert.Equal( "Feed is password protected.", Refusal( 7911, null ) );
+				Assert.Equal( "Invalid password.", Refusal( port, "wrong" ) );
+				Assert.Equal( "Feed is password protected.", Refusal( port, null ) );
 			}
 			finally
 			{
@@ -184,6 +187,14 @@ namespace Brareza.Tests
 			// A month after the current one can only be last year's.
 			int year = nextMonth == 1 ? DateTime.Now.Year : DateTime.Now.Year - 1;
 			Assert.Equal( new DateTime( year, nextMonth, 5, 8, 9, 10 ), data.Date );
+
+			// An apostrophe inside the source attribute breaks the XML: the batch is mended, and
+			// every event of it kept.
+			string batch = LogViewerSupport.Event( "Dec 01 10:00:00", 1, "O'Brien", 1, "one" ) +
+				LogViewerSupport.Event( "Dec 01 10:00:01", 1, "s", 2, "two" ) + LogViewerSupport.Event( "Dec 01 10:00:02", 1, "s", 3, "three" );
+			MemoryDataStoreLog store = Import( batch, PriorityFilter.All, 3 );
+			Assert.Equal( new[] { "one", "two", "three" }, store.RetrieveRange( 0, 10 ).Select( d => d.Description ).ToArray() );
+			Assert.Equal( "OBrien", store.Retrieve( 0 ).Source );
 		}
 
 		[Fact]
@@ -206,7 +217,7 @@ namespace Brareza.Tests
 			Assert.Empty( new UpdateService().GetUpdates( "Diagnostics", new Version( 1, 0 ) ) );
 			try
 			{
-				Environment.SetEnvironmentVariable( UpdateService.UrlVariable, "http://127.0.0.1:7919/" );
+				Environment.SetEnvironmentVariable( UpdateService.UrlVariable, "http://127.0.0.1:" + LogViewerSupport.FreePort() + "/" );
 				Assert.Empty( new UpdateService().GetUpdates( "Diagnostics", new Version( 1, 0 ) ) );
 			}
 			finally
@@ -226,18 +237,19 @@ namespace Brareza.Tests
 				File.WriteAllText( Path.Combine( folder, name ), name );
 			}
 			File.WriteAllText( Path.Combine( folder, "Diagnostics-1.2.0.0.txt" ), "Faster feed" );
+			int port = LogViewerSupport.FreePort();
 			string script = Path.Combine( Path.GetDirectoryName( ExePath ), "..", "..", "..", "stubs", "update_server.py" );
 
-			Process server = Process.Start( new ProcessStartInfo( "python3", "\"" + script + "\" \"" + folder + "\" 7918" ) { UseShellExecute = false } );
+			Process server = Process.Start( new ProcessStartInfo( "python3", "\"" + script + "\" \"" + folder + "\" " + port ) { UseShellExecute = false } );
 			try
 			{
-				Environment.SetEnvironmentVariable( UpdateService.UrlVariable, "http://127.0.0.1:7918" );
+				Environment.SetEnvironmentVariable( UpdateService.UrlVariable, "http://127.0.0.1:" + port );
 				UpdateDescriptor[] updates = null;
 				Assert.True( LogViewerSupport.WaitFor( () => ( updates = new UpdateService().GetUpdates( "Diagnostics", new Version( 1, 0, 0, 0 ) ) ).Length > 0 ) );
 				UpdateDescriptor update = Assert.Single( updates );
 				Assert.Equal( new Version( 1, 2, 0, 0 ), update.Version );
 				Assert.Equal( "Faster feed", update.Description );
-				Assert.Equal( "http://127.0.0.1:7918/files/Diagnostics-1.2.0.0.msi", update.Url );
+				Assert.Equal( "http://127.0.0.1:" + port + "/files/Diagnostics-1.2.0.0.msi", update.Url );
 			}
 			finally
 			{
