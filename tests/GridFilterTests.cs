@@ -10,6 +10,7 @@ using Brareza.Profiling.CodeProfiling.Filters;
 using Brareza.Profiling.Framework;
 using Brareza.Profiling.SQLProfiling.Filters;
 using Brareza.Profiling.Framework.GridFilters;
+using Brareza.Profiling.Framework.Modules;
 using Brareza.Profiling.GCProfiling;
 using Brareza.Profiling.SQLProfiling;
 using Brareza.Profiling.UI.Forms;
@@ -521,6 +522,100 @@ namespace Brareza.Tests
 				Profiling.SQLProfiling.PerformanceCounterDefinition counter = SqlProfilerService.PublishedService.PerformanceCounters[0];
 				Assert.Equal("Slow", counter.Name);
 				Assert.Equal("$Duration > 100", counter.Filter);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Job: a filter created in the Smart Grid Filters window (New), edited through its option link
+	/// and switched off and on in its list, changes the rows the SQL transform of the user interface
+	/// shows over the Firebird store.
+	/// </summary>
+	public class GridFiltersFormTests : ProfilerAppTest
+	{
+		private static bool Pump(Func<bool> done)
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			while (!done() && watch.ElapsedMilliseconds < 10000)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(20);
+			}
+			return done();
+		}
+
+		[Fact]
+		public void NewFilterEditedByItsLinkAndSwitchedFiltersTheGrid()
+		{
+			Module.Initialize();
+			Guid web = Guid.NewGuid(), svc = Guid.NewGuid();
+			Module.SqlStore.Insert(new object[] {
+				new CombinedSqlProfilingEvent(web, "SELECT 1", "SELECT 1", 30, "at A", GridFilterStores.T0, "web", 1, null, 10, "", null, "Main"),
+				new CombinedSqlProfilingEvent(svc, "SELECT 2", "SELECT 2", 30, "at B", GridFilterStores.T0, "svc", 2, null, 10, "", null, "Main") });
+
+			// The user interface's transforms over the module's stores, as the main window's
+			// registration makes them.
+			UIModule ui = new UIModule();
+			typeof(UIModule).GetField("interfaceActive", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ui, true);
+			ui.NotifySqlDataStoreChanged(Module.SqlStore);
+			ui.NotifyCodeDataStoreChanged(Module.CodeStore);
+			ui.NotifyGCDataStoreChanged(Module.GCStore);
+			ProfilerApplication.CurrentApplication.RegisterRuntimeModule(UIModule.ModuleName, ui);
+			Func<ProfilerData, Guid> id = delegate(ProfilerData d) { return ((CombinedSqlProfilingEvent)d).OperationID; };
+			try
+			{
+				using (GridFiltersForm form = new GridFiltersForm())
+				{
+					form.Show();
+					Assert.True(ProfilerBuffers.Shows(ui.SqlTransform, id, web, svc));
+
+					FilterDialogs.Drive<NewGridFilterForm>(() => FilterDialogs.Find<Button>(form, "newButton").PerformClick(), delegate(NewGridFilterForm dialog)
+					{
+						ListBox kinds = FilterDialogs.Find<ListBox>(dialog, "kindList");
+						foreach (object kind in kinds.Items)
+						{
+							if (kind.ToString() == "Sql: Process")
+								kinds.SelectedItem = kind;
+						}
+						FilterDialogs.Find<Button>(dialog, "okButton").PerformClick();
+					});
+					CheckedListBox list = FilterDialogs.Find<CheckedListBox>(form, "filterList");
+					Assert.True(Pump(() => list.Items.Count == 1));
+					SqlProcessGridFilter filter = null;
+					foreach (GridFilter added in (GridFilterCollection)typeof(Profiling.SQLProfiling.BasicDataStoreTransform).GetProperty("GridFilters", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ui.SqlTransform, null))
+						filter = (SqlProcessGridFilter)added;
+
+					// A click on the Process link of the description.
+					Brareza.Diagnostics.UI.Controls.RichTextBoxEx text = FilterDialogs.Find<Brareza.Diagnostics.UI.Controls.RichTextBoxEx>(form, "filterText");
+					System.Drawing.Point at = text.GetPositionFromCharIndex(text.Text.LastIndexOf("(any)") + 1);
+					FilterDialogs.Drive<GridFilterOptionForm>(delegate
+					{
+						typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(text, new object[] { new MouseEventArgs(MouseButtons.Left, 1, at.X + 2, at.Y + 3, 0) });
+						Pump(() => filter.Process != null);
+					}, delegate(GridFilterOptionForm dialog)
+					{
+						FilterDialogs.Find<TextBox>(dialog, "optionText").Text = "svc";
+						FilterDialogs.Find<Button>(dialog, "closeButton").PerformClick();
+					});
+					Assert.Equal("svc", filter.Process);
+					Assert.True(Pump(() => list.Items[0].ToString().Contains("'svc'")));
+					Assert.True(ProfilerBuffers.Shows(ui.SqlTransform, id, svc));
+
+					list.SetItemChecked(0, false);
+					Assert.False(filter.Enabled);
+					Assert.True(ProfilerBuffers.Shows(ui.SqlTransform, id, web, svc));
+					list.SetItemChecked(0, true);
+					Assert.True(ProfilerBuffers.Shows(ui.SqlTransform, id, svc));
+
+					list.SelectedIndex = 0;
+					FilterDialogs.Find<Button>(form, "deleteButton").PerformClick();
+					Assert.True(Pump(() => list.Items.Count == 0));
+					Assert.True(ProfilerBuffers.Shows(ui.SqlTransform, id, web, svc));
+				}
+			}
+			finally
+			{
+				ProfilerApplication.CurrentApplication.RegisterRuntimeModule(UIModule.ModuleName, null);
 			}
 		}
 	}
