@@ -362,7 +362,7 @@ namespace Brareza.Tests
 			{
 				owner.Show();
 				GridFilterCollection filters = GridFiltersOf(transform);
-				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids));
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids), "step 1");
 
 				SqlProcessGridFilter process = new SqlProcessGridFilter();
 				filters.Add(process);
@@ -372,17 +372,17 @@ namespace Brareza.Tests
 					FilterDialogs.Find<Button>(dialog, "closeButton").PerformClick();
 				});
 				Assert.Equal("svc", process.Process);
-				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[2], ids[3]));
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[2], ids[3]), "step 2");
 
 				FilterDialogs.Drive<GridFilterOptionForm>(() => GridFilterOptionForm.EditFilterOption(owner, process, Option(process, "ThreadID")), delegate(GridFilterOptionForm dialog)
 				{
 					FilterDialogs.Find<NumericUpDown>(dialog, "optionNumeric").Value = 3;
 					FilterDialogs.Find<Button>(dialog, "closeButton").PerformClick();
 				});
-				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[3]));
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[3]), "step 3");
 
 				process.Enabled = false;
-				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids));
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids), "step 4");
 
 				SqlAdvancedGridFilter advanced = new SqlAdvancedGridFilter();
 				filters.Add(advanced);
@@ -392,11 +392,11 @@ namespace Brareza.Tests
 					FilterDialogs.Find<Button>(dialog, "okButton").PerformClick();
 				});
 				Assert.Equal("Trace.Duration >= 100", advanced.WhereClause);
-				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[1], ids[3]));
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[1], ids[3]), "step 5");
 
 				// Both enabled filters apply together; Cancel leaves the clause as it was.
 				process.Enabled = true;
-				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[3]));
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids[3]), "step 6");
 				FilterDialogs.Drive<GridFilterAdvancedForm>(() => GridFilterAdvancedForm.EditAdvancedFilter(owner, advanced), delegate(GridFilterAdvancedForm dialog)
 				{
 					FilterDialogs.Find<TextBox>(dialog, "clauseText").Text = "Trace.Duration < 0";
@@ -406,19 +406,19 @@ namespace Brareza.Tests
 
 				filters.Remove(process);
 				filters.Remove(advanced);
-				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids));
+				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids), "step 7");
 			}
 
 			Func<Profiling.ProfilerData, Guid> codeId = delegate(Profiling.ProfilerData d) { return ((CombinedCodeProfilingEvent)d).EventID; };
 			using (TopLevelDataStoreTransform transform = new TopLevelDataStoreTransform(stores.Code))
 			{
-				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeA, GridFilterStores.CodeC));
+				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeA, GridFilterStores.CodeC), "step 8");
 				CodeCategoryGridFilter category = new CodeCategoryGridFilter();
 				category.Category = "Data";
 				GridFiltersOf(transform).Add(category);
-				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeC));
+				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeC), "step 9");
 				category.Enabled = false;
-				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeA, GridFilterStores.CodeC));
+				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeA, GridFilterStores.CodeC), "step 10");
 			}
 		}
 	}
