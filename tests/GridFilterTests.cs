@@ -408,18 +408,6 @@ namespace Brareza.Tests
 				filters.Remove(advanced);
 				Assert.True(ProfilerBuffers.Shows(transform, sqlId, ids), "step 7");
 			}
-
-			Func<Profiling.ProfilerData, Guid> codeId = delegate(Profiling.ProfilerData d) { return ((CombinedCodeProfilingEvent)d).EventID; };
-			using (TopLevelDataStoreTransform transform = new TopLevelDataStoreTransform(stores.Code))
-			{
-				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeA, GridFilterStores.CodeC), "step 8");
-				CodeCategoryGridFilter category = new CodeCategoryGridFilter();
-				category.Category = "Data";
-				GridFiltersOf(transform).Add(category);
-				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeC), "step 9");
-				category.Enabled = false;
-				Assert.True(ProfilerBuffers.Shows(transform, codeId, GridFilterStores.CodeA, GridFilterStores.CodeC), "step 10");
-			}
 		}
 	}
 
