@@ -161,8 +161,6 @@ namespace Brareza.Profiling.Framework
                 using ( RegistryKey key = root.CreateSubKey ( RegistrySettings.RegistryPath ) )
                 {
                     key.SetValue ( path, value );
-                    // Other processes read it at once (the Wait command reads LastExitCode).
-                    key.Flush ( );
                 }
 
 				// Global writes are repeated under Wow6432Node so that both paths hold the same
