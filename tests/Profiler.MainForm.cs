@@ -270,9 +270,10 @@ namespace Brareza.Tests
 			Click("consoleItem_Click");
 			Assert.True(consoleItem.Checked);
 			Assert.True(ProfilerApplication.CurrentApplication.UIModule.DebugConsole.Visible);
+			// Hidden, the console stays on its own thread, still showing the trace.
 			Click("consoleItem_Click");
 			Assert.False(consoleItem.Checked);
-			ProfilerApplication.CurrentApplication.UIModule.DebugConsole.Close();
+			Assert.False(ProfilerApplication.CurrentApplication.UIModule.DebugConsole.Visible);
 
 			// Help > About is a modal box; the answerer closes it.
 			Click("aboutItem_Click");
