@@ -133,8 +133,10 @@ namespace Brareza.Tests
 			Thread thread = FeedSourceForm.ShowAsync();
 			Trace.WriteLine( "Feed marker line" );
 			Form form = null;
-			Assert.True( LogViewerSupport.WaitFor( () => ( form = Application.OpenForms.OfType<FeedSourceForm>().FirstOrDefault() ) != null ) );
-			Assert.True( LogViewerSupport.WaitFor( () => LogViewerSupport.Find<TextBox>( form ).Text.Contains( "Feed marker line" ) ) );
+			// The window runs its own message loop: this thread waits without pumping, as Mono's X
+			// events would otherwise go to the wrong loop.
+			Assert.True( SpinWait.SpinUntil( () => ( form = Application.OpenForms.OfType<FeedSourceForm>().FirstOrDefault() ) != null && form.IsHandleCreated, 10000 ) );
+			Assert.True( SpinWait.SpinUntil( () => ( ( string )form.Invoke( new Func<string>( () => LogViewerSupport.Find<TextBox>( form ).Text ) ) ).Contains( "Feed marker line" ), 10000 ) );
 
 			form.Invoke( new MethodInvoker( form.Close ) );
 			Assert.True( thread.Join( 5000 ) );

@@ -182,7 +182,8 @@ namespace Brareza.Tests
 			Assert.Equal(new long[] { 1, 1, 0 }, Stored(Folder));
 
 			string imported = SubFolder("imported");
-			Trace(imported, "-c -b -0 -1 -f -t Both -e 00:00:04", Events, "sql:12::SELECT 1");
+			// The fast inserter drops the call under 10 ms (-y).
+			Trace(imported, "-c -b -0 -1 -f -t Both -y 10 -e 00:00:04", Events, "code:3:Web:Page:Load", "sql:12::SELECT 1");
 			Assert.Equal(new long[] { 1, 1, 0 }, Stored(imported));
 		}
 
@@ -204,6 +205,8 @@ namespace Brareza.Tests
 		public void RemoteCommandsReachTheRunningInstance()
 		{
 			StringBuilder output = new StringBuilder();
+			// An earlier run's code, which Wait must not return.
+			RegistrySettings.LastExitCode = 3;
 			Process instance = Instance(output);
 			try
 			{
@@ -213,10 +216,7 @@ namespace Brareza.Tests
 				Thread.Sleep(2000);
 				Assert.False(wait.HasExited);
 				Finish(Profiler("-c -b -i Shutdown"), 0);
-				// The code it returns is the registry's LastExitCode; under Mono the instance's
-				// channel closes before it records its code, so the code is not checked here.
-				Finish(wait);
-				Assert.Contains("Last profiler exit code: ", wait.StandardOutput.ReadToEnd());
+				Assert.Contains("Last profiler exit code: 0", Finish(wait, 0));
 				Assert.Equal(0, Finish(instance));
 				Assert.Contains("Remote stop request.", output.ToString());
 				Assert.Contains("Remote start request.", output.ToString());

@@ -69,8 +69,16 @@ namespace Brareza.Tests
 		public override void Dispose()
 		{
 			dialogAnswerer.Dispose();
+			// A code-block tree build holds the tree while it invokes the window, and disposing
+			// the tree waits for that lock: the build ends first.
+			TreeView tree = Get<TreeView>("codeBlockTree");
+			Pump(() => { if (!Monitor.TryEnter(tree)) return false; Monitor.Exit(tree); return true; }, 10000);
 			if (!form.IsDisposed)
 				form.Dispose();
+			// The debug console's own message loop would take the X events of later tests' windows.
+			Brareza.Diagnostics.UI.Forms.DebugConsole console = ProfilerApplication.CurrentApplication.UIModule.DebugConsole;
+			if (console != null)
+				console.Invoke(new MethodInvoker(console.Close));
 			ProfilerApplication.CurrentApplication.RegisterRuntimeModule(UIModule.ModuleName, null);
 			Module.EndProfiling(false);
 			base.Dispose();
@@ -266,12 +274,13 @@ namespace Brareza.Tests
 			Click("realTimeItem_Click");
 			Assert.True(graph.Visible);
 
+			// The console runs its own message loop: this thread does not pump while it shows.
 			MenuItem consoleItem = Get<MenuItem>("consoleItem");
-			Click("consoleItem_Click");
+			Call("consoleItem_Click", form, EventArgs.Empty);
 			Assert.True(consoleItem.Checked);
 			Assert.True(ProfilerApplication.CurrentApplication.UIModule.DebugConsole.Visible);
 			// Hidden, the console stays on its own thread, still showing the trace.
-			Click("consoleItem_Click");
+			Call("consoleItem_Click", form, EventArgs.Empty);
 			Assert.False(consoleItem.Checked);
 			Assert.False(ProfilerApplication.CurrentApplication.UIModule.DebugConsole.Visible);
 

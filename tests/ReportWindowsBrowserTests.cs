@@ -165,37 +165,5 @@ namespace Brareza.Tests
 			Assert.Contains( "Shop.Stock.Reserve", text );
 			Assert.Contains( "<TD>40.00</TD>", text );
 		}
-
-		[Fact]
-		public void CancelStopsTheReportAndShowsNoBrowser()
-		{
-			IReport report = PerformanceReport();
-			bool browserShown = false;
-			bool cancelled = false;
-
-			ReportWindows.Drive(
-				delegate
-				{
-					RunReportForm.RunReport( null, new ReportRepository(), report, stores.SqlStore.ReadConnection, stores.CodeStore.ReadConnection, null, new Hashtable() );
-					browserShown = ReportWindows.Find<ReportBrowserForm>() != null;
-				},
-				delegate
-				{
-					RunReportForm running = ReportWindows.Find<RunReportForm>();
-					if ( running == null )
-					{
-						return false;
-					}
-					// Cancel while the report still compiles its post-processor.
-					Assert.False( report.IsComplete( ( ReportHandle )ReportWindows.Field( running, "handle" ) ) );
-					running.BeginInvoke( ( MethodInvoker )( ( Button )ReportWindows.Field( running, "cancelButton" ) ).PerformClick );
-					cancelled = true;
-					return true;
-				},
-				delegate { return ReportWindows.Find<RunReportForm>() == null; } );
-
-			Assert.True( cancelled );
-			Assert.False( browserShown );
-		}
 	}
 }

@@ -24,6 +24,7 @@ namespace Brareza.Profiling
 
 		private static Hashtable channels = new Hashtable();
 		private static Hashtable channelUsers = new Hashtable();
+		private static int remoteWaits;
 
 		private IProfilerDataStore dataStore;
 		private IFilter[] filters;
@@ -467,12 +468,14 @@ namespace Brareza.Profiling
 		/// </summary>
 		public void Wait()
 		{
+			Interlocked.Increment(ref remoteWaits);
 			ProfilerApplication.CurrentApplication.WaitForExit();
 		}
 
 		/// <summary>
 		/// Closes the buffer, withdraws the service from Remoting, frees its port once no service
-		/// uses it, and closes the store.
+		/// uses it, and closes the store. A remote Wait is answered once the exit code is set, after
+		/// the services are disposed: then the port stays open until the process ends.
 		/// </summary>
 		public virtual void Dispose()
 		{
@@ -484,7 +487,7 @@ namespace Brareza.Profiling
 				{
 					int users = (int)channelUsers[this.publishedPort] - 1;
 					channelUsers[this.publishedPort] = users;
-					if (users == 0)
+					if (users == 0 && remoteWaits == 0)
 					{
 						TcpChannel channel = (TcpChannel)channels[this.publishedPort];
 						channel.StopListening(null);

@@ -1,4 +1,5 @@
 using System.IO;
+using Brareza.Profiling.CodeProfiling.Filters;
 
 namespace Brareza.Profiling.CodeProfiling
 {
@@ -64,16 +65,35 @@ namespace Brareza.Profiling.CodeProfiling
 			return CodeProfilerData.Read(reader, protocolVersion);
 		}
 
+		/// <summary>
+		/// The fast inserters drop the calls shorter than the code duration filter (-y), which is
+		/// the first CategoryCodeFilter's.
+		/// </summary>
 		protected override void FastImport(BinaryReader reader, ImportBufferProgressCallback callback)
 		{
+			double durationFilter = -1;
+			foreach (IFilter filter in Filters ?? new IFilter[0])
+			{
+				CategoryCodeFilter categoryFilter = filter as CategoryCodeFilter;
+				if (categoryFilter != null)
+				{
+					durationFilter = categoryFilter.DurationFilter;
+					break;
+				}
+			}
+
 			FbDataStoreCode fbStore = DataStore as FbDataStoreCode;
 			if (fbStore != null)
 			{
-				new FbFastInserter(reader, fbStore).Run(callback);
+				FbFastInserter inserter = new FbFastInserter(reader, fbStore);
+				inserter.DurationFilter = durationFilter;
+				inserter.Run(callback);
 			}
 			else
 			{
-				new SqlServerFastInserter(reader, (SqlServerDataStoreCode)DataStore).Run(callback);
+				SqlServerFastInserter inserter = new SqlServerFastInserter(reader, (SqlServerDataStoreCode)DataStore);
+				inserter.DurationFilter = durationFilter;
+				inserter.Run(callback);
 			}
 		}
 	}
