@@ -1,87 +1,30 @@
 using System.Drawing;
 using System.Windows.Forms;
-using Brareza.Diagnostics.UI.Controls;
 using Brareza.Profiling.Framework;
 
 namespace Brareza.Profiling.UI.Controls.ConfigurationWizard
 {
 	/// <summary>
-	/// First page of the configuration wizard, and the choice of showing the wizard when the
-	/// Profiler starts (RegistrySettings.ShowWizardOnStartup, applied by the finish page).
+	/// First page of the configuration wizard (the import wizard's page with its own text), and the
+	/// choice of showing the wizard when the Profiler starts (RegistrySettings.ShowWizardOnStartup,
+	/// applied by the finish page).
 	/// </summary>
-	public class WelcomePage : WelcomeWizardBasePage
+	public class WelcomePage : ImportWizard.WelcomePage
 	{
-		private Label label1;
-		private Label label2;
-		private TextBox welcomeText;
 		private CheckBox startupCheck;
 
-		public WelcomePage()
+		public WelcomePage() : base("Brareza Profiler Configuration.",
+			"This wizard will help you choose the data Brareza Profiler collects, its filters " +
+				"and when profiling starts and stops.")
 		{
-			InitializeComponent();
-		}
-
-		private void InitializeComponent()
-		{
-			this.label1 = new Label();
-			this.welcomeText = new TextBox();
-			this.label2 = new Label();
 			this.startupCheck = new CheckBox();
-			this.SuspendLayout();
-			// 
-			// label1
-			// 
-			this.label1.Font = new Font("Tahoma", 8.25F, FontStyle.Bold);
-			this.label1.Location = new Point(184, 16);
-			this.label1.Name = "label1";
-			this.label1.Size = new Size(304, 23);
-			this.label1.TabIndex = 0;
-			this.label1.Text = "Brareza Profiler Configuration.";
-			this.label1.TextAlign = ContentAlignment.MiddleLeft;
-			// 
-			// welcomeText
-			// 
-			this.welcomeText.BackColor = SystemColors.Window;
-			this.welcomeText.BorderStyle = BorderStyle.None;
-			this.welcomeText.Location = new Point(184, 56);
-			this.welcomeText.Multiline = true;
-			this.welcomeText.Name = "welcomeText";
-			this.welcomeText.ReadOnly = true;
-			this.welcomeText.Size = new Size(304, 144);
-			this.welcomeText.TabIndex = 1;
-			this.welcomeText.TabStop = false;
-			this.welcomeText.Text = "This wizard will help you choose the data Brareza Profiler collects, its filters " +
-				"and when profiling starts and stops.";
-			// 
-			// label2
-			// 
-			this.label2.Location = new Point(184, 280);
-			this.label2.Name = "label2";
-			this.label2.Size = new Size(304, 23);
-			this.label2.TabIndex = 2;
-			this.label2.Text = "To continue, click Next.";
-			this.label2.TextAlign = ContentAlignment.BottomLeft;
-			// 
-			// startupCheck
-			// 
 			this.startupCheck.Location = new Point(184, 248);
 			this.startupCheck.Name = "startupCheck";
 			this.startupCheck.Size = new Size(304, 24);
 			this.startupCheck.TabIndex = 3;
 			this.startupCheck.Text = "Show this wizard when Brareza Profiler starts.";
-			// 
-			// WelcomePage
-			// 
 			this.Controls.Add(this.startupCheck);
-			this.Controls.Add(this.label1);
-			this.Controls.Add(this.welcomeText);
-			this.Controls.Add(this.label2);
-			this.Name = "WelcomePage";
-			this.Controls.SetChildIndex(this.label2, 0);
-			this.Controls.SetChildIndex(this.welcomeText, 0);
-			this.Controls.SetChildIndex(this.label1, 0);
 			this.Controls.SetChildIndex(this.startupCheck, 0);
-			this.ResumeLayout(false);
 		}
 
 		protected override void OnPageActive()

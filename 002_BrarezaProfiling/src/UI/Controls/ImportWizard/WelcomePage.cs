@@ -29,6 +29,15 @@ namespace Brareza.Profiling.UI.Controls.ImportWizard
 		}
 
 		/// <summary>
+		/// The same page with another wizard's title and text.
+		/// </summary>
+		protected WelcomePage(string title, string text) : this()
+		{
+			this.label1.Text = title;
+			this.welcomeText.Text = text;
+		}
+
+		/// <summary>
 		/// Clean up any resources being used.
 		/// </summary>
 		protected override void Dispose( bool disposing )
