@@ -136,28 +136,40 @@ namespace Brareza.Tests
 			this.stores = stores;
 		}
 
+		/// <summary>
+		/// Opens the custom query window as the menu does, types the query, runs it, then drives the
+		/// steps that follow.
+		/// </summary>
+		private void RunCustomQuery( string query, params Func<bool>[] then )
+		{
+			Func<bool> typeAndRun = delegate
+			{
+				CustomQueryForm form = ReportWindows.Find<CustomQueryForm>();
+				if ( form == null )
+				{
+					return false;
+				}
+				( ( TextBox )ReportWindows.Field( form, "queryText" ) ).Text = query;
+				form.BeginInvoke( ( MethodInvoker )( ( Button )ReportWindows.Field( form, "runButton" ) ).PerformClick );
+				return true;
+			};
+			Func<bool>[] steps = new Func<bool>[ then.Length + 1 ];
+			steps[ 0 ] = typeAndRun;
+			then.CopyTo( steps, 1 );
+			ReportWindows.Drive(
+				delegate
+				{
+					CustomQueryForm.CustomQuery( null, stores.SqlStore.ReadConnection, stores.CodeStore.ReadConnection, null );
+				}, steps );
+		}
+
 		[Fact]
 		public void CustomQueryShowsItsRowsInResultsForm()
 		{
 			DataTable shown = null;
 			string count = null;
 
-			ReportWindows.Drive(
-				delegate
-				{
-					CustomQueryForm.CustomQuery( null, stores.SqlStore.ReadConnection, stores.CodeStore.ReadConnection, null );
-				},
-				delegate
-				{
-					CustomQueryForm form = ReportWindows.Find<CustomQueryForm>();
-					if ( form == null )
-					{
-						return false;
-					}
-					( ( TextBox )ReportWindows.Field( form, "queryText" ) ).Text = "SELECT DatabaseName, ErrorCondition FROM Prf_SqlTrace ORDER BY StartTime";
-					form.BeginInvoke( ( MethodInvoker )( ( Button )ReportWindows.Field( form, "runButton" ) ).PerformClick );
-					return true;
-				},
+			RunCustomQuery( "SELECT DatabaseName, ErrorCondition FROM Prf_SqlTrace ORDER BY StartTime",
 				delegate
 				{
 					ResultsForm results = ReportWindows.Find<ResultsForm>();
@@ -192,22 +204,7 @@ namespace Brareza.Tests
 			string message = null;
 			bool resultsShown = false;
 
-			ReportWindows.Drive(
-				delegate
-				{
-					CustomQueryForm.CustomQuery( null, stores.SqlStore.ReadConnection, stores.CodeStore.ReadConnection, null );
-				},
-				delegate
-				{
-					CustomQueryForm form = ReportWindows.Find<CustomQueryForm>();
-					if ( form == null )
-					{
-						return false;
-					}
-					( ( TextBox )ReportWindows.Field( form, "queryText" ) ).Text = "SELECT NoSuchColumn FROM Prf_SqlTrace";
-					form.BeginInvoke( ( MethodInvoker )( ( Button )ReportWindows.Field( form, "runButton" ) ).PerformClick );
-					return true;
-				},
+			RunCustomQuery( "SELECT NoSuchColumn FROM Prf_SqlTrace",
 				delegate
 				{
 					resultsShown |= ReportWindows.Find<ResultsForm>() != null;
