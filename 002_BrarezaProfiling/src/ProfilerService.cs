@@ -144,7 +144,7 @@ namespace Brareza.Profiling
 			Interlocked.Increment(ref this.backlog);
 			try
 			{
-				ArrayList events = ReadAll(new BinaryReader(new MemoryStream(data, false)), ProtocolVersion);
+				ArrayList events = Read(new BinaryReader(new MemoryStream(data, false)), ProtocolVersion, int.MaxValue);
 				this.rateTracker.Notify(events.Count);
 
 				if (this.discardData)
@@ -170,11 +170,14 @@ namespace Brareza.Profiling
 			}
 		}
 
-		private ArrayList ReadAll(BinaryReader reader, int protocolVersion)
+		/// <summary>
+		/// Reads up to limit events, stopping at the end of the stream or at an item it can't read.
+		/// </summary>
+		private ArrayList Read(BinaryReader reader, int protocolVersion, int limit)
 		{
 			ArrayList events = new ArrayList();
 			Stream stream = reader.BaseStream;
-			while (stream.Position < stream.Length)
+			while (events.Count < limit && stream.Position < stream.Length)
 			{
 				ProfilerData item = ReadItem(reader, protocolVersion);
 				if (item == null)
@@ -351,16 +354,7 @@ namespace Brareza.Profiling
 			Stream stream = reader.BaseStream;
 			while (true)
 			{
-				ArrayList events = new ArrayList();
-				while (events.Count < 2000 && stream.Position < stream.Length)
-				{
-					ProfilerData item = ReadItem(reader, protocolVersion);
-					if (item == null)
-					{
-						break;
-					}
-					events.Add(item);
-				}
+				ArrayList events = Read(reader, protocolVersion, 2000);
 				if (events.Count == 0)
 				{
 					break;
