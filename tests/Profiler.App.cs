@@ -2,6 +2,7 @@ using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Microsoft.CSharp;
 using Xunit;
@@ -159,9 +160,13 @@ public class RemoteClient
 			Thread client = new Thread(() => exitCode = Run("RemoteClient.exe", string.Empty, out output));
 			client.Start();
 
-			Assert.True(Seen(() => application.StartFlag));
-			Assert.True(Seen(() => application.StopFlag));
-			Assert.True(Seen(() => application.ShutdownFlag));
+			// Each command reaches the code and the SQL service; all have landed once the client
+			// waits. Each flag is then seen once.
+			FieldInfo remoteWaits = typeof(ProfilerService).GetField("remoteWaits", BindingFlags.NonPublic | BindingFlags.Static);
+			Assert.True(Seen(() => (int)remoteWaits.GetValue(null) > 0));
+			Assert.True(application.StartFlag);
+			Assert.True(application.StopFlag);
+			Assert.True(application.ShutdownFlag);
 			Assert.False(application.StartFlag);
 			Assert.False(application.StopFlag);
 			Assert.False(application.ShutdownFlag);

@@ -463,7 +463,14 @@ namespace Brareza.Profiling
 		public void Wait()
 		{
 			Interlocked.Increment(ref remoteWaits);
-			ProfilerApplication.CurrentApplication.WaitForExit();
+			try
+			{
+				ProfilerApplication.CurrentApplication.WaitForExit();
+			}
+			finally
+			{
+				Interlocked.Decrement(ref remoteWaits);
+			}
 		}
 
 		/// <summary>
