@@ -351,10 +351,17 @@ namespace Brareza.LogViewer
 						{
 							while (true)
 							{
-								lock (syncRoot) currentFilterVersion = this.filterVersion;
+								lock (syncRoot)
+								{
+									currentFilterVersion = this.filterVersion;
+									currentFilteredCount = (int)count;
+								}
 								currentRawCount = (int)dataStore.Count;
+								// A Clear changes the visible count: rows loaded again after it,
+								// as many as before, leave the raw count where it was.
 								if ((rawFilteredOffset == currentRawCount) &&
 									(lastFilterVersion == currentFilterVersion) &&
+									(lastFilteredCount == currentFilteredCount) &&
 									isFiltered)
 								{
 									// The timed wait lets new rows in the store be picked up

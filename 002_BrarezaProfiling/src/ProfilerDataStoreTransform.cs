@@ -249,13 +249,15 @@ namespace Brareza.Profiling
 									// The version is copied so that a change made during this pass
 									// is seen on the next wait check.
 									filterVersion = this.filterVersion;
+									currentCount = (int)this.count;
 								}
 	
 								// Get the number of elements in the data store
 								rawCount = (int)dataStore.Count;
 	
-								// Check for a reason to stop
-								if (filterTop != rawCount || lastFilterVersion != filterVersion || !isFiltered)
+								// Check for a reason to stop; a Clear shows as a changed count, as
+								// rows stored again after it may bring rawCount back to filterTop.
+								if (filterTop != rawCount || lastFilterVersion != filterVersion || count != currentCount || !isFiltered)
 									break;
 	
 								Monitor.Wait(filterThreadSyncRoot, 1000);
