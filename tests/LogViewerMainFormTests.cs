@@ -108,6 +108,25 @@ namespace Brareza.Tests
 				Assert.True( LogViewerSupport.WaitFor( () => list.VirtualListSize == 4 ) );
 				list.SelectedIndices.Add( 0 );
 				Assert.Contains( "alpha stop", LogViewerSupport.Find<TextBox>( form ).Text );
+				// After a sort, a filter and a priority toggle the details show the selected row.
+				TextBox details = LogViewerSupport.Find<TextBox>( form );
+				Func<bool> showsSelected = () => list.SelectedIndices.Count == 0 ? details.Text.Length == 0 :
+					details.Text.EndsWith( list.Items[list.SelectedIndices[0]].SubItems[8].Text );
+				form.SortByColumn( 8 );
+				Assert.True( LogViewerSupport.WaitForRows( list, 8, "alpha disk", "alpha stop", "beta memory", "gamma start" ) );
+				Assert.True( LogViewerSupport.WaitFor( showsSelected ), details.Text );
+				form.AddFilter( "alpha", FilterMode.Exclude );
+				Assert.True( LogViewerSupport.WaitForRows( list, 8, "beta memory", "gamma start" ) );
+				Assert.True( LogViewerSupport.WaitFor( showsSelected ), details.Text );
+				list.SelectedIndices.Add( 1 );
+				LogViewerSupport.Find<CheckBox>( form, "Warnings" ).Checked = false;
+				Assert.True( LogViewerSupport.WaitForRows( list, 8, "gamma start" ) );
+				Assert.True( LogViewerSupport.WaitFor( showsSelected ), details.Text );
+				list.SelectedIndices.Add( 0 );
+				form.RemoveFilter( 0 );
+				Assert.True( LogViewerSupport.WaitForRows( list, 8, "alpha disk", "alpha stop", "gamma start" ) );
+				Assert.True( LogViewerSupport.WaitFor( showsSelected ), details.Text );
+				LogViewerSupport.Find<CheckBox>( form, "Warnings" ).Checked = true;
 
 				Menu( form, "&Clear" ).PerformClick();
 				Assert.True( LogViewerSupport.WaitFor( () => list.VirtualListSize == 0 ) );

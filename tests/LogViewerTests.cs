@@ -46,6 +46,9 @@ namespace Brareza.Tests
 			ProcessStartInfo info = new ProcessStartInfo( "mono", "\"" + ExePath + "\" " + arguments );
 			info.UseShellExecute = false;
 			info.WorkingDirectory = LogViewerSupport.Root;
+			// Mono's default trace listener writes the feed's trace lines to standard output.
+			info.EnvironmentVariables["MONO_TRACE_LISTENER"] = "Console.Out";
+			info.RedirectStandardOutput = true;
 			return Process.Start( info );
 		}
 
@@ -76,7 +79,9 @@ namespace Brareza.Tests
 		}
 
 		// The feed, run as "LogViewer.exe -f -q -l <port> -p <password> -e <dir>", sends an
-		// encrypted client exactly the bytes appended after it connected, chunk after chunk.
+		// encrypted client exactly the bytes appended after it connected, chunk after chunk; a
+		// client that left is dropped, and the next one gets only what comes after it connected,
+		// a new file once and nothing for a touched file.
 		[Fact]
 		public void FeedSendsAppendedBytesToClientsWithThePassword()
 		{
@@ -89,32 +94,39 @@ namespace Brareza.Tests
 			Process feedProcess = StartFeed( "-f -q -l " + port + " -p secret -e " + Path.GetFileName( folder ) );
 			try
 			{
-				using( LogFeed feed = Connect( port, "secret" ) )
+				for( int client = 0; client < 2; client++ )
 				{
-					Assert.True( feed.Encrypted );
-					Assert.True( feed.PasswordProtected );
-					MemoryStream received = new MemoryStream();
-					feed.NewData += delegate( LogFeed sender, byte[] data, string host )
+					using( LogFeed feed = Connect( port, "secret" ) )
 					{
+						Assert.True( feed.Encrypted );
+						Assert.True( feed.PasswordProtected );
+						MemoryStream received = new MemoryStream();
+						feed.NewData += delegate( LogFeed sender, byte[] data, string host )
+						{
+							lock( received )
+							{
+								received.Write( data, 0, data.Length );
+							}
+						};
+
+						string expected = string.Empty;
+						for( int c = 0; c < 2; c++ )
+						{
+							string line = LogViewerSupport.Event( "Dec 01 10:00:0" + c, 2, "new", c, "appended " + client + c );
+							File.AppendAllText( c == 1 && client == 1 ? Path.Combine( folder, "new.log" ) : log, line );
+							expected += line;
+							Assert.True( LogViewerSupport.WaitFor( () => { lock( received ) return received.Length >= expected.Length; } ) );
+						}
+						File.SetLastWriteTimeUtc( log, DateTime.UtcNow.AddMinutes( 1 ) );
+						Thread.Sleep( 1000 );
 						lock( received )
 						{
-							received.Write( data, 0, data.Length );
+							Assert.Equal( expected, Encoding.UTF8.GetString( received.ToArray() ) );
 						}
-					};
-
-					string expected = string.Empty;
-					for( int c = 0; c < 2; c++ )
-					{
-						string line = LogViewerSupport.Event( "Dec 01 10:00:0" + c, 2, "new", c, "appended " + c );
-						File.AppendAllText( log, line );
-						expected += line;
-						Assert.True( LogViewerSupport.WaitFor( () => { lock( received ) return received.Length >= expected.Length; } ) );
 					}
-					Thread.Sleep( 300 );
-					lock( received )
-					{
-						Assert.Equal( expected, Encoding.UTF8.GetString( received.ToArray() ) );
-					}
+					// The client that left is found out by the next push.
+					File.AppendAllText( log, LogViewerSupport.Event( "Dec 01 10:00:09", 2, "new", 9, "after leaving " + client ) );
+					Thread.Sleep( 1000 );
 				}
 
 				Assert.Equal( "Invalid password.", Refusal( port, "wrong" ) );
@@ -125,6 +137,7 @@ namespace Brareza.Tests
 				feedProcess.Kill();
 				feedProcess.WaitForExit( 5000 );
 			}
+			Assert.Contains( ": Disconnected.", feedProcess.StandardOutput.ReadToEnd() );
 		}
 
 		[Fact]

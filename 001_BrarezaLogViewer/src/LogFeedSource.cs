@@ -218,14 +218,19 @@ namespace Brareza.LogViewer
 
 			foreach (ClientInfo client in temp)
 			{
+				// Read while connected: a socket that lost its peer has no end point.
+				string endPoint = null;
+
 				try
 				{
+					endPoint = client.Socket.RemoteEndPoint.ToString();
 					SendMessage(client.Stream, data, client.CryptoAlgorithm);
 				}
 				catch
 				{
 					// Client lost connection
 
+					Trace.WriteLine(endPoint + ": Disconnected.");
 					client.Close();
 
 					remove.Add(client);
@@ -236,7 +241,6 @@ namespace Brareza.LogViewer
 			{
 				foreach (ClientInfo client in remove)
 				{
-					Trace.WriteLine(client.Socket.RemoteEndPoint.ToString() + ": Disconnected.");
 					this.clients.Remove(client);
 				}
 			}
@@ -634,7 +638,7 @@ namespace Brareza.LogViewer
 
 			try
 			{
-				if (startOffset < fileStream.Length)
+				if (startOffset <= fileStream.Length)
 					fileStream.Position = startOffset;
 
 				while (true)

@@ -1,5 +1,5 @@
 using System;
-using Brareza.Diagnostics.Support;
+using Microsoft.Win32;
 
 namespace Brareza.LogViewer.Framework
 {
@@ -102,11 +102,6 @@ namespace Brareza.LogViewer.Framework
         #region Registry Operations
 
         /// <summary>
-        /// The registry work is Brareza.Diagnostics' RegistryStore, which the Profiler's settings use too.
-        /// </summary>
-        private static readonly RegistryStore store = new RegistryStore ( RegistryPath, Wow64RegistryPath );
-
-        /// <summary>
         /// Gets a setting value from registry.
         /// </summary>
         /// <param name="path">The sub key path of the setting.</param>
@@ -114,7 +109,41 @@ namespace Brareza.LogViewer.Framework
         /// <returns>The setting value, if failed it returns the default value.</returns>
         public static object GetValue ( String path, object defaultValue, bool global )
         {
-            return store.GetValue ( path, defaultValue, global );
+            try
+            {
+                // When global is true the LocalMachine hive is used, otherwise CurrentUser.
+                RegistryKey root = global ? Registry.LocalMachine : Registry.CurrentUser;
+                using ( RegistryKey key = root.OpenSubKey ( RegistrySettings.RegistryPath, false ) )
+                {
+                    if ( key == null )
+                    {
+						// If the LocalMachine key is missing and a Wow6432Node exists, the value
+						// is read from the Wow6432Node path instead.
+						if ( global && HasWow6432Node )
+						{
+							using ( RegistryKey wow6432key = Registry.LocalMachine.OpenSubKey ( RegistrySettings.Wow64RegistryPath, false ) )
+							{
+								if ( wow6432key == null )
+								{
+									return defaultValue;
+								}
+
+								return wow6432key.GetValue ( path, defaultValue );
+							}
+						}
+						else
+						{
+							return defaultValue;
+						}
+                    }
+                    return key.GetValue ( path, defaultValue );
+                }
+            }
+            catch
+            {
+                // Any registry error returns the default rather than throwing.
+                return defaultValue;
+            }
         }
 
         /// <summary>
@@ -124,44 +153,139 @@ namespace Brareza.LogViewer.Framework
         /// <param name="value">The setting value.</param>
         public static void SetValue ( String path, object value, bool global )
         {
-            store.SetValue ( path, value, global );
+            try
+            {
+                RegistryKey root = global ? Registry.LocalMachine : Registry.CurrentUser;
+                // CreateSubKey opens the key, or creates it if it does not exist.
+                using ( RegistryKey key = root.CreateSubKey ( RegistrySettings.RegistryPath ) )
+                {
+                    key.SetValue ( path, value );
+                }
+
+				// Global writes are repeated under Wow6432Node so that both paths hold the same
+				// value. Failures, including denied writes to LocalMachine, are ignored.
+				if ( global && HasWow6432Node )
+				{
+					using ( RegistryKey wow6432key = Registry.LocalMachine.CreateSubKey ( RegistrySettings.Wow64RegistryPath ) )
+					{
+						wow6432key.SetValue ( path, value );
+					}
+				}
+            }
+            catch
+            {
+            }
         }
 
         public static String GetString ( String path, String defaultValue, bool global )
         {
-            return store.GetString ( path, defaultValue, global );
+            try
+            {
+                // A stored value that is not a string fails the cast, and the default is returned.
+                return (String)GetValue ( path, defaultValue, global );
+            }
+            catch
+            {
+                return defaultValue;
+            }
         }
 
         public static void SetString ( String path, String value, bool global )
         {
-            store.SetString ( path, value, global );
+            try
+            {
+                SetValue ( path, value, global );
+            }
+            catch
+            {
+            }
         }
 
         public static bool GetBoolean ( String path, bool defaultValue, bool global )
         {
-            return store.GetBoolean ( path, defaultValue, global );
+            try
+            {
+                // Booleans are stored as integers 1 and 0, and any nonzero value reads as true. A
+                // value of another type fails the cast, and the default is returned.
+                return ( (int)GetValue ( path, defaultValue ? 1 : 0, global ) != 0 );
+            }
+            catch
+            {
+                return defaultValue;
+            }
         }
 
         public static void SetBoolean ( String path, bool value, bool global )
         {
-            store.SetBoolean ( path, value, global );
+            try
+            {
+                // Storing 1 or 0 keeps the values readable by GetBoolean's int cast.
+                SetValue ( path, value ? 1 : 0, global );
+            }
+            catch
+            {
+            }
         }
 
         public static int GetInt32 ( String path, int defaultValue, bool global )
         {
-            return store.GetInt32 ( path, defaultValue, global );
+            try
+            {
+                // A stored value that is not an int fails the cast, and the default is returned.
+                return (int)GetValue ( path, defaultValue, global );
+            }
+            catch
+            {
+                return defaultValue;
+            }
         }
 
         public static void SetInt32 ( String path, int value, bool global )
         {
-            store.SetInt32 ( path, value, global );
+            try
+            {
+                SetValue ( path, value, global );
+            }
+            catch
+            {
+            }
         }
 		#endregion
 		
 		#region WOW64 Helpers
+		/// <summary>
+		/// 0 means not yet checked, 1 means the node exists and 2 means it is absent or the check
+		/// failed. The registry is probed only while the value is 0.
+		/// </summary>
+		private static int hasWow64;
 		public static bool HasWow6432Node
 		{
-			get { return RegistryStore.HasWow6432Node; }
+			get
+			{
+				if ( hasWow64 == 0 )
+				{
+					try
+					{
+						using ( RegistryKey wow6432 = Registry.LocalMachine.OpenSubKey ( "SOFTWARE\\Wow6432Node", false ) )
+						{
+							if ( wow6432 != null )
+							{
+								hasWow64 = 1;
+							}
+							else
+							{
+								hasWow64 = 2;
+							}
+						}
+					}
+					catch
+					{
+						hasWow64 = 2;
+					}
+				}
+
+				return ( hasWow64 == 1 );
+			}
 		}
 		#endregion
 	}

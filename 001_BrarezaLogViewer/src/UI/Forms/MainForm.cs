@@ -359,10 +359,14 @@ namespace Brareza.LogViewer.UI.Forms
 		private void lvEvents_SelectedIndexChanged( object sender, EventArgs e )
 		{
 			LogData data = this.lvEvents.SelectedIndices.Count == 0 ? null : this.transform.Retrieve( this.lvEvents.SelectedIndices[0] );
-			this.txtDetails.Text = data == null ? string.Empty : string.Format(
+			string text = data == null ? string.Empty : string.Format(
 				"{0:yyyy-MM-dd HH:mm:ss}  {1}  {2} / {3}  {4} (pid {5}, tid {6})  {7}  {8}\r\n\r\n{9}",
 				data.Date, SeverityText( data.Priority ), data.Source, data.Module, data.ProcessName, data.ProcessID, data.ThreadID,
 				data.HostName, data.FileName, data.Description );
+			if( this.txtDetails.Text != text )
+			{
+				this.txtDetails.Text = text;
+			}
 		}
 
 		// Raised on worker threads with the store locked: only note that the list must refresh.
@@ -392,6 +396,8 @@ namespace Brareza.LogViewer.UI.Forms
 			{
 				this.lvEvents.Invalidate();
 			}
+			// A sort or filter moves rows under the selected index without an event: show the row there now.
+			lvEvents_SelectedIndexChanged( this, EventArgs.Empty );
 
 			string status = count + " of " + this.store.Count + " events";
 			if( this.feedText.Length > 0 )
