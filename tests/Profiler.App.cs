@@ -2,6 +2,7 @@ using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Microsoft.CSharp;
@@ -14,6 +15,7 @@ using Brareza.Profiling.GCProfiling;
 using Brareza.Profiling.Framework;
 using Brareza.Profiling.Framework.Modules;
 using Brareza.Diagnostics.AutoUpdate;
+using Brareza.Diagnostics.UI.Forms;
 
 namespace Brareza.Tests
 {
@@ -334,7 +336,7 @@ public class RemoteClient
 	public class ProfilerAppAutoUpdateTests : ProfilerAppTest
 	{
 		[Fact]
-		public void AnAutomatedCheckInstallsTheFirstUpdate()
+		public void AnAutomatedCheckOrTheWizardInstallsTheUpdate()
 		{
 			// The installer the stand-in update service offers: it leaves a mark.
 			string mark = Path.Combine(Folder, "installed.txt");
@@ -362,6 +364,37 @@ public class RemoteClient
 				}
 				Assert.True(restart);
 
+				until = DateTime.Now.AddSeconds(20);
+				while (!File.Exists(mark) && DateTime.Now < until)
+				{
+					Thread.Sleep(100);
+				}
+				Assert.True(File.Exists(mark));
+
+				// Through the wizard: a download that fails shows its error and installs nothing;
+				// Install then downloads and starts the listed update.
+				File.Delete(mark);
+				string served = Path.Combine(files, product + "-99.0.exe");
+				string error = null;
+				System.Windows.Forms.Timer click = new System.Windows.Forms.Timer();
+				click.Interval = 200;
+				click.Tick += delegate
+				{
+					AutoUpdateWizardForm wizard = System.Windows.Forms.Application.OpenForms.OfType<AutoUpdateWizardForm>().FirstOrDefault();
+					if (wizard == null || !wizard.Visible)
+						return;
+					click.Stop();
+					System.Windows.Forms.Button install = wizard.Controls.OfType<System.Windows.Forms.Button>().First(b => b.Text == "Install");
+					File.Move(served, served + ".away");
+					install.PerformClick();
+					error = wizard.RestartRequired + " " + wizard.Controls.OfType<System.Windows.Forms.Label>().First().Text;
+					File.Move(served + ".away", served);
+					install.PerformClick();
+				};
+				click.Start();
+				Assert.True(module.CheckForUpdates(false, false));
+				click.Dispose();
+				Assert.StartsWith("False The update could not be installed", error);
 				until = DateTime.Now.AddSeconds(20);
 				while (!File.Exists(mark) && DateTime.Now < until)
 				{
