@@ -201,7 +201,7 @@ namespace Brareza.Tests
 		}
 
 		[Fact]
-		public void StartStopAndClearWorkFromTheMenus()
+		public void StartStopAndClearWorkFromTheMenusAndTheWizard()
 		{
 			Profile("code:3:Web:Page:Render", "sql:10::SELECT 1", "sql:20:Deadlock victim:UPDATE t SET a = 1");
 			AssertRows("gridSql", 2);
@@ -214,6 +214,27 @@ namespace Brareza.Tests
 			AssertRows("gridCode", 1);
 			Click("clearCodeItem_Click");
 			AssertRows("gridCode", 0);
+
+			// Profiling started by the configuration wizard shows in the window, which stops it;
+			// a scheduled stop shows too.
+			foreach (bool scheduledStop in new bool[] { false, true })
+			{
+				ConfigurationWizardForm wizard = new ConfigurationWizardForm();
+				wizard.Show();
+				Button next = (Button)typeof(Brareza.Diagnostics.UI.Forms.WizardBaseForm).GetField("btnNext", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
+				for (int page = 0; page < 4; page++)
+					next.PerformClick();
+				((CheckBox)wizard.Controls.Find("stopCheck", true)[0]).Checked = scheduledStop;
+				((NumericUpDown)wizard.Controls.Find("durationMinutes", true)[0]).Value = 0.05m;
+				next.PerformClick();
+				next.PerformClick();
+				Assert.True(Pump(() => Get<StatusBarPanel>("statusPanel").Text == "Profiling..." && Get<MenuItem>("endItem").Enabled, 10000));
+				Assert.True(CodeProfilerService.ProfilerEnabledCode && SqlProfilerService.ProfilerEnabledSql);
+				if (!scheduledStop)
+					Click("endItem_Click");
+				Assert.True(Pump(() => Get<StatusBarPanel>("statusPanel").Text == "Ready." && Get<MenuItem>("beginItem").Enabled, 10000));
+				Assert.False(CodeProfilerService.ProfilerEnabledCode || SqlProfilerService.ProfilerEnabledSql);
+			}
 		}
 
 		[Fact]

@@ -804,7 +804,7 @@ namespace Brareza.Profiling.UI.Forms
 		/// <param name="startSql">True to start SQL profiling.</param>
 		/// <param name="startCode">True to start code profiling.</param>
 		/// <param name="startGC">True to start GC profiling.</param>
-		protected virtual bool BeginProfiling(bool startSql, bool startCode, bool startGC)
+		protected internal virtual bool BeginProfiling(bool startSql, bool startCode, bool startGC)
 		{
 			if (profilingActive)
 			{
@@ -828,7 +828,7 @@ namespace Brareza.Profiling.UI.Forms
 		/// <summary>
 		/// Stops profiling.
 		/// </summary>
-		protected virtual bool EndProfiling()
+		protected internal virtual bool EndProfiling()
 		{
 			if (!this.InvokeRequired)
 			{

@@ -7,6 +7,7 @@ using Brareza.Diagnostics.UI.Controls;
 using Brareza.Profiling.Framework;
 using Brareza.Profiling.Framework.Modules;
 using Brareza.Profiling.SQLProfiling;
+using Brareza.Profiling.UI.Forms;
 
 namespace Brareza.Profiling.UI.Controls.ConfigurationWizard
 {
@@ -153,17 +154,38 @@ namespace Brareza.Profiling.UI.Controls.ConfigurationWizard
 				startTimer = new System.Threading.Timer(delegate(object state)
 				{
 					// Only the chosen kinds run.
-					module.EndProfiling(false);
-					module.BeginProfiling(sql, code, gc);
+					Switch(module, true, sql, code, gc);
 					if (duration != TimeSpan.MinValue)
 					{
 						lock (typeof(FinishPage))
 						{
-							stopTimer = new System.Threading.Timer(delegate(object state2) { module.EndProfiling(false); }, null, duration, TimeSpan.FromMilliseconds(-1));
+							stopTimer = new System.Threading.Timer(delegate(object state2) { Switch(module, false, sql, code, gc); }, null, duration, TimeSpan.FromMilliseconds(-1));
 						}
 					}
 				}, null, delay, TimeSpan.FromMilliseconds(-1));
 			}
+		}
+
+		/// <summary>
+		/// Ends profiling and, with begin, starts the chosen kinds; through the main window while it
+		/// is up, so that it shows the state as after its own menu.
+		/// </summary>
+		private static void Switch(ProfilerModule module, bool begin, bool sql, bool code, bool gc)
+		{
+			MainForm window = ProfilerApplication.CurrentApplication.UIModule.MainForm;
+			if (window != null && window.IsHandleCreated)
+			{
+				window.Invoke(new MethodInvoker(delegate
+				{
+					window.EndProfiling();
+					if (begin)
+						window.BeginProfiling(sql, code, gc);
+				}));
+				return;
+			}
+			module.EndProfiling(false);
+			if (begin)
+				module.BeginProfiling(sql, code, gc);
 		}
 	}
 }
