@@ -172,7 +172,8 @@ namespace Brareza.Profiling.UI.Controls.ConfigurationWizard
 		/// </summary>
 		private static void Switch(ProfilerModule module, bool begin, bool sql, bool code, bool gc)
 		{
-			MainForm window = ProfilerApplication.CurrentApplication.UIModule.MainForm;
+			UIModule ui = ProfilerApplication.CurrentApplication.UIModule;
+			MainForm window = ui == null ? null : ui.MainForm;
 			if (window != null && window.IsHandleCreated)
 			{
 				window.Invoke(new MethodInvoker(delegate
