@@ -262,13 +262,30 @@ namespace Brareza.Tests
 			Assert.DoesNotMatch(Get<Regex>("findRegexCompiled"), "SELECT a");
 
 			// The smart filter "Show Errors" leaves the failed statement only, and the status bar
-			// counts follow.
+			// counts follow. Added to a filter already on (all rows of the process), it is applied
+			// while the grid shows the rows it read before: once applied, the grid reads them again.
+			Select("gridSql", 0);
+			Call("SqlSmartFilterClickHandler", new MenuItem("Filter on Process"), EventArgs.Empty);
+			Assert.True(Pump(() => { Tick(); return Shown(grid) == "SELECT a|UPDATE b|SELECT c|UPDATE d"; }, 10000), Shown(grid));
 			Call("SqlSmartFilterClickHandler", new MenuItem("Show Errors"), EventArgs.Empty);
+			Shown(grid);
+			Assert.True(SpinWait.SpinUntil(() => ProfilerApplication.CurrentApplication.UIModule.SqlTransform.Count == 1, 10000));
 			AssertRows("gridSql", 1);
 			AssertRows("gridCode", 1);
 			Assert.Equal("1/1/0", Get<StatusBarPanel>("countPanel").Text);
+			Assert.True(Pump(() => { Tick(); return Shown(grid) == "SELECT c"; }, 5000), Shown(grid));
 			Call("SqlSmartFilterClickHandler", new MenuItem("Clear Smart SQL Filters"), EventArgs.Empty);
 			AssertRows("gridSql", 4);
+			Assert.True(Pump(() => { Tick(); return Shown(grid) == "SELECT a|UPDATE b|SELECT c|UPDATE d"; }, 5000), Shown(grid));
+		}
+
+		/// <summary>
+		/// The query column of the SQL grid's data rows, as its painting reads them.
+		/// </summary>
+		private static string Shown(WindowGrid grid)
+		{
+			MethodInfo value = typeof(WindowGrid).GetMethod("GetCellValue", BindingFlags.Instance | BindingFlags.NonPublic);
+			return string.Join("|", Enumerable.Range(1, grid.RowsCount - 1).Select(row => Convert.ToString(value.Invoke(grid, new object[] { new Position(row, 3) }))));
 		}
 
 		[Fact]

@@ -316,6 +316,7 @@ namespace Brareza.Profiling
 						
 						// Update the last filter version to reflect last re-filter
 						lastFilterVersion = filterVersion;
+						this.filteredVersion = filterVersion;
 						
 						// Set the last seen diagnostic count to which we have just
 						// filtered to
@@ -449,6 +450,15 @@ namespace Brareza.Profiling
 		///		Gets or sets a value indicating whether the filter should be 
 		///		applied to the data store or not
 		///	</summary>
+		/// <summary>
+		///		The filter version of the last filtering pass: it changes once the rows of a
+		///		changed filter are in place, so that a view reads them again
+		///	</summary>
+		public int FilteredVersion
+		{
+			get { return filteredVersion; }
+		}
+
 		public virtual bool ApplyTransform
 		{
 			get { return applyTransform; }
@@ -679,6 +689,9 @@ namespace Brareza.Profiling
 
 		// Filter version
 		private volatile int filterVersion = 0;
+
+		// Filter version of the last finished pass
+		private volatile int filteredVersion = 0;
 
 		// Delayed transform flag
 		private volatile bool applyTransform = false;

@@ -325,6 +325,7 @@ namespace Brareza.Profiling.UI.Forms
 					gridSql.Redim(newsqlcount, SqlColumns.Length);
 
 				sqlRows = newsqlcount - 1;
+				ResyncGrid(gridSql, ProfilerApplication.CurrentApplication.UIModule.SqlTransform, ref sqlFilteredVersion);
 
 				// The counter throttles full redraws to every tenth tick, and the redraw only
 				// happens if a highlight pass saw a preliminary event since the last one. At a 100
@@ -357,6 +358,7 @@ namespace Brareza.Profiling.UI.Forms
 					gridCode.Redim(newcodecount, CodeColumns.Length);
 
 				codeRows = newcodecount - 1;
+				ResyncGrid(gridCode, ProfilerApplication.CurrentApplication.UIModule.CodeTransform, ref codeFilteredVersion);
 
 				if (++gridCodeUpdateCounter % 10 == 0)
 				{
@@ -383,6 +385,7 @@ namespace Brareza.Profiling.UI.Forms
 					gridGC.Redim(newgccount, gcColumns.Length);
 
 				gcRows = newgccount - 1;
+				ResyncGrid(gridGC, ProfilerApplication.CurrentApplication.UIModule.GCTransform, ref gcFilteredVersion);
 
 				if (++gridGCUpdateCounter % 10 == 0)
 				{

@@ -80,6 +80,19 @@ namespace Brareza.Profiling.UI.Forms
 		}
 
 		/// <summary>
+		/// Once a transform has filtered its rows after a filter change, the grid drops the rows it
+		/// kept and reads them again.
+		/// </summary>
+		private static void ResyncGrid(Brareza.Diagnostics.UI.Controls.WindowGrid grid, ProfilerDataStoreTransform transform, ref int filteredVersion)
+		{
+			if (transform != null && transform.FilteredVersion != filteredVersion)
+			{
+				filteredVersion = transform.FilteredVersion;
+				grid.InvalidateDataAndHighlighting();
+			}
+		}
+
+		/// <summary>
 		/// Stops the timer, leaves the UI module and unloads the message inspector's domain.
 		/// </summary>
 		protected override void Dispose(bool disposing)
@@ -133,6 +146,13 @@ namespace Brareza.Profiling.UI.Forms
 		private string lastSqlFilter;
 		private string lastCodeFilter;
 		private string lastGCFilter;
+
+		/// <summary>
+		/// The transforms' FilteredVersion each grid shows.
+		/// </summary>
+		private int sqlFilteredVersion;
+		private int codeFilteredVersion;
+		private int gcFilteredVersion;
 
 		private SqlVirtualStore sqlVirtualStore;
 		private CodeVirtualStore codeVirtualStore;
