@@ -191,7 +191,37 @@ namespace Brareza.Tests
 
 			Select("gridSql", 0);
 			Assert.Equal("SELECT name FROM items", Get<RichTextBoxEx>("sqlText").Text.Trim());
-			Assert.NotEqual("No stack trace available.", Get<RichTextBoxEx>("traceText").Text);
+			RichTextBoxEx trace = Get<RichTextBoxEx>("traceText");
+			Assert.NotEqual("No stack trace available.", trace.Text);
+
+			// The stack trace pane offers the decompiler while Reflector.exe stands beside the
+			// program; its item starts it with the member of the selected line.
+			Func<bool> offered = delegate
+			{
+				ContextMenu menu = new ContextMenu();
+				Call("traceText_CreateContextMenu", trace, new CreateContextMenuEventArgs(menu));
+				return menu.MenuItems.Cast<MenuItem>().Any(item => item.Text == "View &Code...");
+			};
+			Assert.False(offered());
+			string reflector = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Reflector.exe");
+			string opened = System.IO.Path.Combine(Folder, "opened.txt");
+			System.CodeDom.Compiler.CompilerParameters parameters = new System.CodeDom.Compiler.CompilerParameters(new string[] { "System.dll" });
+			parameters.GenerateExecutable = true;
+			parameters.OutputAssembly = reflector;
+			Assert.Empty(new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(parameters,
+				"public class Reflector { public static void Main(string[] args) { System.IO.File.WriteAllText(@\"" + opened + "\", args[0]); } }").Errors);
+			try
+			{
+				Assert.True(offered());
+				trace.SelectionStart = trace.GetFirstCharIndexFromLine(1);
+				Click("reflectorItem_Click");
+				Assert.True(Pump(() => System.IO.File.Exists(opened), 10000));
+				Assert.Equal("Brareza.Stubs.ProfiledProcess.Main", System.IO.File.ReadAllText(opened));
+			}
+			finally
+			{
+				System.IO.File.Delete(reflector);
+			}
 
 			Get<TabControl>("gridTabs").SelectedTab = Get<TabPage>("tabCode");
 			Select("gridCode", 0);

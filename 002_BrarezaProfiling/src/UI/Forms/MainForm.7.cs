@@ -624,7 +624,8 @@ namespace Brareza.Profiling.UI.Forms
             {
                 e.ContextMenu.MenuItems.Add(new MenuItem("-"));
 
-                foreach (MenuItem item in this.stackTraceMenu.MenuItems)
+                // A copy: each item moves into the pane's menu.
+                foreach (MenuItem item in new ArrayList(this.stackTraceMenu.MenuItems))
                 {
                     e.ContextMenu.MenuItems.Add(item);
                 }
