@@ -1,11 +1,15 @@
 using System;
+using System.Data.SqlClient;
 using System.Drawing;
+using System.Text;
 using System.Windows.Forms;
+using Brareza.Diagnostics.Support;
 
 namespace Brareza.Diagnostics.UI.Forms
 {
 	/// <summary>
-	/// A window showing one item, named by the text its caller hands it (an object id, a GUID);
+	/// A window showing one item, named by the text its caller hands it (an object id, a GUID):
+	/// its columns in the Item table of the installation's database (DBSupport), or the error;
 	/// another item can be typed in and fetched.
 	/// </summary>
 	public class ItemBrowser : Form
@@ -55,10 +59,38 @@ namespace Brareza.Diagnostics.UI.Forms
 		public void FetchItem( string item )
 		{
 			itemText.Text = item != null ? item : string.Empty;
-			contentText.Text = itemText.Text;
+			contentText.Text = itemText.Text.Length == 0 ? string.Empty : ReadItem( itemText.Text );
 			Text = item != null ? "Item Browser - " + item : "Item Browser";
 			if( Visible )
 				Activate();
+		}
+
+		/// <summary>
+		/// The item's columns, a "name: value" line each, or the error.
+		/// </summary>
+		private static string ReadItem( string item )
+		{
+			try
+			{
+				StringBuilder text = new StringBuilder();
+				using( SqlConnection connection = DBSupport.CreateConnection( true ) )
+				using( SqlCommand command = new SqlCommand( "SELECT * FROM Item WHERE Guid = @Guid", connection ) )
+				{
+					command.Parameters.AddWithValue( "@Guid", new Guid( item ) );
+					using( SqlDataReader reader = command.ExecuteReader() )
+					{
+						if( !reader.Read() )
+							return "The item " + item + " was not found.";
+						for( int c = 0; c < reader.FieldCount; c++ )
+							text.Append( reader.GetName( c ) + ": " + Convert.ToString( reader.GetValue( c ) ) + "\r\n" );
+					}
+				}
+				return text.ToString();
+			}
+			catch( Exception e )
+			{
+				return "The item " + item + " could not be read: " + e.Message;
+			}
 		}
 
 		private void FetchClick( object sender, EventArgs e )
