@@ -63,6 +63,19 @@ namespace Brareza.Tests
 			ProfilerApplication.CurrentApplication.RegisterRuntimeModule(ProfilerModule.ModuleName, Module);
 		}
 
+		/// <summary>
+		/// Compiles a program that writes text (a C# expression over its args) to the file mark,
+		/// as the stand-ins of outside programs the jobs start (an installer, the decompiler).
+		/// </summary>
+		protected static void CompileMarker(string program, string mark, string text)
+		{
+			CompilerParameters parameters = new CompilerParameters(new string[] { "System.dll" });
+			parameters.GenerateExecutable = true;
+			parameters.OutputAssembly = program;
+			Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
+				"public class Marker { public static void Main(string[] args) { System.IO.File.WriteAllText(@\"" + mark + "\", " + text + "); } }").Errors);
+		}
+
 		public virtual void Dispose()
 		{
 			if (Module.CodeStore != null)
@@ -343,11 +356,7 @@ public class RemoteClient
 			string product = IntPtr.Size == 8 ? "Diagnostics64" : "Diagnostics";
 			string files = Path.Combine(Folder, "updates");
 			Directory.CreateDirectory(files);
-			CompilerParameters parameters = new CompilerParameters(new string[] { "System.dll" });
-			parameters.GenerateExecutable = true;
-			parameters.OutputAssembly = Path.Combine(files, product + "-99.0.exe");
-			Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
-				"public class Installer { public static void Main() { System.IO.File.WriteAllText(@\"" + mark + "\", \"ok\"); } }").Errors);
+			CompileMarker(Path.Combine(files, product + "-99.0.exe"), mark, "\"ok\"");
 
 			string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "update_server.py");
 			Process server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" \"" + files + "\" 7938") { UseShellExecute = false });

@@ -1,10 +1,8 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Microsoft.CSharp;
 using Xunit;
 
 using Brareza.Profiling.CodeProfiling;
@@ -268,11 +266,7 @@ namespace Brareza.Tests
 			string files = SubFolder("updates");
 			string mark = Path.Combine(Folder, "installed.txt");
 			string installer = Path.Combine(files, product + "-99.0.exe");
-			CompilerParameters parameters = new CompilerParameters(new string[] { "System.dll" });
-			parameters.GenerateExecutable = true;
-			parameters.OutputAssembly = installer;
-			Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
-				"public class Installer { public static void Main() { System.IO.File.WriteAllText(@\"" + mark + "\", \"ok\"); } }").Errors);
+			CompileMarker(installer, mark, "\"ok\"");
 			string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "update_server.py");
 			Process server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" \"" + files + "\" 7939") { UseShellExecute = false });
 			Environment.SetEnvironmentVariable("BRAREZA_UPDATE_URL", "http://127.0.0.1:7939/");

@@ -205,11 +205,7 @@ namespace Brareza.Tests
 			Assert.False(offered());
 			string reflector = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Reflector.exe");
 			string opened = System.IO.Path.Combine(Folder, "opened.txt");
-			System.CodeDom.Compiler.CompilerParameters parameters = new System.CodeDom.Compiler.CompilerParameters(new string[] { "System.dll" });
-			parameters.GenerateExecutable = true;
-			parameters.OutputAssembly = reflector;
-			Assert.Empty(new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(parameters,
-				"public class Reflector { public static void Main(string[] args) { System.IO.File.WriteAllText(@\"" + opened + "\", args[0]); } }").Errors);
+			CompileMarker(reflector, opened, "args[0]");
 			try
 			{
 				Assert.True(offered());
