@@ -53,9 +53,10 @@ namespace Brareza.Profiling.CodeProfiling
 			this.fbDataStore = dataStore as FbDataStoreCode;
 
 			// Other store types filter in memory through ApplyFilter, so no SQL clause is built
-			// for them.
+			// for them. The filtering thread may already have made a pass without the clause, so
+			// the filter version is bumped too and that pass is redone.
 			if (this.sqlServerDataStore != null || this.fbDataStore != null)
-				BuildFilterWhereClause(string.Empty);
+				NotifyFilterChanged();
 		}
 		#endregion
 		#region Public Methods
