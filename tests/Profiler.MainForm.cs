@@ -211,8 +211,10 @@ namespace Brareza.Tests
 				Assert.True(offered());
 				trace.SelectionStart = trace.GetFirstCharIndexFromLine(1);
 				Click("reflectorItem_Click");
-				Assert.True(Pump(() => System.IO.File.Exists(opened), 10000));
-				Assert.Equal("Brareza.Stubs.ProfiledProcess.Main", System.IO.File.ReadAllText(opened));
+				// The file is there before its text: the text is what is waited for.
+				Func<string> text = () => System.IO.File.Exists(opened) ? System.IO.File.ReadAllText(opened) : string.Empty;
+				Pump(() => text().Length > 0, 10000);
+				Assert.Equal("Brareza.Stubs.ProfiledProcess.Main", text());
 			}
 			finally
 			{
