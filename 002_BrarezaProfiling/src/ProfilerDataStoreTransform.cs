@@ -447,10 +447,6 @@ namespace Brareza.Profiling
 		protected abstract bool ApplyFilter(ProfilerData data);
 
 		/// <summary>
-		///		Gets or sets a value indicating whether the filter should be 
-		///		applied to the data store or not
-		///	</summary>
-		/// <summary>
 		///		The filter version of the last filtering pass: it changes once the rows of a
 		///		changed filter are in place, so that a view reads them again
 		///	</summary>
@@ -459,6 +455,10 @@ namespace Brareza.Profiling
 			get { return filteredVersion; }
 		}
 
+		/// <summary>
+		///		Gets or sets a value indicating whether the filter should be 
+		///		applied to the data store or not
+		///	</summary>
 		public virtual bool ApplyTransform
 		{
 			get { return applyTransform; }
