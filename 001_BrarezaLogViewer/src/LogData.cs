@@ -39,7 +39,7 @@ namespace Brareza.LogViewer
 			int processID)
 		{
 			this.date = date;
-			this.description = string.Intern(description);
+			this.description = description;
 			this.module = string.Intern(module);
 			this.source = string.Intern(source);
 			this.processName = string.Intern(processName);
