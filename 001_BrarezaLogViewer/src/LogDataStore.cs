@@ -165,6 +165,8 @@ namespace Brareza.LogViewer
 		public virtual void Clear()
 		{
 			SetCount(0);
+			if (cache != null)
+				ClearCache();
 		}
 
 		public virtual long Count
