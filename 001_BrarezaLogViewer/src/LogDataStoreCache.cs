@@ -189,6 +189,10 @@ namespace Brareza.LogViewer
         protected virtual int CacheRangeInternal ( int index, int length, int returnIndex, ref LogData returnData )
         {
             LogData[] range = this.dataStore.RetrieveRange ( index, length, false );
+            if ( range == null )
+            {
+                return 0;
+            }
             lock ( this.cache.SyncRoot )
             {
                 for ( int i = 0; i < range.Length; i++ )
