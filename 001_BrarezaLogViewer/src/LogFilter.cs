@@ -28,7 +28,7 @@ namespace Brareza.LogViewer
         {
             // Single quotes are doubled so the text stays one literal, and % on both sides matches
             // it anywhere: it's becomes '%it''s%'.
-            return "'%" + text.Replace("'", "''") + "%'";
+            return "'%" + text.Replace("[", "[[]").Replace("%", "[%]").Replace("*", "[*]").Replace("'", "''") + "%'";
         }
 
         internal string GetWhereString()
