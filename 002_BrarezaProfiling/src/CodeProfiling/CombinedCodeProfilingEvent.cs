@@ -242,9 +242,21 @@ namespace Brareza.Profiling.CodeProfiling
 			writer.Write(this.eventID.ToString());
 			writer.Write(this.Duration);
 
-			// The count excludes the empty-name total. With fewer than 2 entries there can be no
-			// named sub-operation, so 0 is written.
-			if((this.durations == null) || (this.durations.Count < 2))
+			// The count excludes the empty-name total. With no named sub-operation, 0 is written.
+			int namedCount = 0;
+
+			if(this.durations != null)
+			{
+				foreach(DictionaryEntry de in this.durations)
+				{
+					if(((string) de.Key).Length > 0)
+					{
+						namedCount++;
+					}
+				}
+			}
+
+			if(namedCount == 0)
 			{
 				// no durations - write a 0 and skip
 				writer.Write(0);
@@ -253,7 +265,7 @@ namespace Brareza.Profiling.CodeProfiling
 			{
 				// For example, entries "", "db" and "io" give a count of 2, followed by the "db"
 				// and "io" records.
-				writer.Write(this.durations.Count - 1);
+				writer.Write(namedCount);
 
 				foreach(DictionaryEntry de in this.durations)
 				{
