@@ -323,13 +323,17 @@ namespace Brareza.Profiling.CodeProfiling
 					transaction.Commit();
 					transaction = null;
 
-					// Success leaves the loop. After five FbExceptions the loop just ends and the
-					// batch is left unsaved, with no exception raised.
+					// Success leaves the loop. After five FbExceptions the last one is raised and
+					// the batch is left unsaved.
 					break;
 				}
 				catch ( FbException )
 				{
 					// if this was a deadlock, try again.
+					if ( attempt >= 4 )
+					{
+						throw;
+					}
 				}
 				catch 
 				{
