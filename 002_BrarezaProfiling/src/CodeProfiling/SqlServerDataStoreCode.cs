@@ -765,7 +765,12 @@ namespace Brareza.Profiling.CodeProfiling
 				}
 				finally
 				{
-					if (t != null) t.Rollback();
+					if (t != null)
+					{
+						// Cached hashes may name stack traces that the rollback removes.
+						stackTraces.Clear();
+						t.Rollback();
+					}
 				}
 			}
 
@@ -1088,7 +1093,7 @@ namespace Brareza.Profiling.CodeProfiling
 
                     using (SqlCommand c = readConnection.CreateCommand())
                     {
-                        c.CommandText = string.Format(SelectCodeTrace, "'" + eventID.ToString() + "'");
+                        c.CommandText = string.Format(SelectCodeTrace.Replace("WHERE a.RowID IN", "WHERE a.EntryID IN"), "'" + eventID.ToString() + "'");
                         c.Transaction = t;
 
                         using (SqlDataReader r = c.ExecuteReader())
