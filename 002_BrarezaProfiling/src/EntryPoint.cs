@@ -192,7 +192,7 @@ namespace Brareza.Profiling
 					else
 					{
 						Trace.WriteLine("Remote command failed.");
-						return exitCode;
+						return exitCode == 0 ? 1 : exitCode;
 					}
 				}
 
@@ -396,8 +396,7 @@ namespace Brareza.Profiling
                     
 						// The wait polls every 5 seconds, so the start time and remote commands
 						// are only noticed up to 5 seconds late. A shutdown request clears every
-						// trace flag but does not break out, so the wait still runs until the
-						// start time and then no tracing happens.
+						// trace flag and ends the wait, so no tracing happens.
 						while (DateTime.Now < startTime)
 						{
 							Thread.Sleep(5000);
@@ -415,6 +414,7 @@ namespace Brareza.Profiling
 								bTraceSql = false;
 								bTraceGC = false;
 								bLaunchUI = false;
+								break;
 							}
 						}
 					}
