@@ -193,6 +193,7 @@ namespace Brareza.Profiling.Framework.Modules
 				{
 					Trace.WriteLine("Report not found: " + reportPath);
 					succeeded = false;
+					reportIndex++;
 					continue;
 				}
 
@@ -208,6 +209,7 @@ namespace Brareza.Profiling.Framework.Modules
 					{
 						Trace.WriteLine("Unable to allocate file name for report output: " + reportPath);
 						succeeded = false;
+						reportIndex++;
 						continue;
 					}
 				}
