@@ -427,7 +427,7 @@ namespace Brareza.Profiling.Framework.Modules
 		public virtual void ShowConfigurationWizard(bool isStartup, bool waitForWizard)
 		{
 			ConfigurationWizardForm wiz = new ConfigurationWizardForm();
-			wiz.SetWizardData("IsStartup", true);
+			wiz.SetWizardData("IsStartup", isStartup);
 			
 			if(waitForWizard == true)
 			{
