@@ -370,6 +370,9 @@ namespace Brareza.Profiling.GCProfiling {
 					}
 					catch( Exception e ) {
 						Trace.WriteLine( e.ToString() );
+						if( i >= 2 ) {
+							throw; // out of retries, then give up...
+						}
 					}
 				}
 
