@@ -105,7 +105,7 @@ namespace Brareza.Profiling {
 					double serviceRate = service.RateTracker.Rate;
 
 					// Monitor available disk space, to avoid running out and freezing the machine:
-					if (service.BufferState == ServiceBufferState.Enabled || service.BufferState == ServiceBufferState.ZeroImpact) {
+					if (diskSpaceSuspend || service.BufferState == ServiceBufferState.Enabled || service.BufferState == ServiceBufferState.ZeroImpact) {
 						// Checked before the state machine so a low-disk suspend already vetoes an
 						// enable in this same cycle.
 						MonitorDiskSpace();
@@ -160,7 +160,7 @@ namespace Brareza.Profiling {
 						// The ratio test only runs when the backlog is between the two thresholds,
 						// so backlog decisions win. Example: 900 events/s against 300 saved/s
 						// gives ratio 3.0, which enables buffering.
-						if (threadAction == -1 && dataStoreRate > 0) {
+						if (threadAction == -1 && dataStoreRate > 0 && serviceBacklog >= triggers.DisableBacklog && serviceBacklog <= triggers.EnableBacklog) {
 							double rateRatio = serviceRate / dataStoreRate;
 
 							if (service.BufferState != ServiceBufferState.Enabled) {
