@@ -159,7 +159,8 @@ namespace Brareza.Profiling.Reporting
 	
 				// A throwaway set named after the table supplies the page title; it holds no
 				// tables, so EndRender finds no report user or date here.
-				DataSet dataSet = new DataSet(dataTable.TableName);
+				DataSet dataSet = new DataSet();
+				if (dataTable.TableName!=null && dataTable.TableName.Length>0) dataSet.DataSetName = dataTable.TableName;
 				BeginRender(dataSet, writer);
 				if (dataTable.TableName!=null)
 				{
@@ -196,8 +197,9 @@ namespace Brareza.Profiling.Reporting
 					RenderOptions.SetOptions(new RenderOptions(RenderMode.MultiDataTable));
 				}
 	
-				// An empty array still yields a valid empty page, titled with an empty string.
-				DataSet dataSet = new DataSet(dataTables.Length>0 ? dataTables[0].TableName : string.Empty);
+				// An empty array still yields a valid empty page, titled with the default set name.
+				DataSet dataSet = new DataSet();
+				if (dataTables.Length>0 && dataTables[0].TableName!=null && dataTables[0].TableName.Length>0) dataSet.DataSetName = dataTables[0].TableName;
 				BeginRender(dataSet, writer);
 				foreach(DataTable dataTable in dataTables)
 				{
