@@ -22,7 +22,16 @@ namespace Brareza.Profiling.Reporting
 		public ReportFolder Parent
 		{
 			get { return parent; }
-			set { parent = value; }
+			set
+			{
+				if(value==parent)
+					return;
+				if(parent!=null)
+					parent.folders.Remove(this);
+				parent = value;
+				if(parent!=null)
+					parent.folders.Add(this);
+			}
 		}
 
 		public string Name
