@@ -32,32 +32,56 @@ namespace Brareza.Profiling.Reporting
 				throw new Exception( "Failed to compile post processor code.", e );
 			}
 
-			foreach ( string path in data.LinkedReports )
+			bool outermost = reportsUnderConstruction == null;
+			if ( outermost )
 			{
-				try
+				reportsUnderConstruction = new Hashtable();
+			}
+
+			try
+			{
+				reportsUnderConstruction[ node ] = this;
+
+				foreach ( string path in data.LinkedReports )
 				{
-					// The path is HTML-encoded before going into the XPath literal, so a path
-					// holding an apostrophe becomes &#39; and matches nothing rather than breaking
-					// the expression; such a link is then silently left out.
-					XmlNode n = node.SelectSingleNode( "../Report[@path='" + HttpUtility.HtmlEncode( path ) + "']" );
-					if ( n != null )
+					try
 					{
-						// Each linked report is built recursively and loads its own links in turn,
-						// so two reports that link to each other keep constructing until the stack
-						// gives out; the catch below does not stop that.
-						XmlReport r = new XmlReport( document, n );
-						// Only reports found beside this one under the same parent are registered;
-						// a link whose target is absent is simply missing from this table and
-						// reported at run time when batch mode follows it.
-						drillDownReports[ path ] = r;
+						// The path is HTML-encoded before going into the XPath literal, so a path
+						// holding an apostrophe becomes &#39; and matches nothing rather than breaking
+						// the expression; such a link is then silently left out.
+						XmlNode n = node.SelectSingleNode( "../Report[@path='" + HttpUtility.HtmlEncode( path ) + "']" );
+						if ( n != null )
+						{
+							// Each linked report is built recursively and loads its own links in turn;
+							// a report already being built in this chain is reused instead of built again.
+							XmlReport r = reportsUnderConstruction[ n ] as XmlReport;
+							if ( r == null )
+							{
+								r = new XmlReport( document, n );
+							}
+							// Only reports found beside this one under the same parent are registered;
+							// a link whose target is absent is simply missing from this table and
+							// reported at run time when batch mode follows it.
+							drillDownReports[ path ] = r;
+						}
+					}
+					catch
+					{
+						Trace.WriteLine( "Failed to load drill-down report: " + path );
 					}
 				}
-				catch
+			}
+			finally
+			{
+				if ( outermost )
 				{
-					Trace.WriteLine( "Failed to load drill-down report: " + path );
+					reportsUnderConstruction = null;
 				}
 			}
 		}
+
+		[ThreadStatic]
+		private static Hashtable reportsUnderConstruction;
 
 		private void CompilePostProcessors()
 		{
@@ -211,11 +235,11 @@ using System.Text.RegularExpressions;" );
 						// new member, so the generated method is closed first; from then on the
 						// script supplies its own braces, and the final closing brace for the
 						// method is left out.
-						if ( trimmedLine2.StartsWith( "public" ) ||
+						if ( !curly && ( trimmedLine2.StartsWith( "public" ) ||
 							trimmedLine2.StartsWith( "private" ) ||
 							trimmedLine2.StartsWith( "internal" ) ||
 							trimmedLine2.StartsWith( "protected" ) ||
-							trimmedLine2.StartsWith( "static" ) )
+							trimmedLine2.StartsWith( "static" ) ) )
 						{
 							// close the method we opened a little while ago ...
 
@@ -1383,7 +1407,7 @@ using System.Text.RegularExpressions;" );
 
 			// PostProcessors can use the connection, and might enter queries (like fetching the schedule to determine the page number)
 			// Therefore, this must be done while PostProcessor owns the connection.
-			MethodInfo postProcessor = ( MethodInfo )postProcessors[ resultSet ];
+			MethodInfo postProcessor = ( MethodInfo )report.postProcessors[ resultSet ];
 			if ( postProcessor != null )
 			{
 				DataSetResultsWriter dsWriter = writer as DataSetResultsWriter;
