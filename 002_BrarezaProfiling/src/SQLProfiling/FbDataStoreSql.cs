@@ -605,6 +605,7 @@ namespace Brareza.Profiling.SQLProfiling
 
 			Hashtable refs = new Hashtable();
 			ArrayList mergedIds = new ArrayList();
+			ArrayList newHashes = new ArrayList();
 
 			lock (writeConnection)
 			{
@@ -675,6 +676,7 @@ namespace Brareza.Profiling.SQLProfiling
 								stackTraceEntryCommand.ExecuteNonQuery();
 
 								stackTraces[stackTraceHash] = stackTraceHash;
+								newHashes.Add(stackTraceHash);
 							}
 
 							// if there are code references, save those too
@@ -720,6 +722,10 @@ namespace Brareza.Profiling.SQLProfiling
 				{
 					if (transaction != null)
 					{
+						foreach (string newHash in newHashes)
+						{
+							stackTraces.Remove(newHash);
+						}
 						transaction.Rollback();
 					}
 				}
