@@ -322,7 +322,7 @@ namespace Brareza.Profiling.SQLProfiling
 			Hashtable stackTraces = new Hashtable();
 			Hashtable codeBlocks = new Hashtable();
 
-			// After five failed attempts the batch is dropped without an exception; other
+			// After five failed attempts the last FbException is rethrown after rollback; other
 			// exceptions are rethrown after rollback.
 			for (int retry = 0; retry < 5; retry++)
 			{
@@ -383,6 +383,8 @@ namespace Brareza.Profiling.SQLProfiling
 				}
 				catch (FbException)
 				{
+					if (retry == 4)
+						throw;
 				}
 				catch (Exception)
 				{
