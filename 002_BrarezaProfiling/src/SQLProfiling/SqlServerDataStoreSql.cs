@@ -506,6 +506,7 @@ namespace Brareza.Profiling.SQLProfiling
 
             Hashtable codeBlocksByEntry = new Hashtable();
             ArrayList updatedRows = new ArrayList();
+            ArrayList addedHashes = new ArrayList();
 
             lock (writeConnection)
             {
@@ -563,14 +564,16 @@ namespace Brareza.Profiling.SQLProfiling
                             updatedRows.Add(-rowID);
                         }
 
-                        // The hash is remembered for the life of this instance, so each stack
-                        // trace is written at most once, no matter which batch first contains it.
+                        // The hash is remembered for the life of this instance unless its batch
+                        // rolls back, so each stack trace is written once, whichever batch first
+                        // contains it.
                         if (!stackTraces.Contains(hash))
                         {
                             stackTraceEntryCommand.Parameters["@StackTraceHash"].Value = hash;
                             stackTraceEntryCommand.Parameters["@StackTrace"].Value = sqlEvent.StackTrace;
                             stackTraceEntryCommand.ExecuteNonQuery();
                             stackTraces[hash] = hash;
+                            addedHashes.Add(hash);
                         }
 
                         // Code references are written only for newly inserted rows. An update
@@ -611,6 +614,11 @@ namespace Brareza.Profiling.SQLProfiling
                 {
                     if (transaction != null)
                     {
+                        foreach (string addedHash in addedHashes)
+                        {
+                            stackTraces.Remove(addedHash);
+                        }
+
                         transaction.Rollback();
                     }
                 }
