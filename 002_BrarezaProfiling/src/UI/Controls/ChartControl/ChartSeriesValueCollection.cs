@@ -10,12 +10,6 @@ namespace Brareza.Profiling.UI.Controls.ChartControl
 	public class ChartSeriesValueCollection : CollectionBase 
 	{
 		/// <summary>
-		/// Becomes false on the first Add or AddRange and is never reset, so after removing every
-		/// item IsEmpty still returns false.
-		/// </summary>
-		private bool isEmpty = true;
-
-		/// <summary>
 		/// Initializes a new instance of the <b>ChartSeriesValueCollection</b> class. 
 		/// </summary>
 		internal ChartSeriesValueCollection()
@@ -29,7 +23,7 @@ namespace Brareza.Profiling.UI.Controls.ChartControl
 		/// </summary>
 		public bool IsEmpty
 		{
-			get { return this.isEmpty; }
+			get { return this.InnerList.Count == 0; }
 		}
 	
 		/// <summary>
@@ -51,8 +45,6 @@ namespace Brareza.Profiling.UI.Controls.ChartControl
 		public void Add(ChartSeriesValue seriesValue)
 		{
 			this.InnerList.Add(seriesValue);
-			// Marked non-empty after the add.
-			this.isEmpty = false;
 		}
 
 		/// <summary>
@@ -62,8 +54,6 @@ namespace Brareza.Profiling.UI.Controls.ChartControl
 		public void AddRange(ChartSeriesValue[] seriesValues)
 		{
 			this.InnerList.AddRange(seriesValues);
-			// Marked non-empty even when the array given is empty.
-			this.isEmpty = false;
 		}
 		
 		/// <summary>
@@ -72,7 +62,6 @@ namespace Brareza.Profiling.UI.Controls.ChartControl
 		/// <param name="seriesValue">Series value to remove.</param>
 		public void Remove(ChartSeriesValue seriesValue)
 		{
-			// Removal does not update IsEmpty, so it may no longer match Count.
 			this.InnerList.Remove(seriesValue);
 		}
 
