@@ -394,7 +394,7 @@ namespace Brareza.Profiling.UI.Controls.ChartControl
 		private bool selecting;
 		private void MouseUpEventHandler( object sender, MouseEventArgs e )
 		{
-			if((e.Button & MouseButtons.Left) != 0)
+			if(selecting && (e.Button & MouseButtons.Left) != 0)
 			{
 				DateTime date = GetMouseXLocation(e.X);
 				// GetMouseXLocation clamps to the axis ends, so releasing outside the plot still
