@@ -246,7 +246,11 @@ namespace Brareza.Profiling.UI.Controls.ImportWizard
 		private void UpdateProgress(long bytesProcessed, long bytesTotal)
 		{
 			if (cancelled)
-				throw new Exception("Operation cancelled.");
+			{
+				if (InvokeRequired)
+					throw new Exception("Operation cancelled.");
+				return;
+			}
 
 			int progress;
 			// A zero total or a processed count at or past the total reads as 100, which avoids
