@@ -271,6 +271,8 @@ namespace Brareza.Profiling.UI.Forms
 			ChartSeriesSettings inventoryCodeSeries = CreateSeriesCode("Basic Inventory Capture", "ClientMessageProcessing", "OnFHMessage", "itemGuid: 1592b913-72f3-4c36-91d2-d4eda21d2f96", Color.Blue, out maxInventoryCodeValue);
 			decimal maxItemLoadSqlValue;
 			ChartSeriesSettings itemLoadSqlSeries = CreateSeriesSql("Item Load", "spItemLoad", Color.Green, out maxItemLoadSqlValue);
+			if (closed)
+				return;
 
 			// Each series with a non-zero peak is scaled by a power of ten toward the largest
 			// peak. With peaks of 500 and 3.2, the smaller series gets 100, because 500 / 3.2 =
@@ -346,7 +348,7 @@ namespace Brareza.Profiling.UI.Forms
 					cmd.CommandText = "select min(StartTime), max(StartTime), DATEDIFF(s,min(StartTime),max(StartTime)) from dbo.Prf_CodeTrace";
 					using (IDataReader rdr = cmd.ExecuteReader())
 					{
-						if (!rdr.Read())
+						if (!rdr.Read() || rdr.IsDBNull(0))
 						{
 							// Fallback when there is no row: 15 second buckets, one interval,
 							// starting now.
