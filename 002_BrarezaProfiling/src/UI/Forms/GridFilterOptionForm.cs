@@ -181,9 +181,12 @@ namespace Brareza.Profiling.UI.Forms
 					optionCombo.Visible = false; 
 					optionNumeric.Visible = true;
 					optionNumeric.DecimalPlaces = 0;
-					// The designer limits the box to -999999..999999; a value outside that range
-					// makes this assignment throw.
-					optionNumeric.Value = Convert.ToDecimal(option.OptionValue);
+					// The designer limits the box to -999999..999999; the range is widened here
+					// when the current value lies outside it.
+					decimal integerValue = Convert.ToDecimal(option.OptionValue);
+					optionNumeric.Maximum = Math.Max(optionNumeric.Maximum, integerValue);
+					optionNumeric.Minimum = Math.Min(optionNumeric.Minimum, integerValue);
+					optionNumeric.Value = integerValue;
 					break;
 				case EditType.Decimal:
 					optionText.Visible = false; 
