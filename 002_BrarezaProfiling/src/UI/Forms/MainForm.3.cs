@@ -818,6 +818,7 @@ namespace Brareza.Profiling.UI.Forms
 			catch (Exception err)
 			{
 				Trace.WriteLine(err.ToString());
+				profilingActive = false;
 				MessageBox.Show(this, "Failed to begin profiling.", "Brareza Profiler", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
