@@ -410,7 +410,7 @@ namespace Brareza.Profiling.UI.Forms
 
             IFilter[] filters = GCProfilerService.PublishedService.Filters;
 
-            if (filters != null && filters.Length > 1)
+            if (filters != null && filters.Length > 0)
             {
                 foreach (IFilter filter in filters)
                 {
@@ -624,10 +624,9 @@ namespace Brareza.Profiling.UI.Forms
             {
                 e.ContextMenu.MenuItems.Add(new MenuItem("-"));
 
-                // A copy: each item moves into the pane's menu.
-                foreach (MenuItem item in new ArrayList(this.stackTraceMenu.MenuItems))
+                foreach (MenuItem item in this.stackTraceMenu.MenuItems)
                 {
-                    e.ContextMenu.MenuItems.Add(item);
+                    e.ContextMenu.MenuItems.Add(item.CloneMenu());
                 }
             }
         }
