@@ -21,6 +21,7 @@ namespace Brareza.Profiling.UI.Forms
 	{
 		protected override void OnVisibleChanged(System.EventArgs e)
 		{
+			base.OnVisibleChanged(e);
 			if (Visible)
 			{
 				// Startup reports come either from the command line or from the user's startup
