@@ -47,9 +47,11 @@ namespace Brareza.Profiling.UI.Forms {
             setProgressDelegate = new SetProgressDelegate(SetProgress);
 
             this.parent = parent;
-            // Null whenever the parent is not a MainForm. Drill-down dialogs pass the parent
-            // dialog as their parent, so filter links in drill-down reports do nothing.
+            // Drill-down dialogs pass the parent dialog as their parent, so the main form is
+            // taken from that dialog.
             this.mainForm = parent as MainForm;
+            if( this.mainForm == null && parent is RunReportForm )
+                this.mainForm = ((RunReportForm) parent).mainForm;
             this.repository = repository;
             this.report = report;
             this.sqlConnection = sqlConnection;
