@@ -775,6 +775,8 @@ namespace Brareza.Profiling.CodeProfiling
 				{
 					if( transaction != null )
 					{
+						// Cached hashes may name stack traces that the rollback removes.
+						this.stackTraces.Clear();
 						transaction.Rollback();
 					}
 				}
