@@ -502,8 +502,7 @@ namespace Brareza.Profiling.CodeProfiling
 		public sealed override void Insert( ICollection data )
 		{
 			// Up to three attempts are made. The connection is rebuilt when it is closed. The
-			// exception is rethrown only on the third failure. If every attempt finds the
-			// connection still closed, the call returns without inserting and without an error.
+			// exception is rethrown only on the third failure, also when reconnecting fails.
 			for( int retryCounter = 0; retryCounter < 3; retryCounter++ )
 			{
 				if( this.writeConnection.State == ConnectionState.Closed )
@@ -515,6 +514,10 @@ namespace Brareza.Profiling.CodeProfiling
 					catch( Exception e )
 					{
 						Trace.WriteLine( e.ToString() );
+						if( retryCounter >= 2 )
+						{
+							throw;
+						}
 					}
 				}
 

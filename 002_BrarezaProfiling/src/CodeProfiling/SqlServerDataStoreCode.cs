@@ -496,6 +496,10 @@ namespace Brareza.Profiling.CodeProfiling
 					catch (Exception e)
 					{
 						Trace.WriteLine(e.ToString());
+						if (tries >= 2)
+						{
+							throw;
+						}
 					}
 				}
 

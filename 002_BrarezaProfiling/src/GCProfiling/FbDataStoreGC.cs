@@ -449,6 +449,10 @@ namespace Brareza.Profiling.GCProfiling
 					catch (Exception e)
 					{
 						Trace.WriteLine(e.ToString());
+						if (i >= 2)
+						{
+							throw;
+						}
 					}
 				}
 

@@ -490,6 +490,10 @@ namespace Brareza.Profiling.SQLProfiling
 					catch (Exception e)
 					{
 						Trace.WriteLine(e.ToString());
+						if (n >= 2)
+						{
+							throw;
+						}
 					}
 				}
 				// If reconnecting failed the connection is still closed, and this attempt is

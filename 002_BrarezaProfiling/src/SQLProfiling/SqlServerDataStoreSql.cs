@@ -372,8 +372,7 @@ namespace Brareza.Profiling.SQLProfiling
 
         /// <summary>
         /// Makes up to three attempts and reconnects when the write connection is closed. The error
-        /// from the third failure is rethrown. If the connection stays closed on all three
-        /// attempts, the method returns without inserting anything.
+        /// from the third failure, also a failure to reconnect, is rethrown.
         /// </summary>
         public sealed override void Insert(ICollection data)
         {
@@ -388,6 +387,10 @@ namespace Brareza.Profiling.SQLProfiling
                     catch (Exception e)
                     {
                         Trace.WriteLine(e.ToString());
+                        if (attempt >= 2)
+                        {
+                            throw;
+                        }
                     }
                 }
 
