@@ -959,7 +959,7 @@ namespace Brareza.Profiling.UI.Forms
 			}
 
 			// Check active filters
-			if (filters != null && filters.Length > 1)
+			if (filters != null && filters.Length > 0)
 			{
 				foreach (IFilter filter in filters)
 				{
@@ -1066,7 +1066,7 @@ namespace Brareza.Profiling.UI.Forms
 			IFilter[] filters = CodeProfilerService.PublishedService.Filters;
 
 			// Check filters
-			if (filters != null && filters.Length > 1)
+			if (filters != null && filters.Length > 0)
 			{
 				foreach (IFilter filter in filters)
 				{
@@ -1083,7 +1083,7 @@ namespace Brareza.Profiling.UI.Forms
 				}
 
 				// Unlike the SQL grid, preliminary code rows are only coloured green inside the
-				// multi-filter branch.
+				// filter branch.
 				if (isPreliminary && foreColor == Color.Empty)
 					foreColor = Color.Green;
 			}
