@@ -98,20 +98,21 @@ namespace Brareza.Tests
 		}
 
 		/// <summary>
-		/// Starts a console trace with no end and waits until it profiles (past its single-instance
-		/// check: a remote command is a Profiler.exe process too); its output goes to the builder.
+		/// Starts a console trace with no end and waits until it profiles, or shows the started text
+		/// (past its single-instance check: a remote command is a Profiler.exe process too); its
+		/// output goes to the builder.
 		/// </summary>
-		private Process Instance(StringBuilder output)
+		private Process Instance(StringBuilder output, string arguments = "-c -b -t Both", string started = "Profiling enabled.")
 		{
-			Process instance = Profiler("-c -b -t Both");
+			Process instance = Profiler(arguments);
 			instance.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
 			instance.BeginOutputReadLine();
 			DateTime until = DateTime.Now.AddSeconds(30);
-			while (!output.ToString().Contains("Profiling enabled.") && DateTime.Now < until)
+			while (!output.ToString().Contains(started) && DateTime.Now < until)
 			{
 				Thread.Sleep(100);
 			}
-			Assert.Contains("Profiling enabled.", output.ToString());
+			Assert.Contains(started, output.ToString());
 			return instance;
 		}
 
@@ -216,6 +217,10 @@ namespace Brareza.Tests
 				Finish(Profiler("-c -b -i Shutdown"), 0);
 				Assert.Contains("Last profiler exit code: 0", Finish(wait, 0));
 				Assert.Equal(0, Finish(instance));
+				// A shutdown also ends the wait for a scheduled start.
+				Process scheduled = Instance(output, "-c -b -t Both -s " + DateTime.Now.AddHours(1).Ticks, "Waiting until:");
+				Finish(Profiler("-c -b -i Shutdown"), 0);
+				Assert.Equal(0, Finish(scheduled));
 				Assert.Contains("Remote stop request.", output.ToString());
 				Assert.Contains("Remote start request.", output.ToString());
 				Assert.Contains("Remote shutdown request.", output.ToString());

@@ -208,7 +208,8 @@ namespace Brareza.Tests
 			CompileMarker(reflector, opened, "args[0]");
 			try
 			{
-				Assert.True(offered());
+				// Each menu gets the items again, not only the first one.
+				Assert.True(offered() && offered());
 				trace.SelectionStart = trace.GetFirstCharIndexFromLine(1);
 				Click("reflectorItem_Click");
 				// The file is there before its text: the text is what is waited for.

@@ -246,6 +246,13 @@ namespace Brareza.Tests
 			// On one page, a drill-down link jumps to the table its run produced.
 			string html = RenderHtml( result, Path.Combine( stores.Folder, "batch.htm" ) );
 			Assert.Contains( "zoomTo('" + calls.ExtendedProperties[ "ID" ] + "')", html );
+
+			// Two reports that drill down into each other load.
+			ReportRepository repository = new ReportRepository();
+			string linked = "<Report path='{0}' connection='SQL'><ResultSet name='R'><Query>SELECT 1 AS X FROM RDB$DATABASE</Query>" +
+				"<Columns><Column name='X' source='X' linkTo='{1}' /></Columns></ResultSet></Report>";
+			repository.ImportXmlFragment( "Test", "<Reports>" + string.Format( linked, "A", "B" ) + string.Format( linked, "B", "A" ) + "</Reports>" );
+			Assert.NotNull( repository.GetReport( @"$\Test\A" ) );
 		}
 
 		[Fact]
