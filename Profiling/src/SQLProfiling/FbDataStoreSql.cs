@@ -609,7 +609,6 @@ namespace Brareza.Profiling.SQLProfiling
 
 			Hashtable refs = new Hashtable();
 			ArrayList mergedIds = new ArrayList();
-			ArrayList newHashes = new ArrayList();
 
 			lock (writeConnection)
 			{
@@ -680,7 +679,6 @@ namespace Brareza.Profiling.SQLProfiling
 								stackTraceEntryCommand.ExecuteNonQuery();
 
 								stackTraces[stackTraceHash] = stackTraceHash;
-								newHashes.Add(stackTraceHash);
 							}
 
 							// if there are code references, save those too
@@ -726,10 +724,8 @@ namespace Brareza.Profiling.SQLProfiling
 				{
 					if (transaction != null)
 					{
-						foreach (string newHash in newHashes)
-						{
-							stackTraces.Remove(newHash);
-						}
+						// Cached hashes may name stack traces that the rollback removes.
+						stackTraces.Clear();
 						transaction.Rollback();
 					}
 				}

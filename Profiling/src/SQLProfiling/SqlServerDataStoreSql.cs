@@ -509,7 +509,6 @@ namespace Brareza.Profiling.SQLProfiling
 
             Hashtable codeBlocksByEntry = new Hashtable();
             ArrayList updatedRows = new ArrayList();
-            ArrayList addedHashes = new ArrayList();
 
             lock (writeConnection)
             {
@@ -567,16 +566,14 @@ namespace Brareza.Profiling.SQLProfiling
                             updatedRows.Add(-rowID);
                         }
 
-                        // The hash is remembered for the life of this instance unless its batch
-                        // rolls back, so each stack trace is written once, whichever batch first
-                        // contains it.
+                        // The hash is remembered until a batch rolls back, so each stack trace is
+                        // written once, whichever batch first contains it.
                         if (!stackTraces.Contains(hash))
                         {
                             stackTraceEntryCommand.Parameters["@StackTraceHash"].Value = hash;
                             stackTraceEntryCommand.Parameters["@StackTrace"].Value = sqlEvent.StackTrace;
                             stackTraceEntryCommand.ExecuteNonQuery();
                             stackTraces[hash] = hash;
-                            addedHashes.Add(hash);
                         }
 
                         // Code references are written only for newly inserted rows. An update
@@ -617,11 +614,8 @@ namespace Brareza.Profiling.SQLProfiling
                 {
                     if (transaction != null)
                     {
-                        foreach (string addedHash in addedHashes)
-                        {
-                            stackTraces.Remove(addedHash);
-                        }
-
+                        // Cached hashes may name stack traces that the rollback removes.
+                        stackTraces.Clear();
                         transaction.Rollback();
                     }
                 }
