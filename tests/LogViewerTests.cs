@@ -170,7 +170,11 @@ namespace Brareza.Tests
 				form.Show();
 				ListView list = LogViewerSupport.Find<ListView>( form );
 				Assert.True( LogViewerSupport.WaitFor( () => list.VirtualListSize == 3 ) );
-				File.AppendAllText( Path.Combine( folder, "b.log" ), LogViewerSupport.Event( "Dec 01 10:00:04", 8, "b", 4, "fourth" ) );
+				// The event comes in two writes; the monitor reads the first half alone.
+				string fourth = LogViewerSupport.Event( "Dec 01 10:00:04", 8, "b", 4, "fourth" );
+				File.AppendAllText( Path.Combine( folder, "b.log" ), fourth.Substring( 0, 40 ) );
+				Thread.Sleep( 1500 );
+				File.AppendAllText( Path.Combine( folder, "b.log" ), fourth.Substring( 40 ) );
 				Assert.True( LogViewerSupport.WaitFor( () => list.VirtualListSize == 4 ) );
 
 				string[] messages = Enumerable.Range( 0, 4 ).Select( i => list.Items[i].SubItems[8].Text ).ToArray();

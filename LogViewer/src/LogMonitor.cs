@@ -729,9 +729,12 @@ namespace Brareza.LogViewer {
 					}
 
 					events = reader.ReadToEnd();
-					// The offset is taken after ReadToEnd, i.e. the end of the stream, so the next
-					// incremental read begins with bytes appended since.
-					position = reader.BaseStream.Position;
+					// The offset is taken after the last complete event, so the next incremental
+					// read begins with an event still being written and the bytes appended since.
+					int end = events.LastIndexOf("</event>");
+					end = end < 0 ? 0 : end + "</event>".Length;
+					position = reader.BaseStream.Position - Encoding.UTF8.GetByteCount(events.Substring(end));
+					events = events.Substring(0, end);
 				}
 
 				ImportString(events, fileName, fileInfo.LastWriteTime, ref positionIndex);
