@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Brareza.Diagnostics.AutoUpdate;
 using Brareza.LogViewer;
@@ -92,11 +93,16 @@ namespace Brareza.Tests
 			int port = LogViewerSupport.FreePort();
 			// The folder is given relative to the feed's working folder, as a user types it.
 			Process feedProcess = StartFeed( "-f -q -l " + port + " -p secret -e " + Path.GetFileName( folder ) );
+			TcpClient stalled = null;
 			try
 			{
 				for( int client = 0; client < 2; client++ )
 				{
-					using( LogFeed feed = Connect( port, "secret" ) )
+					// A client that never answers holds up the next one for a while only.
+					Task<LogFeed> connecting = Task.Run( () => Connect( port, "secret" ) );
+					Assert.True( connecting.Wait( 30000 ) );
+					stalled = stalled ?? new TcpClient( "127.0.0.1", port );
+					using( LogFeed feed = connecting.Result )
 					{
 						Assert.True( feed.Encrypted );
 						Assert.True( feed.PasswordProtected );
@@ -136,8 +142,26 @@ namespace Brareza.Tests
 			{
 				feedProcess.Kill();
 				feedProcess.WaitForExit( 5000 );
+				stalled?.Close();
 			}
 			Assert.Contains( ": Disconnected.", feedProcess.StandardOutput.ReadToEnd() );
+
+			// A feed stopped and started again listens again.
+			LogFeedSource source = new LogFeedSource();
+			source.WatchList.Clear();
+			source.Port = LogViewerSupport.FreePort();
+			source.Start();
+			try
+			{
+				Connect( source.Port, null ).Close();
+				source.Stop();
+				source.Start();
+				Assert.True( Task.Run( () => Connect( source.Port, null ).Close() ).Wait( 30000 ) );
+			}
+			finally
+			{
+				source.Stop();
+			}
 		}
 
 		[Fact]

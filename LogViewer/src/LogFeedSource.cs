@@ -17,6 +17,7 @@ namespace Brareza.LogViewer
 		private ArrayList									watchList = ArrayList.Synchronized(new ArrayList());
 		private Thread										listenThread;
 		private Thread										processThread;
+		private TcpListener									listener;
 		private ArrayList									clients = new ArrayList();
 		public  const int									DefaultPort = 7849;
 		private int											port = DefaultPort;
@@ -175,6 +176,9 @@ namespace Brareza.LogViewer
 
 				this.processThread.Abort();
 				this.listenThread.Abort();
+				// Frees the port for the next Start; the aborted thread can't stop it while it waits
+				// for a connection.
+				this.listener.Stop();
 
 				this.processThread = null;
 				this.listenThread = null;
@@ -248,7 +252,6 @@ namespace Brareza.LogViewer
 
 		protected virtual void AcceptConnections()
 		{
-			TcpListener		listener;
 			Socket			newClient;
 			ClientInfo		client;
 
@@ -397,6 +400,9 @@ namespace Brareza.LogViewer
 			try
 			{
 				newClient.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, 1);
+				// A client that sends no key or password in time is dropped, so the next one
+				// can connect.
+				newClient.ReceiveTimeout = 10000;
 
 				ns = new NetworkStream(newClient, FileAccess.ReadWrite, false);
 
