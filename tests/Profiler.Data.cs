@@ -143,6 +143,8 @@ namespace Brareza.Tests
 					}
 					Assert.Equal(8, events.Count);
 					store.Insert(events);
+					// Calls that come again are skipped, and the batch is kept.
+					store.Insert(events);
 				}
 
 				Assert.Equal(4, store.Count);

@@ -151,9 +151,11 @@ namespace Brareza.Profiling.CodeProfiling
 
             SELECT count(*) FROM Prf_CodeDurationTrace WHERE EntryID=:EntryID and SubOperation=:SubOperation into :countVal;
             IF (countVal=0) THEN
+            BEGIN
                 SELECT count(*) FROM Prf_CodeTrace WHERE EntryID=:EntryID into :countVal;
                 if (countVal<>0) then
                     INSERT INTO Prf_CodeDurationTrace (EntryID, SubOperation, Duration,SubOperationCount) VALUES (:EntryID, :SubOperation, :Duration, :SubOperationCount);
+            END
 			END;",
 		@"CREATE PROCEDURE Prf_spInsertCodeStackTrace (
             StackTraceHash char(40), 
