@@ -321,9 +321,9 @@ namespace Brareza.Profiling.UI.Forms
 
                     // Outside the lock: Close hides the form, and SetVisibleCore takes the lock.
                     CloseDelegate closeDlg = new CloseDelegate(form.Close);
-                    // Invoke blocks until Close runs on the UI thread, which ends ShowDialog
-                    // in ImportBuffer.
-                    form.Invoke(closeDlg);
+                    // Close runs later on the UI thread and ends ShowDialog in ImportBuffer. It is
+                    // posted, not waited for: a Cancel click there would wait on this thread.
+                    form.BeginInvoke(closeDlg);
                 }
             }
         }
