@@ -118,9 +118,17 @@ namespace Brareza.Profiling.UI.Forms
 
             // The table passed in is reused, so old entries are cleared before it is filled again.
             guidDescriptions.Clear();
-            foreach (Guid guid in guids)
+            try
             {
-                guidDescriptions[guid] = GetGuidDescription(guid);
+                foreach (Guid guid in guids)
+                {
+                    guidDescriptions[guid] = GetGuidDescription(guid);
+                }
+            }
+            catch (Exception e)
+            {
+                // The GUIDs without a description stay plain text.
+                Trace.WriteLine(e.ToString());
             }
             this.BeginInvoke(new EndGuidLookupDelegate(EndGuidLookup), new object[] {text, splits, guids, guidDescriptions});
         }
