@@ -166,8 +166,8 @@ namespace Brareza.Profiling.Framework.Modules
 
 		/// <summary>
 		/// Runs each report in turn and writes it as HTML. The batch continues past a failing
-		/// report and returns false if any report was missing, could not be named or failed to run.
-		/// A failure to write the file is traced but does not change the result.
+		/// report and returns false if any report was missing, could not be named, failed to run or
+		/// could not be written.
 		/// </summary>
 		public bool RunReportBatch(string[] reports, string[] reportOutputFiles)
 		{
@@ -249,6 +249,7 @@ namespace Brareza.Profiling.Framework.Modules
 					{
 						Trace.WriteLine("Report failed (" + reportPath + "): " + exc.Message);
 						Trace.WriteLine(exc.ToString());
+						succeeded = false;
 					}
 				}
 
