@@ -362,8 +362,11 @@ namespace Brareza.Tests
 			Assert.Equal(FilterMatch.Passthrough, filter.IsMatch(ProfilerBuffers.Call(Guid.NewGuid(), "M", "Web", Guid.NewGuid(), 1, 15, "")));
 
 			// filterTopLevel: the lists apply to top-level calls only.
+			CategoryCodeFilter first = filter;
 			filter = new CategoryCodeFilter(new string[0], new string[] { "Db" }, false, true, -1, false);
 			Assert.Equal(FilterMatch.Deny, filter.IsMatch(Start("Db", Guid.Empty)));
+			// Each filter keeps its own lists.
+			Assert.Equal(FilterMatch.Passthrough, first.IsMatch(Start("Web", Guid.NewGuid())));
 			Assert.Equal(FilterMatch.Passthrough, filter.IsMatch(Start("Db", Guid.NewGuid())));
 			// captureTopLevel: top-level calls are always kept.
 			filter = new CategoryCodeFilter(new string[0], new string[] { "Db" }, false, false, -1, true);

@@ -32,12 +32,10 @@ namespace Brareza.Profiling.CodeProfiling.Filters
 		private volatile int maxQueueSize = 1000;
 
 		/// <summary>
-		/// These filter tables are static, so every instance shares them. Constructing a filter or
-		/// setting AllowFilters/DisallowFilters replaces the table for all instances, while the
-		/// string arrays stay per instance.
+		/// Each instance applies its own tables, built from its AllowFilters/DisallowFilters.
 		/// </summary>
-		private static Hashtable allowFilters = new Hashtable();
-		private static Hashtable disallowFilters = new Hashtable();
+		private Hashtable allowFilters = new Hashtable();
+		private Hashtable disallowFilters = new Hashtable();
 		#endregion
 
 
@@ -316,7 +314,7 @@ namespace Brareza.Profiling.CodeProfiling.Filters
 			disallowFilters.Clear();
 		}
 
-		public static void RemoveFilter(bool allow, string category, string subCategory)
+		public void RemoveFilter(bool allow, string category, string subCategory)
 		{
 			if(category == null) { return; }
 			Hashtable target = allow ? allowFilters : disallowFilters;
