@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -333,6 +334,30 @@ namespace Brareza.Tests
 			Assert.Equal("Unexpected end of input.", Assert.Throws<Exception>(delegate { new SqlFilter("($Duration > 5"); }).Message);
 			Assert.Equal("Unexpected token: )", Assert.Throws<Exception>(delegate { new SqlFilter("$Duration > 5 )"); }).Message);
 			Assert.Equal("Unexpected end of input.", Assert.Throws<Exception>(delegate { new SqlFilter("$Query =="); }).Message);
+
+			// "==" with a quoted string matches the whole text only.
+			Assert.Equal(FilterMatch.Passthrough, new SqlFilter("$Query == 'SELECT'").IsMatch(slow));
+			Assert.Equal(FilterMatch.Allow, new SqlFilter("$Query != 'SELECT'").IsMatch(slow));
+			Assert.Equal(FilterMatch.Allow, new SqlFilter("$Query == 'SELECT x FROM t'").IsMatch(slow));
+
+			// A filter prints as it parses, quotes and values alike, in any culture.
+			Assert.Equal("#disabled ", new SqlFilter("").ToString());
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				string text = "$Query == 'O''Brien' | $StackTrace >< \"a\"\"b\" & $Duration > 12.345";
+				Assert.Equal(text, new SqlFilter(text).ToString());
+				Assert.Equal(FilterMatch.Allow, new SqlFilter("$Duration > 5.5").IsMatch(slow));
+				CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+				SqlFilter start = new SqlFilter("$StartTime == '2024-03-01 10:00:00.000'");
+				Assert.Equal(FilterMatch.Allow, start.IsMatch(slow));
+				Assert.Equal("$StartTime == '2024-03-01 10:00:00.000'", start.ToString());
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		private static StartProfilingEvent Start(string category, Guid parent)

@@ -4,6 +4,7 @@ namespace Brareza.Profiling.SQLProfiling.Filters
 	using System.Collections;
 	using System.Data;
     using System.Diagnostics;
+	using System.Globalization;
 	using System.Text;
 	using System.Text.RegularExpressions;
 
@@ -90,8 +91,10 @@ namespace Brareza.Profiling.SQLProfiling.Filters
         /// </summary>
         public override string ToString()
         {
-            if (!this.enabled) return "#disabled " + innerFilter.ToString();
-            return innerFilter.ToString();
+            // A filter of no expression, or only the pragma, has no inner filter and prints empty.
+            string inner = innerFilter == null ? string.Empty : innerFilter.ToString();
+            if (!this.enabled) return "#disabled " + inner;
+            return inner;
         }
 
     #region Tokenizer and Parser Methods
@@ -478,12 +481,21 @@ namespace Brareza.Profiling.SQLProfiling.Filters
                         return (value.Match(data_string).Success) ? FilterMatch.Allow : FilterMatch.Passthrough;
                     case StringOperator.Equal:
                     case StringOperator.EqualCaseInsensitive:
-                        return (value.IsMatch(data_string)) ? FilterMatch.Allow : FilterMatch.Passthrough;
+                        return (IsEqual(data_string)) ? FilterMatch.Allow : FilterMatch.Passthrough;
                     case StringOperator.NotEqual:
-                        return (!value.IsMatch(data_string)) ? FilterMatch.Allow : FilterMatch.Passthrough;
+                        return (!IsEqual(data_string)) ? FilterMatch.Allow : FilterMatch.Passthrough;
                     default:
                         return FilterMatch.Passthrough;
                 }
+            }
+            /// <summary>
+            /// A quoted string equals only the whole text; a regular expression carries its own
+            /// anchors.
+            /// </summary>
+            private bool IsEqual(string data_string)
+            {
+                Match match = value.Match(data_string);
+                return match.Success && (isRegex || match.Length == data_string.Length);
             }
             /// <summary>
             /// Writes the condition back in the same syntax the parser accepts. The original
@@ -504,11 +516,11 @@ namespace Brareza.Profiling.SQLProfiling.Filters
                 }
 
                 // For a regular expression value, the stored pattern is written back between
-                // double quotes.
+                // double quotes, each double quote in it doubled.
                 if (isRegex)
                 {
                     sb.Append('\"');
-                    sb.Append(value.ToString());
+                    sb.Append(value.ToString().Replace("\"", "\"\""));
                     sb.Append('\"');
                 }
                 else
@@ -516,8 +528,8 @@ namespace Brareza.Profiling.SQLProfiling.Filters
                     sb.Append('\'');
                     // For a quoted string value, the pattern holds the escaped form of the text.
                     // Regex.Unescape turns it back into the literal text, so "a\.b" prints as
-                    // 'a.b'.
-                    sb.Append(Regex.Unescape(value.ToString()));
+                    // 'a.b', and each single quote is doubled, so O'Brien prints as 'O''Brien'.
+                    sb.Append(Regex.Unescape(value.ToString()).Replace("'", "''"));
                     sb.Append('\'');
                 }
 
@@ -607,9 +619,8 @@ namespace Brareza.Profiling.SQLProfiling.Filters
             DateTime dt;
             try
             {
-                // The surrounding quotes are stripped before parsing. A null format provider means
-                // the current culture's settings are used.
-                dt = DateTime.ParseExact(tokenizer.CurrentToken.Substring(1, tokenizer.CurrentToken.Length - 2), "yyyy-MM-dd HH:mm:ss.fff", null);
+                // The surrounding quotes are stripped before parsing, which is culture invariant.
+                dt = DateTime.ParseExact(tokenizer.CurrentToken.Substring(1, tokenizer.CurrentToken.Length - 2), "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -665,7 +676,7 @@ namespace Brareza.Profiling.SQLProfiling.Filters
                 sb.Append('\'');
                 // Uses the same format that ParseDateTimeValue requires, so the text parses back
                 // to the same value.
-                sb.Append(value.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+                sb.Append(value.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
                 sb.Append('\'');
 
                 return sb.ToString();
@@ -688,7 +699,7 @@ namespace Brareza.Profiling.SQLProfiling.Filters
 
         /// <summary>
         /// Accepts both Integer and Decimal tokens, so "$Duration &gt; 5" and "$Duration &gt; 5.5"
-        /// are both valid. Parsing uses the current culture.
+        /// are both valid. The decimal point is a point in every culture.
         /// </summary>
         private static double ParseDecimalValue(FilterTokenizer tokenizer)
         {
@@ -701,7 +712,7 @@ namespace Brareza.Profiling.SQLProfiling.Filters
             double value;
             try
             {
-                value = double.Parse(tokenizer.CurrentToken);
+                value = double.Parse(tokenizer.CurrentToken, CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -754,10 +765,9 @@ namespace Brareza.Profiling.SQLProfiling.Filters
                     case NumericOperator.NotEqual: sb.Append(" != "); break;
                 }
 
-                // The "f" format writes two decimal places, so 12.345 prints as 12.35 (with the
-                // current culture's separator). Text written back may therefore select slightly
-                // different events than the original input.
-                sb.Append(value.ToString("f"));
+                // Written with a point and every decimal place, so the text parses back to the same
+                // value.
+                sb.Append(value.ToString("0.###############", CultureInfo.InvariantCulture));
 
                 return sb.ToString();
             }
