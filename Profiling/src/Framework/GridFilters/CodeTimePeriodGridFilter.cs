@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace Brareza.Profiling.Framework.GridFilters
@@ -38,7 +39,7 @@ namespace Brareza.Profiling.Framework.GridFilters
                     // divided by 86400000; e.g. 43200000 ms adds half a day. The event is kept
                     // only when no top-level duration row ends before the start.
                     sb.Append("((select count(*) from Prf_CodeDurationTrace d where d.EntryID=Trace.EntryID and SubOperation='' and (Trace.StartTime + (d.Duration / 86400000)) < '");
-                    sb.Append(startTime.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+                    sb.Append(startTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
 					sb.Append("')=0)");
 				}
 
@@ -50,7 +51,7 @@ namespace Brareza.Profiling.Framework.GridFilters
 						sb.Append(" AND ");
 
                     sb.Append("Trace.StartTime <= '");
-                    sb.Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+                    sb.Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
 					sb.Append("'");
 				}
 
@@ -68,7 +69,7 @@ namespace Brareza.Profiling.Framework.GridFilters
 					// SQL Server counterpart of the Firebird clause: NOT EXISTS over a DATEADD end
 					// time drops events that finished before the start bound.
 					sb.Append("NOT EXISTS(SELECT TOP 1 d.Duration FROM dbo.Prf_CodeDurationTrace d WHERE d.EntryID=Trace.EntryID AND SubOperation='' AND DATEADD(ms, d.Duration, Trace.StartTime) < '");
-                    sb.Append(startTime.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+                    sb.Append(startTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
 					sb.Append("')");
 				}
 
@@ -78,7 +79,7 @@ namespace Brareza.Profiling.Framework.GridFilters
 						sb.Append(" AND ");
 
                     sb.Append("Trace.StartTime <= '");
-                    sb.Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+                    sb.Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
 					sb.Append("'");
 				}
 

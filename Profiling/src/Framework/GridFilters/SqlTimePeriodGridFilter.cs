@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace Brareza.Profiling.Framework.GridFilters
@@ -43,7 +44,7 @@ namespace Brareza.Profiling.Framework.GridFilters
 					// The fixed invariant pattern with milliseconds keeps the literal independent
 					// of the user's culture and precise enough to match the DATEADD(ms)
 					// comparison.
-					sbClause.Append(startTime.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+					sbClause.Append(startTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
 					sbClause.Append("'");
 				}
 
@@ -55,7 +56,7 @@ namespace Brareza.Profiling.Framework.GridFilters
 					// end-after-start test above, this gives an overlap test rather than
 					// containment.
 					sbClause.Append("Trace.StartTime <= '");
-					sbClause.Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+					sbClause.Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
 					sbClause.Append("'");
 				}
 
@@ -70,7 +71,7 @@ namespace Brareza.Profiling.Framework.GridFilters
 			{
 				if(sbClause.Length > 0) { sbClause.Append(" AND "); }
 				sbClause.Append("DATEADD(ms, Trace.Duration, Trace.StartTime) >= '");
-				sbClause.Append(startTime.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+				sbClause.Append(startTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
 				sbClause.Append("'");
 			}
 
@@ -79,7 +80,7 @@ namespace Brareza.Profiling.Framework.GridFilters
 			{
 				if(sbClause.Length > 0) { sbClause.Append(" AND "); }
 				sbClause.Append("Trace.StartTime <= '");
-				sbClause.Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+				sbClause.Append(endTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
 				sbClause.Append("'");
 			}
 
