@@ -107,11 +107,13 @@ namespace Brareza.Tests
 						Assert.True( feed.Encrypted );
 						Assert.True( feed.PasswordProtected );
 						MemoryStream received = new MemoryStream();
+						bool wholeEvents = true;
 						feed.NewData += delegate( LogFeed sender, byte[] data, string host )
 						{
 							lock( received )
 							{
 								received.Write( data, 0, data.Length );
+								wholeEvents &= data.Length == 0 || Encoding.UTF8.GetString( data ).TrimEnd().EndsWith( "</event>" );
 							}
 						};
 
@@ -119,7 +121,13 @@ namespace Brareza.Tests
 						for( int c = 0; c < 2; c++ )
 						{
 							string line = LogViewerSupport.Event( "Dec 01 10:00:0" + c, 2, "new", c, "appended " + client + c );
-							File.AppendAllText( c == 1 && client == 1 ? Path.Combine( folder, "new.log" ) : log, line );
+							// The first event comes in two writes; the feed sends it whole.
+							if( c == 0 )
+							{
+								File.AppendAllText( log, line.Substring( 0, 40 ) );
+								Thread.Sleep( 1500 );
+							}
+							File.AppendAllText( c == 1 && client == 1 ? Path.Combine( folder, "new.log" ) : log, c == 0 ? line.Substring( 40 ) : line );
 							expected += line;
 							Assert.True( LogViewerSupport.WaitFor( () => { lock( received ) return received.Length >= expected.Length; } ) );
 						}
@@ -128,6 +136,7 @@ namespace Brareza.Tests
 						lock( received )
 						{
 							Assert.Equal( expected, Encoding.UTF8.GetString( received.ToArray() ) );
+							Assert.True( wholeEvents );
 						}
 					}
 					// The client that left is found out by the next push.

@@ -624,6 +624,10 @@ namespace Brareza.LogViewer
 			int				bufferLength;
 			long			offset;
 			long			remainder;
+			byte[]			data;
+			string			text;
+			string			tail;
+			int				end;
 
 			lock (this.clients.SyncRoot)
 			{
@@ -670,7 +674,19 @@ namespace Brareza.LogViewer
 					fileStream.Dispose();
 			}
 
-			PushData(outputStream.ToArray());
+			// An event still being written is held back, and sent whole with the next change.
+			data = outputStream.ToArray();
+			text = Encoding.UTF8.GetString(data);
+			end = text.LastIndexOf("</event>");
+			tail = end < 0 ? text : text.Substring(end + "</event>".Length);
+
+			if (tail.Trim().Length > 0)
+			{
+				offset -= Encoding.UTF8.GetByteCount(tail);
+				Array.Resize(ref data, data.Length - Encoding.UTF8.GetByteCount(tail));
+			}
+
+			PushData(data);
 
 			return(offset);
 		}
