@@ -625,9 +625,7 @@ namespace Brareza.LogViewer
 			long			offset;
 			long			remainder;
 			byte[]			data;
-			string			text;
-			string			tail;
-			int				end;
+			int				unfinished;
 
 			lock (this.clients.SyncRoot)
 			{
@@ -676,15 +674,9 @@ namespace Brareza.LogViewer
 
 			// An event still being written is held back, and sent whole with the next change.
 			data = outputStream.ToArray();
-			text = Encoding.UTF8.GetString(data);
-			end = text.LastIndexOf("</event>");
-			tail = end < 0 ? text : text.Substring(end + "</event>".Length);
-
-			if (tail.Trim().Length > 0)
-			{
-				offset -= Encoding.UTF8.GetByteCount(tail);
-				Array.Resize(ref data, data.Length - Encoding.UTF8.GetByteCount(tail));
-			}
+			unfinished = Encoding.UTF8.GetByteCount(LogMonitor.UnfinishedEvent(Encoding.UTF8.GetString(data)));
+			offset -= unfinished;
+			Array.Resize(ref data, data.Length - unfinished);
 
 			PushData(data);
 

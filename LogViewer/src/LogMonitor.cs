@@ -700,6 +700,16 @@ namespace Brareza.LogViewer {
 			return sb.ToString();
 		}
 
+		/// <summary>
+		/// The end of the text that holds an event still being written: all after the last
+		/// "&lt;/event&gt;", or empty when only white space follows it.
+		/// </summary>
+		internal static string UnfinishedEvent(string text) {
+			int end = text.LastIndexOf("</event>");
+			string tail = end < 0 ? text : text.Substring(end + "</event>".Length);
+			return tail.Trim().Length > 0 ? tail : string.Empty;
+		}
+
 		protected virtual void LoadLogFile(FileInfoEx fileInfo, ref long position, ref int positionIndex) {
 			string fileName = fileInfo.FullName;
 
@@ -731,10 +741,9 @@ namespace Brareza.LogViewer {
 					events = reader.ReadToEnd();
 					// The offset is taken after the last complete event, so the next incremental
 					// read begins with an event still being written and the bytes appended since.
-					int end = events.LastIndexOf("</event>");
-					end = end < 0 ? 0 : end + "</event>".Length;
-					position = reader.BaseStream.Position - Encoding.UTF8.GetByteCount(events.Substring(end));
-					events = events.Substring(0, end);
+					string unfinished = UnfinishedEvent(events);
+					position = reader.BaseStream.Position - Encoding.UTF8.GetByteCount(unfinished);
+					events = events.Substring(0, events.Length - unfinished.Length);
 				}
 
 				ImportString(events, fileName, fileInfo.LastWriteTime, ref positionIndex);
