@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -168,23 +167,6 @@ namespace Brareza.Tests
 			return GridFilterStores.Rows(stores.GC.ReadConnection, "Prf_GCTrace Trace JOIN Prf_GCTraceSend Send ON Trace.MessageID = Send.MessageID", filter.GetSqlWhereClause(typeof(FbDataStoreGC)));
 		}
 
-		/// <summary>
-		/// The times of a filter are written the same in a culture with another calendar.
-		/// </summary>
-		private static void InThaiCulture(Action check)
-		{
-			CultureInfo culture = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo("th-TH");
-			try
-			{
-				check();
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = culture;
-			}
-		}
-
 		[Fact]
 		public void SqlFiltersKeepTheMatchingRows()
 		{
@@ -225,7 +207,8 @@ namespace Brareza.Tests
 			period.StartTime = GridFilterStores.T0.AddMilliseconds(1050);
 			period.EndTime = GridFilterStores.T0.AddSeconds(10);
 			Assert.Equal("2,3", SqlRows(period));
-			InThaiCulture(delegate { Assert.Equal("2,3", SqlRows(period)); });
+			// The times are written the same in a culture with another calendar.
+			ProfilerBuffers.InCulture("th-TH", delegate { Assert.Equal("2,3", SqlRows(period)); });
 		}
 
 		[Fact]
@@ -257,7 +240,7 @@ namespace Brareza.Tests
 			period.StartTime = GridFilterStores.T0.AddMilliseconds(40);
 			period.EndTime = GridFilterStores.T0.AddSeconds(2);
 			Assert.Equal("1,2", CodeRows(period));
-			InThaiCulture(delegate { Assert.Equal("1,2", CodeRows(period)); });
+			ProfilerBuffers.InCulture("th-TH", delegate { Assert.Equal("1,2", CodeRows(period)); });
 
 			CodeAdvancedGridFilter advanced = new CodeAdvancedGridFilter();
 			advanced.WhereClause = "Trace.ParentEntryID <> '" + Guid.Empty.ToString("B") + "'";

@@ -79,6 +79,23 @@ namespace Brareza.Tests
 		}
 
 		/// <summary>
+		/// Runs the check with the given culture as the current one.
+		/// </summary>
+		public static void InCulture(string name, Action check)
+		{
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo(name);
+			try
+			{
+				check();
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
+		}
+
+		/// <summary>
 		/// Waits (bounded) until the transform shows exactly the expected rows.
 		/// </summary>
 		public static bool Shows(IProfilerDataStore transform, Func<ProfilerData, Guid> id, params Guid[] expected)
@@ -342,22 +359,18 @@ namespace Brareza.Tests
 
 			// A filter prints as it parses, quotes and values alike, in any culture.
 			Assert.Equal("#disabled ", new SqlFilter("").ToString());
-			CultureInfo culture = CultureInfo.CurrentCulture;
-			try
+			ProfilerBuffers.InCulture("de-DE", delegate
 			{
-				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 				string text = "$Query == 'O''Brien' | $StackTrace >< \"a\"\"b\" & $Duration > 12.345";
 				Assert.Equal(text, new SqlFilter(text).ToString());
 				Assert.Equal(FilterMatch.Allow, new SqlFilter("$Duration > 5.5").IsMatch(slow));
-				CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+			});
+			ProfilerBuffers.InCulture("th-TH", delegate
+			{
 				SqlFilter start = new SqlFilter("$StartTime == '2024-03-01 10:00:00.000'");
 				Assert.Equal(FilterMatch.Allow, start.IsMatch(slow));
 				Assert.Equal("$StartTime == '2024-03-01 10:00:00.000'", start.ToString());
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = culture;
-			}
+			});
 		}
 
 		private static StartProfilingEvent Start(string category, Guid parent)
